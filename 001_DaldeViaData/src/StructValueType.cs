@@ -1,0 +1,8 @@
+namespace DaldeVia.Data
+{
+    public class StructValueType<T> :  unsafeStructValueType<T>
+        where T : struct
+    {
+
+    }
+}
