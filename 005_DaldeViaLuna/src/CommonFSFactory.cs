@@ -178,7 +178,7 @@ namespace DaldeVia.Luna
 
 		public virtual bool CanOpen(Stream fs)
 		{
-			return CanOpen(new CLRStreamWrapper(fs));
+			return CanOpen((IDSBasicStream)new CLRStreamWrapper(fs));
 		}
 		public virtual bool CanOpen(IDSBasicStream fs)
 		{

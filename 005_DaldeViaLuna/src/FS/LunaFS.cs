@@ -10,11 +10,12 @@ using DaldeVia.Luna.StorageApis;
 using DaldeVia.Luna.Interfaces.DbObjects;
 using DaldeVia.Luna.Interfaces.Streams;
 using DaldeVia.Luna.Commons;
-using DaldeVia.Luna.Interfaces.Events;
+using DaldeVia.Luna.CommonFS;
+
 
 namespace DaldeVia.Luna.FS
 {
-    public class LunaFS: IDSCommitableObject, INodeCanMoveHandler, ILunaFS, IDisposable
+    public class LunaFS: IDSCommitableObject, INodeCanMoveHandler, ILunaFS, ICommonFS, IDisposable
     {
         public virtual Encoding StandardTextEncoding
         {
@@ -191,6 +192,24 @@ namespace DaldeVia.Luna.FS
             }
         }
 
+        public virtual void MoveStorageFile(IDSBasicStream newStream)
+        {
+            lock (Sync)
+            {
+                HigherLevelCommitObject.ExecuteCommitMethod(delegate() { Storage.MoveStorageFile(newStream); });
+            }
+        }
+
+        public virtual long StorageCopy(IDSBasicStream target)
+        {
+            lock (Sync)
+            {
+                long result = 0;
+                HigherLevelCommitObject.ExecuteCommitMethod(delegate() { result = Storage.StorageCopy(target); });
+                return result;
+            }
+        }
+
         public virtual void Commit(string fileName)
         {
             lock (Sync)
@@ -283,9 +302,9 @@ namespace DaldeVia.Luna.FS
 
         #region Running Nodes
 
-        Dictionary<ulong, WeakReference<LunaNode>> runningNodes = new Dictionary<ulong, WeakReference<LunaNode>>();
+        Dictionary<ulong, BaseTypes.WeakReference<LunaNode>> runningNodes = new Dictionary<ulong, BaseTypes.WeakReference<LunaNode>>();
 
-        protected virtual Dictionary<ulong, WeakReference<LunaNode>> RunningNodes
+        protected virtual Dictionary<ulong, BaseTypes.WeakReference<LunaNode>> RunningNodes
         {
             get { return runningNodes; }
         }
@@ -315,7 +334,7 @@ namespace DaldeVia.Luna.FS
             {
                 if (RunningNodes.ContainsKey(node))
                 {
-                    WeakReference<LunaNode> wnode = RunningNodes[node];
+                    BaseTypes.WeakReference<LunaNode> wnode = RunningNodes[node];
                     // Target can be null once the node has been collected, and a live node can
                     // already be closed, deleted or finalized; any of these drops the entry so a
                     // fresh node is built below.
@@ -331,7 +350,7 @@ namespace DaldeVia.Luna.FS
                     LunaNode newNode = new LunaNode(this, node, Nodes.Node_Get_Parent(node));
                     // A newer node replaces any older entry for the same id; only a weak reference
                     // is kept, so the cache alone never keeps a node alive.
-                    RunningNodes[node] = WeakReference<LunaNode>.Create(newNode);
+                    RunningNodes[node] = BaseTypes.WeakReference<LunaNode>.Create(newNode);
                     // When a node is finalized it removes its own entry, so the dictionary does
                     // not keep keys whose targets are gone. The handler takes Sync, so it must not
                     // run while another thread holds Sync and waits on it.
@@ -400,8 +419,8 @@ namespace DaldeVia.Luna.FS
 
                 if (!skipUnloading)
                 {
-                    WeakReference<LunaNode> wnode = null;
-                    foreach (KeyValuePair<ulong, WeakReference<LunaNode>> kv in RunningNodes)
+                    BaseTypes.WeakReference<LunaNode> wnode = null;
+                    foreach (KeyValuePair<ulong, BaseTypes.WeakReference<LunaNode>> kv in RunningNodes)
                     {
                         if (kv.Key == node) continue;
                         wnode = kv.Value;

@@ -7,7 +7,7 @@ using DaldeVia.Luna.BaseTypes.Collections;
 
 namespace DaldeVia.Luna.StorageApis
 {
-    public class StorageBNodesManager : IBTreeEnabledStorageNodesManager
+    public class StorageBNodesManager : IBTreeEnabledStorageNodesManager, IOrderedCommitObject
     {
 
         protected object thread_deleter_sync = new object();
@@ -273,7 +273,7 @@ namespace DaldeVia.Luna.StorageApis
                 this.Node_List_Cache_DumpAll();
             };
             // Read-only files never get the deleter thread.
-            if(!ReadOnly) StartDeleterThread();
+            StartDeleterThread();
         }
         public virtual bool ReadOnly
         {
@@ -449,6 +449,8 @@ namespace DaldeVia.Luna.StorageApis
         /// </summary>
         public virtual void WaitForAsyncronCompletion()
         {
+            // Same lock order as the deleter thread: nodeOperations, then thread_deleter_sync.
+            lock (nodeOperations)
             lock (thread_deleter_sync)
             {
                 while (DeletionQueue.Count > 0)
@@ -879,7 +881,7 @@ namespace DaldeVia.Luna.StorageApis
 				List<ulong> returned = new List<ulong>();
 				int count = 0;
 				ulong lastNode = 0, leftChild, rightChild, parent = 0, next = 0, rightLink = 0;
-				for (/* none */; count < maxcount && startNode != 0; startNode = lastNode)
+				for (/* none */; count < maxcount && startNode != 0; startNode = next)
 				{
 					// The local names are crossed: rightLink holds the LeftKey and leftChild holds
 					// the RightKey. Read the branches below with that mapping in mind.

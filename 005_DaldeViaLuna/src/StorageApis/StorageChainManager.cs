@@ -199,7 +199,7 @@ namespace DaldeVia.Luna.StorageApis
 
                     if (start != 0)
                     {
-                        if (start <= StorageKernel.blockSize - 8)
+                        if (start <= (UInt64)(StorageKernel.blockSize - 8))
                             start = 0;
                         else
                             start -= (UInt64)(StorageKernel.blockSize - 8);
@@ -255,7 +255,7 @@ namespace DaldeVia.Luna.StorageApis
                     count -= readCount;
                     if (start != 0)
                     {
-                        if (start <= StorageKernel.blockSize - 8)
+                        if (start <= (UInt64)(StorageKernel.blockSize - 8))
                             start = 0;
                         else
                             start -= (UInt64)(StorageKernel.blockSize - 8);
@@ -612,7 +612,7 @@ namespace DaldeVia.Luna.StorageApis
                 UInt64 count = 0;
                 for (; blockStart != 0; blockStart = Chain_GetNext(blockStart))
                 {
-                    count += StorageKernel.blockSize - 8;
+                    count += (UInt64)(StorageKernel.blockSize - 8);
                 }
 
                 return count;

@@ -7,7 +7,7 @@ namespace DaldeVia.Luna.BaseTypes.Collections
     /// Classe mère de liste de type T avec monitoring de changement
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    public class ChangedMonitoredList<T> : IList<T>, ICollection<T>
+    public class ChangedMonitoredList<T> : IList<T>, System.Collections.Generic.ICollection<T>
     {
         private bool readOnly;
 
@@ -260,12 +260,12 @@ namespace DaldeVia.Luna.BaseTypes.Collections
         /// This explicit ICollection&lt;T&gt;.Add checks the lock itself, because it does not route
         /// through the public Add.
         /// </summary>
-        void ICollection<T>.Add(T item)
+        void System.Collections.Generic.ICollection<T>.Add(T item)
         {
             CheckReadOnly();
             try
             {
-                (BackingList as ICollection<T>).Add(item);
+                (BackingList as System.Collections.Generic.ICollection<T>).Add(item);
             }
             finally
             {
