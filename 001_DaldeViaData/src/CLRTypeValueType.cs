@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using DaldeVia.Luna.Interfaces;
 using DaldeVia.Luna;
 using DaldeVia.Luna.Interfaces.Streams;

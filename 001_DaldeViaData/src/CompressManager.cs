@@ -41,6 +41,7 @@ namespace DaldeVia.Data
                 case CompressionMethod.LZMA:
                     return CompressLZMA(input, output, size);
                 case CompressionMethod.GZIP:
+                case CompressionMethod.GZipFast:
                     return CompressGZIP(input, output, size);
                 case CompressionMethod.Deflate:
                     return CompressDeflate(input, output, size);
@@ -91,6 +92,8 @@ namespace DaldeVia.Data
                     return DeCompressLZMA(input, output, size);
                 case 3:
                     return DeCompressDeflate(input, output, size);
+                case 4:
+                    return DeCompressGZIP(input, output, size);
                 default: 
                     throw new System.NotSupportedException("Unknown compression method : "+b.ToString());
             }

@@ -9,5 +9,13 @@ namespace DaldeVia.Data
         GZIP = 1,
         LZMA = 2,
         Deflate = 3,
+        /// <summary>
+        /// GZIP au niveau de compression le plus rapide
+        /// </summary>
+        GZipFast = 4,
+        /// <summary>
+        /// Fichier de VFS non compressé (comme None)
+        /// </summary>
+        VFSNone = None,
     }
 }

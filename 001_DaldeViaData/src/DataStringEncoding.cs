@@ -10,6 +10,10 @@ namespace DaldeVia.Data
         Unicode,
         UTF8,
         UTF7,
-        ASCII
+        ASCII,
+        /// <summary>
+        /// Page de code ANSI du système
+        /// </summary>
+        Ansi
     }
 }

@@ -26,5 +26,17 @@ namespace DaldeVia.Data
         /// assurer que ceci n'arrive pas
         /// </summary>
         ReadComplete,
+        /// <summary>
+        /// Lecture d'une copie complète, le fichier reste libre (comme ReadComplete)
+        /// </summary>
+        OpenOnly = ReadComplete,
+        /// <summary>
+        /// Ouverture d'un fichier existant (comme ReadOnly)
+        /// </summary>
+        DatabaseOpenExisting = ReadOnly,
+        /// <summary>
+        /// Ouverture modifiable sur une copie (comme ReadWriteLock)
+        /// </summary>
+        Write = ReadWriteLock,
     }
 }

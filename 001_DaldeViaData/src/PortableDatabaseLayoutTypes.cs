@@ -80,7 +80,7 @@ namespace DaldeVia.Data
         /// <summary>
         /// Retrieves the parent database that this manager is for.
         /// </summary>
-        public virtual Luna.IDatabase Parent
+        public virtual IDatabase Parent
         {
             get
             {
@@ -96,12 +96,12 @@ namespace DaldeVia.Data
 
         private static DatabaseValueTypeManager defaultManager;
         
-        private Luna.IDatabase parent;
+        private IDatabase parent;
 
         /// <summary>
         /// Creates a new database formattable type manager with the specified parent.
         /// </summary>
-        public DatabaseValueTypeManager(Luna.IDatabase parent)
+        public DatabaseValueTypeManager(IDatabase parent)
         {
             this.parent = parent;
 
@@ -340,7 +340,7 @@ namespace DaldeVia.Data
         /// are never consulted, apart from the descriptor cache that the inherited
         /// GetTypeDescriptionObject checks first.
         /// </summary>
-        public ReadOnlyDatabaseValueType(Luna.IDatabase parent, DatabaseValueTypeManager data)
+        public ReadOnlyDatabaseValueType(IDatabase parent, DatabaseValueTypeManager data)
             : base(parent)
         {
             _data = data;

@@ -1,6 +1,7 @@
 namespace DaldeVia.Data
 {
 	using System;
+	using System.IO;
 
 	public class automatedArrayValueType<T> : AbstractValueType<T>
 	{

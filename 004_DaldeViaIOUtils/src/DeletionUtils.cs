@@ -112,6 +112,14 @@ namespace DaldeVia.IO.Utils
         }
 
         /// <summary>
+        /// Files only.
+        /// </summary>
+        public static void CreateDeletionProcess(string[] filesToDelete)
+        {
+            CreateDeletionProcess(filesToDelete, null);
+        }
+
+        /// <summary>
         /// Appends pairs of lines to the list file: "/f" or "/d", then the path. Null arrays are
         /// treated as empty, and on non-Windows platforms the call does nothing.
         /// </summary>

@@ -1,5 +1,6 @@
 using DaldeVia.Data.IO.Buffer;
 using DaldeVia.Data.Collections;
+using DaldeVia.Luna.BaseTypes;
 namespace DaldeVia.Data.Buffer
 {
     public class DataPtr: System.IO.Stream, IStreamHolder

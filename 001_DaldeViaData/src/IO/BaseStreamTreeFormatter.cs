@@ -177,9 +177,9 @@ namespace DaldeVia.Data.IO
 		/// <returns>A storage object tree</returns>
 		public virtual IStreamTree Read(IStreamObject source) 
 		{
-			// Callers that pass no buffer share Buffer.IOBuffer.DefaultBuffer; a subclass that
+			// Callers that pass no buffer share DaldeVia.Data.Buffer.IOBuffer.DefaultBuffer; a subclass that
 			// keeps state in the buffer between reads sees it from every such call.
-			return Read(source,Buffer.IOBuffer.DefaultBuffer);
+			return Read(source,DaldeVia.Data.Buffer.IOBuffer.DefaultBuffer);
 		}
 
 		/// <summary>
@@ -188,7 +188,7 @@ namespace DaldeVia.Data.IO
 		/// <param name="source">Source System.IO.Stream instance</param>
 		/// <param name="dataBuffer">Decorator buffer object</param>
 		/// <returns>A storage object tree</returns>
-		public abstract IStreamTree Read(IStreamObject source,Buffer.IOBuffer dataBuffer);
+		public abstract IStreamTree Read(IStreamObject source,DaldeVia.Data.Buffer.IOBuffer dataBuffer);
 
 		/// <summary>
 		/// Type of formatter object

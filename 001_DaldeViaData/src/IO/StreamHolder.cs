@@ -1,6 +1,6 @@
 namespace DaldeVia.Data.IO
 {
-    using Buffer;
+    using DaldeVia.Data.Buffer;
     using Luna.Interfaces.Streams;
     /// <summary>
     /// Reads go to the source. When the source may not be written, the first write copies it into

@@ -103,7 +103,7 @@ namespace DaldeVia.Data.IO
 				else
 				{
 					// result is the number of bytes the length prefix took in the target.
-					int result = target.WriteInt64(source.Length);
+					target.WriteInt64(source.Length); int result = sizeof(long);
 					MemBuffer.SysCopyStream(source, target, source.Length);
 
 					// Positions the target after prefix plus data. For example, starting at 20

@@ -1,10 +1,6 @@
 using System;
-using DaldeVia.Data.Utils.Interfaces;
-using DaldeVia.Data.Utils.Files.Interfaces;
-using DaldeVia.Data.Specialized;
 using DaldeVia;
 using DaldeVia.Data.Segments;
-using DaldeVia.Data.Utils.Files;
 
 namespace DaldeVia.Data.Implementations
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DaldeVia.Luna.Table;
-using DaldeVia.Luna.Log;
 
 namespace DaldeVia.Data.Models
 {

@@ -16,7 +16,7 @@ namespace System
                 throw new ArgumentNullException(value_name);
         }
 
-        public static void CheckNullArg(object o, String p)
+        public static void CheckNullArg(this object o, String p)
         {
             if (o == null)
                 throw new ArgumentNullException(p);

@@ -25,19 +25,19 @@ namespace System {
 		public static object ReadBlock(Stream Input, Type structure_type, byte[] buf) {
 			// A single Read may return fewer bytes than asked even before the end of the stream;
 			// any short read here is treated as too short.
-			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new DaldeVia.Data.InvalidDataException("Stream too short");
+			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new System.IO.InvalidDataException("Stream too short");
 			return StructGetter.GetStruct(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type), structure_type);
 		}
 
-		public static void WriteBlock(IStreamObject Output, object structure) {
+		public static void WriteBlock(this IStreamObject Output, object structure) {
 			byte[] buf = new byte[SizeOf(structure)];
 			StructGetter.GetBytes(structure, buf, 0, buf.Length);
 			Output.Write(buf, 0, StructGetter.SizeOf(structure));
 		}
 
-		public static object ReadBlock(IStreamObject Input, Type structure_type) {
+		public static object ReadBlock(this IStreamObject Input, Type structure_type) {
 			byte[] buf = new byte[System.Runtime.InteropServices.Marshal.SizeOf(structure_type)];
-			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new DaldeVia.Data.InvalidDataException("Stream too short");
+			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new System.IO.InvalidDataException("Stream too short");
 			return StructGetter.GetStruct(buf, 0, buf.Length, structure_type);
 		}
 

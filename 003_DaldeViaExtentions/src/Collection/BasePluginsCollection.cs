@@ -9,6 +9,7 @@ using System.Xml;
 
 using DaldeVia.Data;
 using DaldeVia.Data.IO;
+using DaldeVia.Data.Implementations.Luna;
 using DaldeVia.Extentions;
 
 namespace DaldeVia.Extentions.Collection {
@@ -185,12 +186,12 @@ namespace DaldeVia.Extentions.Collection {
 				if (readOnly) {
 					// Read-only mode opens an existing file; otherwise Create is used on the given
 					// name.
-					dataFile = StdDatabaseFactory.Factory.LoadFile(DataFileName, DatabaseOpenFileMode.ReadOnly);
+					dataFile = LunaDatabaseFactory.Factory.LoadFile(DataFileName, DatabaseOpenFileMode.ReadOnly);
 				} else {
-					dataFile = StdDatabaseFactory.Factory.Create(DataFileName);
+					dataFile = LunaDatabaseFactory.Factory.Create(DataFileName);
 				}
 			} else {
-				dataFile = StdDatabaseFactory.Factory.Create();
+				dataFile = LunaDatabaseFactory.Factory.Create();
 			}
 			
 			plKey = dataFile.RootKey.Child("Plugins/Collection");

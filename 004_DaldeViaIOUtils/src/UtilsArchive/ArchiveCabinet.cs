@@ -4,8 +4,6 @@ using System.IO;
 
 using DaldeVia.Luna.BaseTypes;
 using DaldeVia.Luna.Interfaces;
-using DaldeVia.Luna.Interfaces.Thread;
-using DaldeVia.Luna.Interfaces.Compression;
 using DaldeVia.Data;
 using DaldeVia.Data.Models;
 using DaldeVia.Data.IO;

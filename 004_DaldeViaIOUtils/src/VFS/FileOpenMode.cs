@@ -5,6 +5,14 @@ namespace DaldeVia.IO.Utils.VFS
         /// <summary>
         /// Names match System.IO.FileMode's opening choices.
         /// </summary>
-        Open,   OpenOrCreate, Create,  CreateNew
+        Open,   OpenOrCreate, Create,  CreateNew,
+        /// <summary>
+        /// Opens an existing file for reading (like Open).
+        /// </summary>
+        OpenRead, Read, ReadOnly,
+        /// <summary>
+        /// Opens the file for reading and writing, creating it when missing (like OpenOrCreate).
+        /// </summary>
+        OpenReadWrite
     }
 }

@@ -1,13 +1,10 @@
 using System;
 using System.IO;
 
-using DaldeVia.IO.Utils.CompressionsAlgorithm.VFSNative;
 using DaldeVia.IO.Utils.VFS.Utils;
 
 using DaldeVia.Data;
-using DaldeVia.IO.Utils.CryptAlgorithm.VFSNative;
 using DaldeVia.Data.IO;
-using DaldeVia.Luna.Interfaces.Thread;
 
 namespace DaldeVia.IO.Utils.VFS
 {

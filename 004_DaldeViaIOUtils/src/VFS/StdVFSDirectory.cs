@@ -18,8 +18,8 @@ namespace DaldeVia.IO.Utils.VFS
         /// so that unused wrappers can be collected, while the wrappers still in use stay unique
         /// per entry.
         /// </summary>
-        internal Dictionary<IDataEntry, WeakReference<StdVFSFile>> runningFiles = new Dictionary<IDataEntry, WeakReference<StdVFSFile>>();
-        internal Dictionary<IDataEntry, WeakReference<StdVFSDirectory>> runningDirectories = new Dictionary<IDataEntry, WeakReference<StdVFSDirectory>>();
+        internal Dictionary<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSFile>> runningFiles = new Dictionary<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSFile>>();
+        internal Dictionary<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSDirectory>> runningDirectories = new Dictionary<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSDirectory>>();
 
         /// <inheritdoc />
         public StdVFSDirectory(StdVFSIOImage parent, StdVFSDirectory parentElem, IDataEntry key)
@@ -203,7 +203,7 @@ namespace DaldeVia.IO.Utils.VFS
             StdVFSDirectory parent = this;
             // A name with a path separator creates the missing middle directories and is then cut
             // down to its last part.
-            if (StringHelper.IndexOf(FileName, DSPathParser.DatabasePathSeparator) > -1)
+            if (FileName.IndexOfAny(DSPathParser.DatabasePathSeparator) > -1)
                 parent = createDirectoryForFile(ref FileName);
 
             // A directory with this name blocks the file in every mode. Create modes throw
@@ -219,7 +219,7 @@ namespace DaldeVia.IO.Utils.VFS
                     default: throw new FileNotFoundException(string.Format("L'élément {0} est un dossier", FileName));
                 }
             }
-            else if (OpenMode == FileOpenMode.Open)
+            else if (OpenMode == FileOpenMode.Open || OpenMode == FileOpenMode.OpenRead || OpenMode == FileOpenMode.Read || OpenMode == FileOpenMode.ReadOnly)
             {
                 if (!parent.FileExists(FileName))
                     throw new FileNotFoundException(string.Format("Fichier introuvable : {0}", FileName));
@@ -252,7 +252,7 @@ namespace DaldeVia.IO.Utils.VFS
         {
             was_in_cache = false;
 
-            WeakReference<StdVFSFile> w_ref = null;
+            DaldeVia.Data.Collections.WeakReference<StdVFSFile> w_ref = null;
             // A dead weak entry is replaced below by a new wrapper under the same key.
             if (runningFiles.TryGetValue(childKey.RealEntry, out w_ref))
             {
@@ -264,7 +264,7 @@ namespace DaldeVia.IO.Utils.VFS
             }
 
             StdVFSFile ret = new StdVFSFile(Parent, parent, childKey);
-            runningFiles[childKey.RealEntry] = WeakReference<StdVFSFile>.Create(ret);
+            runningFiles[childKey.RealEntry] = DaldeVia.Data.Collections.WeakReference<StdVFSFile>.Create(ret);
             return ret;
         }
         private StdVFSDirectory createDirectoryForFile(ref string FileName)
@@ -324,7 +324,7 @@ namespace DaldeVia.IO.Utils.VFS
             // not exist yet.
             bool init = !parent.DirectoryExists(DirectoryName);
             StdVFSDirectory ret = null;
-            if (StringHelper.IndexOf(DirectoryName, DSPathParser.DatabasePathSeparator) > -1)
+            if (DirectoryName.IndexOfAny(DSPathParser.DatabasePathSeparator) > -1)
                 ret = (StdVFSDirectory)createDirectoryForFile(ref DirectoryName).GetDirectory(DirectoryName, true);
             else if ((ret = parent.TryGetRunningDirectory(DirectoryName)) == null)
             {
@@ -342,7 +342,7 @@ namespace DaldeVia.IO.Utils.VFS
         {
             bool remove = false;
             IDataEntry key = null;
-            foreach (KeyValuePair<IDataEntry, WeakReference<StdVFSFile>> item in runningFiles)
+            foreach (KeyValuePair<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSFile>> item in runningFiles)
             {
                 // The search ignores case, but the cache key is the entry itself. Two entries
                 // whose names differ only in case would match the first one found.
@@ -368,7 +368,7 @@ namespace DaldeVia.IO.Utils.VFS
         {
             bool remove = false;
             IDataEntry key = null;
-            foreach (KeyValuePair<IDataEntry, WeakReference<StdVFSDirectory>> item in runningDirectories)
+            foreach (KeyValuePair<IDataEntry, DaldeVia.Data.Collections.WeakReference<StdVFSDirectory>> item in runningDirectories)
             {
                 if (item.Key.Name.Equals(Name, StringComparison.OrdinalIgnoreCase))
                 {
@@ -395,7 +395,7 @@ namespace DaldeVia.IO.Utils.VFS
         {
             was_in_cache = false;
 
-            WeakReference<StdVFSDirectory> w_ref = null;
+            DaldeVia.Data.Collections.WeakReference<StdVFSDirectory> w_ref = null;
             if (runningDirectories.TryGetValue(childKey.RealEntry, out w_ref))
             {
                 if (w_ref.IsAlive)
@@ -406,7 +406,7 @@ namespace DaldeVia.IO.Utils.VFS
             }
 
             StdVFSDirectory ret = new StdVFSDirectory(Parent, parent, childKey);
-            runningDirectories[childKey.RealEntry] = WeakReference<StdVFSDirectory>.Create(ret);
+            runningDirectories[childKey.RealEntry] = DaldeVia.Data.Collections.WeakReference<StdVFSDirectory>.Create(ret);
             return ret;
         }
 

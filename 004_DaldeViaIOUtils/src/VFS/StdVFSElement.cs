@@ -337,7 +337,7 @@ namespace DaldeVia.IO.Utils.VFS
                 // Both streams are rewound so the whole source is copied from the start, whatever
                 // position an earlier use left them at.
                 file_source_st_.Position = file_target_st_.Position = 0;
-                file_source_st_.CopyStreams(file_target_st_, file_source_st_.Length); // Copie du fichier
+                MTBufferUtils.CopyStreams(file_source_st_, file_target_st_, file_source_st_.Length); // Copie du fichier
             }
             else if (target is IVFSDirectory)
             {

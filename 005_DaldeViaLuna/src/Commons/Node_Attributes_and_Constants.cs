@@ -44,7 +44,11 @@ namespace DaldeVia.Luna.Commons
         /// <summary>
         /// Réservé pour les futurs usages perso.
         /// </summary>
-        User2 = 7
+        User2 = 7,
+        /// <summary>
+        /// Drapeaux de l'entrée de base de données portée par le noeud (bit 1 : propriété).
+        /// </summary>
+        type = User1
     }
 
     /// <summary>
@@ -65,6 +69,10 @@ namespace DaldeVia.Luna.Commons
         /// <summary>
         /// Réservé pour les futurs usages perso.
         /// </summary>
-        User2 = 7
+        User2 = 7,
+        /// <summary>
+        /// Drapeaux du flux étendu de base de données (bit 1 : contenu chiffré).
+        /// </summary>
+        Header2 = User1
     }
 }

@@ -7,8 +7,8 @@ using DaldeVia.Luna.StorageApis;
 namespace DaldeVia.Luna.FS
 {
     /// <summary>
-    /// Flux sur les données d'un élément Luna : les données d'un noeud ou un noeud séquentiel
-    /// SequentialChild, lus et écrits par le gestionnaire de noeuds.
+    /// Flux sur les données d'un élément Luna : les données d'un noeud (Node, FixedSizeExtended) ou
+    /// un noeud séquentiel SequentialChild, lus et écrits par le gestionnaire de noeuds.
     /// </summary>
     public abstract class LunaStream : Stream, IDSStream
     {
@@ -66,7 +66,7 @@ namespace DaldeVia.Luna.FS
         {
             get
             {
-                if (StreamType == LunaStreamType.Node)
+                if (StreamType != LunaStreamType.SequentialChild)
                     return (long)NodesManager.Node_Data_GetLength(LunaElement);
                 return (long)NodesManager.Node_SequentialChilds_GetLength(LunaElement);
             }
@@ -75,7 +75,7 @@ namespace DaldeVia.Luna.FS
         public override void SetLength(long value)
         {
             if (value < 0) throw new ArgumentOutOfRangeException("value");
-            if (StreamType == LunaStreamType.Node)
+            if (StreamType != LunaStreamType.SequentialChild)
                 NodesManager.Node_Data_SetLength(LunaElement, (ulong)value, Cache);
             else
                 NodesManager.Node_SequentialChilds_SetLength(LunaElement, (ulong)value, Cache);
@@ -105,7 +105,7 @@ namespace DaldeVia.Luna.FS
         public override int Read(byte[] buffer, int offset, int count)
         {
             int read;
-            if (StreamType == LunaStreamType.Node)
+            if (StreamType != LunaStreamType.SequentialChild)
                 read = NodesManager.Node_Data_Read(LunaElement, buffer, offset, count, (ulong)position, Cache);
             else
                 read = NodesManager.Node_SequentialChilds_Read(LunaElement, buffer, offset, count, (ulong)position, Cache);
@@ -116,7 +116,7 @@ namespace DaldeVia.Luna.FS
         public override void Write(byte[] buffer, int offset, int count)
         {
             if (count <= 0) return;
-            if (StreamType == LunaStreamType.Node)
+            if (StreamType != LunaStreamType.SequentialChild)
                 NodesManager.Node_Data_Write(LunaElement, buffer, offset, count, (ulong)position, Cache);
             else
                 NodesManager.Node_SequentialChilds_Write(LunaElement, buffer, offset, count, (ulong)position, Cache);
@@ -142,7 +142,7 @@ namespace DaldeVia.Luna.FS
         public virtual long CopyTo(IDSBasicStream target, long count)
         {
             count = Math.Min(count, Readable);
-            if (StreamType == LunaStreamType.Node)
+            if (StreamType != LunaStreamType.SequentialChild)
                 NodesManager.Node_Data_WriteTo(LunaElement, target, (ulong)position, count);
             else
                 NodesManager.Node_SequentialChilds_WriteTo(LunaElement, target, (ulong)position, count);
@@ -156,7 +156,7 @@ namespace DaldeVia.Luna.FS
         public virtual void CopyFrom(IDSBasicStream source, long count)
         {
             if (count <= 0) return;
-            if (StreamType == LunaStreamType.Node)
+            if (StreamType != LunaStreamType.SequentialChild)
                 NodesManager.Node_Data_ReadFrom(LunaElement, source, (ulong)position, count);
             else
                 NodesManager.Node_SequentialChilds_ReadFrom(LunaElement, source, (ulong)position, count);
@@ -180,13 +180,13 @@ namespace DaldeVia.Luna.FS
         {
             get
             {
-                if (StreamType == LunaStreamType.Node)
+                if (StreamType != LunaStreamType.SequentialChild)
                     return NodesManager.Node_Get_Attribute(LunaElement, Node_AttributeItem.Node_InformativeCompressionMethod);
                 return NodesManager.Node_SequentialChilds_GetAttribute(LunaElement, SequentialChildAttribute.InformativeCompressionMethod);
             }
             set
             {
-                if (StreamType == LunaStreamType.Node)
+                if (StreamType != LunaStreamType.SequentialChild)
                     NodesManager.Node_Set_Attribute(LunaElement, Node_AttributeItem.Node_InformativeCompressionMethod, value);
                 else
                     NodesManager.Node_SequentialChilds_SetAttribute(LunaElement, SequentialChildAttribute.InformativeCompressionMethod, value);

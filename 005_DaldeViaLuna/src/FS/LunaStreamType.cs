@@ -14,6 +14,10 @@ namespace DaldeVia.Luna.FS
         /// Spécifie un flux illustrant un enfant d'un noeud normal.
         /// Le flux est donc créé par une instance de MoonSequentialChild.
         /// </summary>
-        SequentialChild
+        SequentialChild,
+        /// <summary>
+        /// Données d'un noeud servant d'attribut d'une entrée
+        /// </summary>
+        FixedSizeExtended
     }
 }

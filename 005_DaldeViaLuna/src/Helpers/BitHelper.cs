@@ -5,7 +5,7 @@ namespace DaldeVia.Luna.Helpers
     /// <summary>
     /// Classe gérant des opérations liées aux bit
     /// </summary>
-    public sealed class BitHelper
+    public static class BitHelper
     {
 
         /// <summary>
@@ -14,7 +14,7 @@ namespace DaldeVia.Luna.Helpers
         /// <param name="pInput">input (variable) à tester</param>
         /// <param name="pPosition">position du bit [1,8]</param>
         /// <returns>true si le bit est positionné, false sinon</returns>
-        public static bool IsBitSet(byte pInput, int pPosition)
+        public static bool IsBitSet(this byte pInput, int pPosition)
         {
             if (pPosition < 1 || pPosition > 8) throw new ArgumentOutOfRangeException("pPositition n'est pas dans [1,8]");
 
@@ -31,7 +31,7 @@ namespace DaldeVia.Luna.Helpers
         /// <param name="pPosition">position du bit [1,8]</param>
         /// <param name="pSet">true pour positionner le bit, false pour le dépositionner</param>
         /// <returns>input squi a été modifié</returns>
-        public static byte SetBit(byte pInput, int pPosition, bool pSet)
+        public static byte SetBit(this byte pInput, int pPosition, bool pSet)
         {
             if (pPosition < 1 || pPosition > 8) throw new ArgumentOutOfRangeException("pPositition n'est pas dans [1,8]");
 

@@ -1,5 +1,6 @@
 using System;
 using DaldeVia.Data.Collections;
+using DaldeVia.Luna.BaseTypes;
 using DaldeVia.Data.Buffer;
 using System.Runtime.CompilerServices;
 

@@ -1,7 +1,6 @@
 using DaldeVia.Data.Implementations.Luna.Bases;
 using DaldeVia.Data.Implementations.Luna.Streams;
 using DaldeVia.Luna.BaseTypes;
-using DaldeVia.Luna.Exceptions;
 using DaldeVia.Luna.FS;
 using System;
 using System.Collections.Generic;

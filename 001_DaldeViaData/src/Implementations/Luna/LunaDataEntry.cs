@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using DaldeVia.Data.Implementations.Luna.Streams;
-using DaldeVia.Data.Implementations.Luna.StorageApis;
 using DaldeVia.Data.Segments;
 using DaldeVia.Luna;
 using DaldeVia.Luna.FS;
 using DaldeVia.Luna.Helpers;
 using DaldeVia.Luna.Interfaces.DbObjects;
-using DaldeVia.Luna.Interfaces.SplittedStorage;
 using DaldeVia.Luna.Interfaces.Streams;
 using DaldeVia.Luna.StorageApis;
 

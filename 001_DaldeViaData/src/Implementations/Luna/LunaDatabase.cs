@@ -10,20 +10,10 @@ using DaldeVia.Luna.Interfaces.Streams;
 using DaldeVia.Luna.CommonFS;
 using DaldeVia.Data.Segments;
 using DaldeVia.Luna.BaseTypes;
-using DaldeVia.Data.Frames;
 using DaldeVia.Data.IO;
-using DaldeVia.Luna.FS.Cryptography;
-using DaldeVia.Luna.StorageApis.LunaFS.Storages;
-using DaldeVia.Luna.CommandLines;
 using DaldeVia.Data.Implementations.Luna.Streams;
-using DaldeVia.Luna.StorageApis2.FS.Rorqual;
-using DaldeVia.Data.Implementations.Luna.Streams.SpecialStreams;
-using DaldeVia.Luna.StorageApis2.Transaction;
 using DaldeVia.Data;
-using DaldeVia.Luna.StorageApis2.FS.Symlink;
-using DaldeVia.Luna.StorageApis2.FS.Utilities;
 using DaldeVia.Luna.Interfaces.DbObjects;
-using DaldeVia.Data.Implementations.Luna.Streams.Internals;
 using DaldeVia.Luna.Commons;
 
 namespace DaldeVia.Data.Implementations.Luna
@@ -101,7 +91,7 @@ namespace DaldeVia.Data.Implementations.Luna
 
 
             // Initialiser les données liées au gestionnaire d'entrées
-            this.RunningDataEntries = new Dictionary<ILunaNode, WeakReference<IDataEntry>>();
+            this.RunningDataEntries = new Dictionary<ILunaNode, DaldeVia.Luna.BaseTypes.WeakReference<IDataEntry>>();
 
 
             // Initialiser les membres
@@ -116,7 +106,7 @@ namespace DaldeVia.Data.Implementations.Luna
             // Cr¨¦er le stockage en tempo        
             this.DisableExternalHardLinks = this.DisableAssemblyHardLinks = true;
 
-            this.tempFS = new RorqualFS(TemporaryStream.Create(this.CacheDirectory));
+            this.tempFS = new LunaFS(TemporaryStream.Create(this.CacheDirectory));
 
             this.valueTypesManager = new DatabaseValueTypeManager(this);
             this.root = (LunaDataEntry)LoadDataEntry(FS.Root.Child("DatabaseRoot", true));
@@ -226,8 +216,8 @@ namespace DaldeVia.Data.Implementations.Luna
                         l_fs.HigherLevelCommitObject.ExecuteCommitMethod(delegate() { l_fs.Storage.MoveStorageFile(new CLRStreamWrapper(strm)); });
                     }
                     else if (FS != null) FS.MoveStorageFile(new CLRStreamWrapper(strm));
-                    else if (FS as DaldeVia.Luna.StorageApis2.FS.MoonFS != null) (FS as DaldeVia.Luna.StorageApis2.FS.MoonFS).MoveStorageFile(new CLRStreamWrapper(strm));
-                    else if (FS as RorqualFS != null) (FS as RorqualFS).MoveStorageFile(new CLRStreamWrapper(strm));
+                    else if (FS as LunaFS != null) (FS as LunaFS).MoveStorageFile(new CLRStreamWrapper(strm));
+                    else if (FS as LunaFS != null) (FS as LunaFS).MoveStorageFile(new CLRStreamWrapper(strm));
                     else throw new NotSupportedException(FS.GetType().ToString());
 
                     this.storedInTemp = true;
@@ -274,8 +264,8 @@ namespace DaldeVia.Data.Implementations.Luna
                     l_fs.HigherLevelCommitObject.ExecuteCommitMethod(delegate() { l_fs.Storage.StorageCopy(Output); });
                 }
                 else if (FS != null) FS.StorageCopy(Output);
-                else if (FS as DaldeVia.Luna.StorageApis2.FS.MoonFS != null) (FS as DaldeVia.Luna.StorageApis2.FS.MoonFS).StorageCopy(Output);
-                else if (FS as RorqualFS != null) (FS as RorqualFS).StorageCopy(Output);
+                else if (FS as LunaFS != null) (FS as LunaFS).StorageCopy(Output);
+                else if (FS as LunaFS != null) (FS as LunaFS).StorageCopy(Output);
                 else throw new NotSupportedException(FS.GetType().ToString());
                 RaiseOnAfterCommit();
             }
@@ -670,7 +660,7 @@ namespace DaldeVia.Data.Implementations.Luna
         /// <summary>
         /// La liste des entr¨¦es de donn¨¦es ouverts ou cr¨¦es par LunaDatabase.LoadDataEntry() depuis LunaNodeImpl.
         /// </summary>
-        protected virtual Dictionary<ILunaNode, WeakReference<IDataEntry>> RunningDataEntries { get; private set; }
+        protected virtual Dictionary<ILunaNode, DaldeVia.Luna.BaseTypes.WeakReference<IDataEntry>> RunningDataEntries { get; private set; }
 
 
         /// <summary>
@@ -694,7 +684,7 @@ namespace DaldeVia.Data.Implementations.Luna
                 if (lunaNode.Finalized || lunaNode.Closed) throw new InvalidOperationException("lunaNode.Finalized ou lunaNode.Closed vaut true");
 
                 // If it is still alive and not already closed...
-                WeakReference<IDataEntry> refItem;
+                DaldeVia.Luna.BaseTypes.WeakReference<IDataEntry> refItem;
                 IDataEntry obj;
                 if (RunningDataEntries.TryGetValue(lunaNode, out refItem))
                 {
@@ -739,7 +729,7 @@ namespace DaldeVia.Data.Implementations.Luna
                         if (this.RunningDataEntries != null)
                         {
                             // Find our entry
-                            WeakReference<IDataEntry> refItem2 = null;
+                            DaldeVia.Luna.BaseTypes.WeakReference<IDataEntry> refItem2 = null;
                             if (this.RunningDataEntries.TryGetValue(lunaNode, out refItem2))
                             {
                                 IDataEntry obj2 = refItem2.Target;
@@ -759,7 +749,7 @@ namespace DaldeVia.Data.Implementations.Luna
                         }
                     }
                 };
-                RunningDataEntries[lunaNode] = WeakReference<IDataEntry>.Create(item);
+                RunningDataEntries[lunaNode] = DaldeVia.Luna.BaseTypes.WeakReference<IDataEntry>.Create(item);
 
                 return item;
             }

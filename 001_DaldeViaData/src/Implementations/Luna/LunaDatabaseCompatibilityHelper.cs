@@ -1,6 +1,5 @@
 using System;
 using DaldeVia.Luna.FS;
-using DaldeVia.Luna.FS.Logics;
 using System.IO;
 using DaldeVia.Luna;
 using DaldeVia.Luna.StorageApis;
@@ -45,7 +44,7 @@ namespace DaldeVia.Data.Implementations.Luna
 					// A file in another format is opened read-only and converted into a new
 					// LunaDatabase. The source is disposed in finally, even if the conversion
 					// fails.
-					IDatabase db = StdDatabaseFactory.Factory.LoadFile(fileName, DatabaseOpenFileMode.ReadOnly);
+					IDatabase db = LunaDatabaseFactory.Factory.LoadFile(fileName, DatabaseOpenFileMode.ReadOnly);
 					try
 					{
 						if (db.RootKey.ChildExists("Additionnals/DreamLocker")) db.RootKey.Child("Additionnals/DreamLocker").SetPassword("DreamLockerKeyContainer");

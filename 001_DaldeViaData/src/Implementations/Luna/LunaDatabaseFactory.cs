@@ -193,7 +193,7 @@ namespace DaldeVia.Data.Implementations.Luna
                         }
                         finally
                         {
-                            ((DaldeVia.Luna.Interfaces.Streams.IDSBasicStream)stream).CanClose = true;
+                            stream.CanClose = true;
                         }
                     }
                     catch (InvalidSignatureException e)
@@ -243,7 +243,7 @@ namespace DaldeVia.Data.Implementations.Luna
                         }
                         finally
                         {
-                            ((DaldeVia.Luna.Interfaces.Streams.IDSBasicStream)stream2).CanClose = true;
+                            stream2.CanClose = true;
                         }
                     }
                     catch (InvalidSignatureException e)
@@ -393,7 +393,7 @@ namespace DaldeVia.Data.Implementations.Luna
         {
             // The source database is disposed once its content has been merged into a new
             // temporary Luna database.
-            using (IDatabase sourceDb = StdDatabaseFactory.Factory.Load(Source, DBReadOnly))
+            using (IDatabase sourceDb = LunaDatabaseFactory.Factory.Load(Source, DBReadOnly))
             {
                 return CreateFrom(sourceDb, DBReadOnly);
             }

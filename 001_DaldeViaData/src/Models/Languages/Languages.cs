@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using DaldeVia.Data.Collections;
 using DaldeVia.Data.IO;
-using DaldeVia.Data.HardLinkHandlers;
+using DaldeVia.Data.Implementations.Luna;
 using System.IO;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -292,31 +292,31 @@ namespace DaldeVia.Data.Models.Languages
                     else
                     {
                         Trace.WriteLine(new FileNotFoundException(location).ToString());
-                        AssignDatabase(StdDatabaseFactory.Factory.Create());
+                        AssignDatabase(LunaDatabaseFactory.Factory.Create());
                     }
                 }
                 
                 else
                 {
-                    AssignDatabase(StdDatabaseFactory.Factory.Create(location));
+                    AssignDatabase(LunaDatabaseFactory.Factory.Create(location));
                 }
             }
             else
             {
                 if (throwOnError)
                 {
-                    AssignDatabase(StdDatabaseFactory.Factory.LoadFile(location,DatabaseOpenFileMode.ReadComplete));
+                    AssignDatabase(LunaDatabaseFactory.Factory.LoadFile(location,DatabaseOpenFileMode.ReadComplete));
                 }
                 else
                 {
                     try
                     {
-                        AssignDatabase(StdDatabaseFactory.Factory.LoadFile(location,DatabaseOpenFileMode.ReadComplete));
+                        AssignDatabase(LunaDatabaseFactory.Factory.LoadFile(location,DatabaseOpenFileMode.ReadComplete));
                     }
                     catch (Exception e) 
                     { 
                         Trace.WriteLine(e.ToString());
-                        AssignDatabase(StdDatabaseFactory.Factory.Create());
+                        AssignDatabase(LunaDatabaseFactory.Factory.Create());
                     }
                 }
             }

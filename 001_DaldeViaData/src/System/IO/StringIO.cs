@@ -80,7 +80,7 @@ namespace System.IO
         {
             // Number buffers come from the pool in StringIO_IStreamObject, so both classes share
             // one set of 16-byte arrays.
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 // Low byte first, which matches the IDSBasicStream version byte for byte.
@@ -104,7 +104,7 @@ namespace System.IO
         /// <param name="val">the INT64 to decompose</param>
         public static void WriteUInt64(Stream Output, UInt64 val)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 buffer[0] = (byte)val;
@@ -126,7 +126,7 @@ namespace System.IO
         /// <param name="Input">the stream</param>
         public static UInt64 ReadUInt64(Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 8);
@@ -145,7 +145,7 @@ namespace System.IO
         /// <param name="val">the INT32 to decompose</param>
         public static void WriteUInt32(Stream Output, UInt32 val)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 buffer[0] = (byte)val;
@@ -163,7 +163,7 @@ namespace System.IO
         /// <param name="Input">the stream</param>
         public static UInt32 ReadUInt32(Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 4);
@@ -179,7 +179,7 @@ namespace System.IO
         /// <param name="val">the UINT16 to decompose</param>
         public static void WriteUInt16(Stream Output, UInt16 val)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 buffer[0] = (byte)val;
@@ -195,7 +195,7 @@ namespace System.IO
         /// <param name="Input">the stream</param>
         public static UInt16 ReadUInt16(Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 2);
@@ -208,9 +208,9 @@ namespace System.IO
         /// Return an INT64 from a stream
         /// </summary>
         /// <param name="Input">the stream</param>
-        public static Int64 ReadInt64(Stream Input)
+        public static Int64 ReadInt64(this Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 8);
@@ -227,7 +227,7 @@ namespace System.IO
         #region WriteInt32
         public static void WriteInt32(Stream Output, int val)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 buffer[0] = (byte)val;
@@ -241,7 +241,7 @@ namespace System.IO
         #region ReadInt32
         public static int ReadInt32(Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 4);
@@ -254,7 +254,7 @@ namespace System.IO
         #region WriteInt16
         public static void WriteInt16(Stream Output, Int16 val)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 buffer[0] = (byte)val;
@@ -266,7 +266,7 @@ namespace System.IO
         #region ReadInt16
         public static Int16 ReadInt16(Stream Input)
         {
-            using (DaldeVia.Data.Collections.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
+            using (DaldeVia.Luna.BaseTypes.ObjectPoolManager<byte[]>.ObjectPoolItem item = StringIO_IStreamObject.NbBufferPool.ObtainItem())
             {
                 byte[] buffer = item.Value;
                 Input.Read(buffer, 0, 2);
@@ -567,6 +567,7 @@ namespace System.IO
                 case DataStringEncoding.UTF32: return Encoding.UTF32;
                 case DataStringEncoding.UTF7: return Encoding.UTF7;
                 case DataStringEncoding.UTF8: return Encoding.UTF8;
+                case DataStringEncoding.Ansi: return Encoding.Default;
                 default: throw new NotSupportedException(Value.ToString());
             }
         }

@@ -7,6 +7,7 @@ using DaldeVia.Luna.Interfaces.Streams;
 
 using DaldeVia.Data;
 using DaldeVia.Data.Collections;
+using DaldeVia.Luna.BaseTypes;
 namespace System.IO
 {
     /// <summary>
@@ -114,7 +115,7 @@ namespace System.IO
         /// </summary>
         /// <param name="Output">the stream</param>
         /// <param name="val">the INT64 to decompose</param>
-        public static void WriteInt64(IDSBasicStream Output, Int64 val)
+        public static void WriteInt64(this IDSBasicStream Output, Int64 val)
         {
             // The buffer is taken from the pool and only used inside this using block, so it is
             // never held after the method returns.
@@ -141,7 +142,7 @@ namespace System.IO
         /// </summary>
         /// <param name="Output">Output</param>
         /// <param name="val">the INT64 to decompose</param>
-        public static void WriteUInt64(IDSBasicStream Output, UInt64 val)
+        public static void WriteUInt64(this IDSBasicStream Output, UInt64 val)
         {
             // Same byte layout as WriteInt64, so an Int64 and a UInt64 with the same bits produce
             // the same 8 bytes.
@@ -165,7 +166,7 @@ namespace System.IO
         /// Return an UINT64 from a stream
         /// </summary>
         /// <param name="Input">the stream</param>
-        public static UInt64 ReadUInt64(IDSBasicStream Input)
+        public static UInt64 ReadUInt64(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -188,7 +189,7 @@ namespace System.IO
         /// </summary>
         /// <param name="Output">the stream</param>
         /// <param name="val">the INT32 to decompose</param>
-        public static void WriteUInt32(IDSBasicStream Output, UInt32 val)
+        public static void WriteUInt32(this IDSBasicStream Output, UInt32 val)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -207,7 +208,7 @@ namespace System.IO
         /// Return an UINT32 from a buffer
         /// </summary>
         /// <param name="Input">the stream</param>
-        public static UInt32 ReadUInt32(IDSBasicStream Input)
+        public static UInt32 ReadUInt32(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -224,7 +225,7 @@ namespace System.IO
         /// </summary>
         /// <param name="Output">the stream</param>
         /// <param name="val">the UINT16 to decompose</param>
-        public static void WriteUInt16(IDSBasicStream Output, UInt16 val)
+        public static void WriteUInt16(this IDSBasicStream Output, UInt16 val)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -240,7 +241,7 @@ namespace System.IO
         /// Return an UINT16 from a stream
         /// </summary>
         /// <param name="Input">the stream</param>
-        public static UInt16 ReadUInt16(IDSBasicStream Input)
+        public static UInt16 ReadUInt16(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -256,7 +257,7 @@ namespace System.IO
         /// Return an INT64 from a stream
         /// </summary>
         /// <param name="Input">the stream</param>
-        public static Int64 ReadInt64(IDSBasicStream Input)
+        public static Int64 ReadInt64(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -271,7 +272,7 @@ namespace System.IO
         }
         #endregion
         #region WriteInt32
-        public static void WriteInt32(IDSBasicStream Output,int val)
+        public static void WriteInt32(this IDSBasicStream Output,int val)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -285,7 +286,7 @@ namespace System.IO
         }
         #endregion
         #region ReadInt32
-        public static int ReadInt32(IDSBasicStream Input)
+        public static int ReadInt32(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -298,7 +299,7 @@ namespace System.IO
         }
         #endregion
         #region WriteInt16
-        public static void WriteInt16(IDSBasicStream Output, Int16 val)
+        public static void WriteInt16(this IDSBasicStream Output, Int16 val)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -310,7 +311,7 @@ namespace System.IO
         }
         #endregion
         #region ReadInt16
-        public static Int16 ReadInt16(IDSBasicStream Input)
+        public static Int16 ReadInt16(this IDSBasicStream Input)
         {
             using (ObjectPoolManager<byte[]>.ObjectPoolItem item = NbBufferPool.ObtainItem())
             {
@@ -333,7 +334,7 @@ namespace System.IO
         /// Writes only the encoded bytes, with no length in front. The reader must already know the
         /// byte count to call NL_ReadString.
         /// </summary>
-        public static void NL_WriteString(IDSBasicStream Output, String val, Encoding encoding)
+        public static void NL_WriteString(this IDSBasicStream Output, String val, Encoding encoding)
         {
             // A null string is written as an empty string, which produces zero bytes.
             if (val == null)
@@ -355,7 +356,7 @@ namespace System.IO
         /// The length is a byte count, not a character count. For example, UTF32 uses 4 bytes per
         /// character.
         /// </summary>
-        public static String NL_ReadString(IDSBasicStream Input, Encoding encoding, int length)
+        public static String NL_ReadString(this IDSBasicStream Input, Encoding encoding, int length)
         {
             // Refuses any length bigger than the shared buffer or bigger than what is left in the
             // stream, before anything is read.
@@ -376,35 +377,35 @@ namespace System.IO
                 return encoding.GetString(StringIO.stringBuffer, 0, length);
             }
         }
-        public static void NL_WriteStringASCII(IDSBasicStream Output, String val)
+        public static void NL_WriteStringASCII(this IDSBasicStream Output, String val)
         {
             NL_WriteString(Output, val, Encoding.ASCII);
         }
-        public static void NL_WriteStringUTF8(IDSBasicStream Output, String val)
+        public static void NL_WriteStringUTF8(this IDSBasicStream Output, String val)
         {
             NL_WriteString(Output, val, Encoding.UTF8);
         }
-        public static void NL_WriteStringUTF32(IDSBasicStream Output, String val)
+        public static void NL_WriteStringUTF32(this IDSBasicStream Output, String val)
         {
             NL_WriteString(Output, val, Encoding.UTF32);
         }
-        public static void NL_WriteStringUnicode(IDSBasicStream Output, String val)
+        public static void NL_WriteStringUnicode(this IDSBasicStream Output, String val)
         {
             NL_WriteString(Output, val, Encoding.Unicode);
         }
-        public static String NL_ReadStringASCII(IDSBasicStream Input, int length)
+        public static String NL_ReadStringASCII(this IDSBasicStream Input, int length)
         {
             return NL_ReadString(Input, Encoding.ASCII, length);
         }
-        public static String NL_ReadStringUTF8(IDSBasicStream Input, int length)
+        public static String NL_ReadStringUTF8(this IDSBasicStream Input, int length)
         {
             return NL_ReadString(Input, Encoding.UTF8, length);
         }
-        public static String NL_ReadStringUTF32(IDSBasicStream Input, int length)
+        public static String NL_ReadStringUTF32(this IDSBasicStream Input, int length)
         {
             return NL_ReadString(Input, Encoding.UTF32, length);
         }
-        public static String NL_ReadStringUnicode(IDSBasicStream Input, int length)
+        public static String NL_ReadStringUnicode(this IDSBasicStream Input, int length)
         {
             return NL_ReadString(Input, Encoding.Unicode, length);
         }
@@ -418,7 +419,7 @@ namespace System.IO
         /// <param name="output"></param>
         /// <param name="val"></param>
         /// <returns></returns>
-        public static int __WriteInt32(IDSBasicStream output, int val)
+        public static int __WriteInt32(this IDSBasicStream output, int val)
         {
             // 32767 is kept as the marker, and -32768 also falls through to the long form. For
             // example, 300 is written as 2C 01, and 40000 is written as FF 7F 40 9C 00 00.
@@ -440,7 +441,7 @@ namespace System.IO
         /// </summary>
         /// <param name="input"></param>
         /// <returns></returns>
-        public static int __ReadInt32(IDSBasicStream input)
+        public static int __ReadInt32(this IDSBasicStream input)
         {
             // A first short of 32767 means a full Int32 follows. Any other short is itself the
             // value, sign-extended to int.
@@ -455,7 +456,7 @@ namespace System.IO
         /// Same scheme as __WriteInt32, but the long form carries an Int64, so it takes 10 bytes in
         /// total.
         /// </summary>
-        public static int __WriteInt64(IDSBasicStream output, Int64 val)
+        public static int __WriteInt64(this IDSBasicStream output, Int64 val)
         {
             if (val > -32768 && val < 32767)
             {
@@ -475,7 +476,7 @@ namespace System.IO
         /// Reads back what __WriteInt64 wrote. It must not be mixed with __ReadInt32, because the
         /// long forms have different widths.
         /// </summary>
-        public static Int64 __ReadInt64(IDSBasicStream input)
+        public static Int64 __ReadInt64(this IDSBasicStream input)
         {
             Int16 nb = ReadInt16(input);
             if (nb != 32767)
@@ -490,7 +491,7 @@ namespace System.IO
         /// <param name="Output"></param>
         /// <param name="val"></param>
         /// <param name="encoding"></param>
-        public static void WriteString(IDSBasicStream Output, String val, Encoding encoding)
+        public static void WriteString(this IDSBasicStream Output, String val, Encoding encoding)
         {
             // A null string is stored as length 0 with no payload, so it reads back as "".
             if (val == null)
@@ -518,7 +519,7 @@ namespace System.IO
         /// <param name="Input"></param>
         /// <param name="encoding"></param>
         /// <returns></returns>
-        public static String ReadString(IDSBasicStream Input, Encoding encoding)
+        public static String ReadString(this IDSBasicStream Input, Encoding encoding)
         {
             if (encoding == null)
                 throw new ArgumentNullException("encoding");
@@ -544,48 +545,48 @@ namespace System.IO
                 return encoding.GetString(StringIO.stringBuffer, 0, len);
             }
         }
-        public static void WriteStringASCII(IDSBasicStream Output, String val)
+        public static void WriteStringASCII(this IDSBasicStream Output, String val)
         {
             WriteString(Output, val, Encoding.ASCII);
         }
 
-        public static void WriteStringUTF8(IDSBasicStream Output, String val)
+        public static void WriteStringUTF8(this IDSBasicStream Output, String val)
         {
             WriteString(Output, val, Encoding.UTF8);
         }
 
-        public static void WriteStringUTF32(IDSBasicStream Output, String val)
+        public static void WriteStringUTF32(this IDSBasicStream Output, String val)
         {
             WriteString(Output, val, Encoding.UTF32);
         }
 
-        public static void WriteStringUnicode(IDSBasicStream Output, String val)
+        public static void WriteStringUnicode(this IDSBasicStream Output, String val)
         {
             WriteString(Output, val, Encoding.Unicode);
         }
 
-        public static String ReadStringASCII(IDSBasicStream Input)
+        public static String ReadStringASCII(this IDSBasicStream Input)
         {
             return ReadString(Input, Encoding.ASCII);
         }
 
-        public static String ReadStringUTF8(IDSBasicStream Input)
+        public static String ReadStringUTF8(this IDSBasicStream Input)
         {
             return ReadString(Input, Encoding.UTF8);
         }
 
-        public static String ReadStringUTF32(IDSBasicStream Input)
+        public static String ReadStringUTF32(this IDSBasicStream Input)
         {
             return ReadString(Input, Encoding.UTF32);
         }
 
-        public static String ReadStringUnicode(IDSBasicStream Input)
+        public static String ReadStringUnicode(this IDSBasicStream Input)
         {
             return ReadString(Input, Encoding.Unicode);
         }
         #endregion
         #region specific parser and encoder methods
-        public static string DatabaseReadString(IDSBasicStream Input)
+        public static string DatabaseReadString(this IDSBasicStream Input)
         {
             DataStringEncoding encoding;
             return DatabaseReadString(Input, out encoding);
@@ -594,7 +595,7 @@ namespace System.IO
         /// Stored-string layout: one byte holding the DataStringEncoding value, then a string with
         /// a length prefix in that encoding.
         /// </summary>
-        public static string DatabaseReadString(IDSBasicStream Input, out DataStringEncoding encoding)
+        public static string DatabaseReadString(this IDSBasicStream Input, out DataStringEncoding encoding)
         {
 			encoding = DataStringEncoding.Unicode;
 
@@ -628,6 +629,7 @@ namespace System.IO
                 case DataStringEncoding.UTF32: return Encoding.UTF32;
                 case DataStringEncoding.UTF7: return Encoding.UTF7;
                 case DataStringEncoding.UTF8: return Encoding.UTF8;
+                case DataStringEncoding.Ansi: return Encoding.Default;
                 default: throw new NotSupportedException(Value.ToString());
             }
         }
@@ -637,7 +639,7 @@ namespace System.IO
         /// getEncoding runs before the marker byte is written, so an unsupported encoding throws
         /// without writing anything.
         /// </summary>
-        public static void DatabaseWriteString(IDSBasicStream Output, DataStringEncoding encoding, string Value)
+        public static void DatabaseWriteString(this IDSBasicStream Output, DataStringEncoding encoding, string Value)
         {
             Encoding _Encoding = getEncoding(encoding);
             // The enum is stored in one byte, so only values from 0 to 255 survive the round trip.

@@ -90,7 +90,7 @@ namespace DaldeVia.IO.Utils.VFS.Utils
                 this.Position = 0;
                 // Truncating first keeps no tail from a longer earlier content.
                 targetStream.SetLength(0);
-                DS.Data.CompressManager.CompressCustom(this, stream_to: targetStream, length: this.Length, compress_method: this.CompressionMethod);
+                DS.Data.CompressManager.CompressCustom(this, output: targetStream, size: this.Length, method: this.CompressionMethod);
                 targetStream.Flush();
             }
             finally

@@ -1,10 +1,7 @@
 using DaldeVia.Data.Implementations.Luna.Bases;
-using DaldeVia.Data.Implementations.Luna.Commons;
-using DaldeVia.Data.Interfaces;
 using DaldeVia.Data.IO.Encryption;
 using DaldeVia.Luna.BaseTypes;
 using DaldeVia.Luna.Commons;
-using DaldeVia.Luna.Exceptions;
 using DaldeVia.Luna.FS;
 using DaldeVia.Luna.Helpers;
 using DaldeVia.Luna.Interfaces.DbObjects;
@@ -266,6 +263,9 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                                 case DaldeVia.Data.CompressionMethod.GZIP:
                                     p = new GZipStream(p, CompressionMode.Compress);
                                     break;
+                                case DaldeVia.Data.CompressionMethod.GZipFast:
+                                    p = new GZipStream(p, CompressionLevel.Fastest);
+                                    break;
                                 case DaldeVia.Data.CompressionMethod.LZMA:
                                     // LZMA gets no wrapping stream here. It is applied in a
                                     // separate pass once the copy is done.
@@ -420,6 +420,7 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                                                 p = new DeflateStream(p, CompressionMode.Decompress);
                                                 break;
                                             case DaldeVia.Data.CompressionMethod.GZIP:
+                                            case DaldeVia.Data.CompressionMethod.GZipFast:
                                                 p = new GZipStream(p, CompressionMode.Decompress);
                                                 break;
                                             default:
@@ -462,7 +463,7 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
         /// </summary>
         public static CompressionMethod CompressionMethodFromByte(byte val)
         {
-            // Stored bytes map as 0 None, 1 GZIP, 2 LZMA, 3 Deflate. Any other byte throws
+            // Stored bytes map as 0 None, 1 GZIP, 2 LZMA, 3 Deflate, 4 GZipFast. Any other byte throws
             // NotSupportedException, including when it is read back through the getters.
             switch (val)
             {
@@ -474,6 +475,8 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                     return DaldeVia.Data.CompressionMethod.LZMA;
                 case 0x03:
                     return DaldeVia.Data.CompressionMethod.Deflate;
+                case 0x04:
+                    return DaldeVia.Data.CompressionMethod.GZipFast;
                 default:
                     throw new NotSupportedException(val.ToString());
             }

@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DaldeVia.Data;
+using DaldeVia.Data.Implementations.Luna;
+using DaldeVia.Data.IO.Encryption;
+using Xunit;
+
+namespace DaldeVia.Tests.Data
+{
+    public class LunaDatabaseTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
+
+        public LunaDatabaseTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        private static byte[] Payload(int seed)
+        {
+            return Enumerable.Range(0, 200000).Select(i => (byte)((i * seed) % 251)).ToArray();
+        }
+
+        private static void WriteBlob(IDataField field, byte[] data)
+        {
+            IStreamObject blob = field.BlobStream;
+            blob.Write(data, 0, data.Length);
+        }
+
+        private static byte[] ReadBlob(IDataField field)
+        {
+            IStreamObject blob = field.BlobStream;
+            byte[] data = new byte[blob.Length];
+            blob.Position = 0;
+            int read = 0, n;
+            while (read < data.Length && (n = blob.Read(data, read, data.Length - read)) > 0) read += n;
+            return data;
+        }
+
+        [Fact]
+        public void DatabaseIsWrittenCommittedAndReadBack()
+        {
+            string file = Path.Combine(dir, "test.db");
+            Guid guid = Guid.NewGuid();
+            DateTime date = new DateTime(2020, 5, 17, 10, 30, 0);
+            CompressionMethod[] methods = { CompressionMethod.None, CompressionMethod.GZIP, CompressionMethod.Deflate, CompressionMethod.LZMA };
+
+            IDatabase db = LunaDatabaseFactory.Factory.Create(file);
+            IDataEntry product = db.RootKey.Child("Package/Product");
+            product["Name"].setValue<string>("Demo");
+            product["Count"].setValue<int>(42);
+            product["Id"].setValue<Guid>(guid);
+            product["Date"].setValue<DateTime>(date);
+            product["Version"].setValue<Version>(new Version(1, 2, 3, 4));
+            product.Property("Meta")["Kind"].Value = "property";
+            IDataSequentialChild seq = product.AddNewSequentialChild();
+            seq.PrimaryField.Value = "first";
+            foreach (CompressionMethod m in methods)
+            {
+                IDataField field = product["Blob" + m];
+                field.BlobStreamCompressionMethod = m;
+                WriteBlob(field, Payload((int)m + 3));
+            }
+            ((LunaDataField)product["Secret"]).SetPassword("pw");
+            WriteBlob(product["Secret"], Encoding.UTF8.GetBytes("hidden text"));
+            db.Commit(file, true);
+            db.Close();
+
+            db = LunaDatabaseFactory.Factory.LoadFile(file, DatabaseOpenFileMode.ReadOnly, true);
+            product = db.RootKey.Child("Package", false).Child("Product", false);
+            Assert.Equal("Demo", product["Name"].getValue<string>());
+            Assert.Equal(42, product["Count"].getValue<int>());
+            Assert.Equal(guid, product["Id"].getValue<Guid>());
+            Assert.Equal(date, product["Date"].getValue<DateTime>());
+            Assert.Equal(new Version(1, 2, 3, 4), product["Version"].SafeGetValue<Version>(null));
+            Assert.Equal("property", db.RootKey.Child("Package/Product:Meta", false)["Kind"].Value);
+            Assert.Equal(1, product.SequentialChildsCount);
+            Assert.Equal("first", product.SequentialChild(0).PrimaryField.Value);
+            foreach (CompressionMethod m in methods)
+            {
+                Assert.Equal(m, product["Blob" + m].BlobStreamCompressionMethod);
+                Assert.Equal(Payload((int)m + 3), ReadBlob(product["Blob" + m]));
+            }
+            Assert.Throws<BadPasswordException>(() => ReadBlob(product["Secret"]));
+            db.Close();
+
+            db = LunaDatabaseFactory.Factory.LoadFile(file, DatabaseOpenFileMode.ReadOnly, true);
+            product = db.RootKey.Child("Package/Product", false);
+            ((LunaDataField)product["Secret"]).SetPassword("pw");
+            Assert.Equal("hidden text", Encoding.UTF8.GetString(ReadBlob(product["Secret"])));
+            db.Close();
+        }
+
+        [Fact]
+        public void MissingFileIsReported()
+        {
+            Assert.Throws<FileNotFoundException>(() => LunaDatabaseFactory.Factory.LoadFile(Path.Combine(dir, "none.db"), DatabaseOpenFileMode.ReadComplete));
+        }
+    }
+}
