@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using DaldeVia.Data;
 using System.Xml.Serialization;
 using DaldeVia.Luna.Interfaces.Streams;

@@ -5,7 +5,6 @@ using DaldeVia.Data.Models;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Data;
 using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.IO.Utils.Extentions;
 using System.IO;
 
 namespace DaldeVia.Deployment.Executable

@@ -3,7 +3,6 @@ using System.Windows.Forms;
 using DaldeVia.Extentions;
 using DaldeVia.Data;
 using DaldeVia.Deployment.Package;
-using DaldeVia.Deployment.Settings;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Driver;
@@ -13,7 +12,6 @@ using DaldeVia.Deployment.Assistants.DreamWizard;
 using PackageInstallerProvider=DaldeVia.Deployment.Installers.PackageInstallerProvider;
 using System.Collections.Generic;
 using System.Globalization;
-using DaldeVia.Diagnostics;
 using DaldeVia.Deployment.Helpers;
 using DaldeVia.IO.Utils.VFS;
 

@@ -27,7 +27,6 @@ using DaldeVia.Deployment.Installers.Interfaces;
 using DaldeVia.Deployment.Installers.DreamPlugins;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Deployment.Driver.Native;
-using DaldeVia.Deployment.InstallationDrivers;
 
 namespace DaldeVia.Deployment.Installers
 {
@@ -494,7 +493,7 @@ namespace DaldeVia.Deployment.Installers
                     // created and truncated at this point, so a mismatch leaves an empty file
                     // behind.
                     if (inputStream.Length != file.Meta["$s"].getValue<Int64>())
-                        throw new DaldeVia.Data.InvalidDataException(this.GlobalizationService.GetStringFmt("InvalidFilePackageData", false, file.FullName, inputStream.Length, file.Meta["$s"].getValue<Int64>()));
+                        throw new System.IO.InvalidDataException(this.GlobalizationService.GetStringFmt("InvalidFilePackageData", false, file.FullName, inputStream.Length, file.Meta["$s"].getValue<Int64>()));
                     inputStream.Position = targetStream.Position = 0L;
                     // Pre-sizing the target to the source length before the copy.
                     targetStream.SetLength(inputStream.Length);
@@ -520,8 +519,8 @@ namespace DaldeVia.Deployment.Installers
             if (!InstallerFilesApis.IsEmbeddedElementData(file))
             {
                 MediaFileReference reference = InstallerFilesApis.RetrieveElementData(file);
-                if (reference == null) throw new DaldeVia.Data.InvalidDataException(file.FullName + " : No Data");
-                IVFSFile mediaFile = mediasManager.OpenReference(reference, true);
+                if (reference == null) throw new System.IO.InvalidDataException(file.FullName + " : No Data");
+                IVFSFile mediaFile = (IVFSFile)mediasManager.OpenReference(reference, true);
                 o_val = mediaFile.OpenData(true);
             }
             else

@@ -4,7 +4,6 @@ using DaldeVia.Data;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Package;
 using System.Windows.Forms;
-using static DaldeVia.Deployment.Package.Utils;
 using DaldeVia.Deployment.Media;
 
 namespace DaldeVia.Deployment.Media

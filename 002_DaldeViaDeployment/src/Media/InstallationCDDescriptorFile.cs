@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using DaldeVia.Data;
 using DaldeVia.Data.Models;
-using DaldeVia.Data.Serialization.Xml;
 using DaldeVia.Windows.Themes;
 
 namespace DaldeVia.Deployment.Media

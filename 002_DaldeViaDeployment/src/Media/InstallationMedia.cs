@@ -1,12 +1,8 @@
 namespace DaldeVia.Deployment.Media
 {
     using DaldeVia.Data;
-    using DaldeVia.Data.Models.DataObjects;
-    using DaldeVia.Data.Models.DataObjects.StreamObjects;
     using DaldeVia.Deployment.Installers;
     using DaldeVia.IO.Utils.VFS;
-    using DaldeVia.IO.Utils.VFS.Extentions;
-    using DaldeVia.IO.Utils.VFS.Vfd;
     using DaldeVia.Luna;
     using DaldeVia.Luna.BaseTypes;
     using DaldeVia.Luna.Interfaces.Streams;

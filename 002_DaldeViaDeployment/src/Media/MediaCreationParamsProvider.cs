@@ -1,3 +1,4 @@
+using System.IO;
 using DaldeVia.Data;
 using DaldeVia.IO;
 using DaldeVia.Luna.Interfaces.Streams;

@@ -5,22 +5,17 @@ using DaldeVia.Deployment.Driver;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Xml.Serialization;
-using DaldeVia.Deployment.Settings;
 using System.IO;
-using DaldeVia.Deployment.Cryptography.Crypto;
 using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
-using DaldeVia.Deployment.Cryptography;
 using System.Security.Cryptography;
 using InfoBox;
-using System.Solithor.IO.Compression;
 using DaldeVia.Extentions;
 using DaldeVia.Data.Models;
 using System.Security;
 using DaldeVia.Deployment.Media;
 using DaldeVia.IO.Utils.Runtime;
 using DaldeVia.Deployment.Driver.Indexer;
-using DaldeVia.Deployment.Headers;
 
 namespace DaldeVia.Deployment.Package
 {

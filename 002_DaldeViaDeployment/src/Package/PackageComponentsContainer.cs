@@ -6,9 +6,7 @@ namespace DaldeVia.Deployment.Package
     using System.Windows.Forms;
 
     using DaldeVia.Data;
-    using DaldeVia.Data.Databases;
     using DaldeVia.Data.Models;
-    using Serialization;
 
     /// <summary>
     /// Cette classe représente un conteneur de paquetage pour les composants de produit à installer.

@@ -1,24 +1,15 @@
 using System;
 using DaldeVia.Data;
 using DaldeVia.Data.Models;
-using DaldeVia.Windows.Forms;
 using System.Windows.Forms;
 using DaldeVia.Deployment.Assistants.DreamWizard;
 using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.MVC;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Wizards;
 using DaldeVia.Deployment.Driver.Indexer;
-using DaldeVia.Data.Models.Security;
-using DaldeVia.Data.Models.Security.SID;
-using DaldeVia.Windows.Security;
-using DaldeVia.IO.Streams.Imp;
 using DaldeVia.IO.Utils;
 using DaldeVia.Data.IO;
 using DaldeVia.Deployment.Installers.DreamWorker;
-using DaldeVia.Data.Schemarial.Annotations.Loader.Resouces.Imp.Database;
-using DaldeVia.Data.Schemarial.Annotations.Loader.Resouces;
-using DaldeVia.Data.Extentions;
 
 namespace DaldeVia.Deployment.Package
 {

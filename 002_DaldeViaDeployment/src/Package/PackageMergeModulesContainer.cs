@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using DaldeVia.Data;
 using DaldeVia.Data.Collections;
-using DaldeVia.Data.Collections.Managers;
 using DaldeVia.Data.Models;
 
 namespace DaldeVia.Deployment.Package

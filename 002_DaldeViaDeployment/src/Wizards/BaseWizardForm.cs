@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Windows.Forms;
 
-using DaldeVia.Deployment.Config;
 using System.Threading;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Helpers;

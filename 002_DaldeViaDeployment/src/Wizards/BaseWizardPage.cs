@@ -6,9 +6,7 @@ using DaldeVia.Deployment.Driver.Native;
 using System.Windows.Forms.Design;
 using System.ComponentModel;
 using DaldeVia.IO;
-using DaldeVia.Deployment.UI.Forms;
 using System.Security.Permissions;
-using DaldeVia.Deployment.Extentions;
 using InfoBox;
 using DaldeVia.Deployment.Helpers;
 

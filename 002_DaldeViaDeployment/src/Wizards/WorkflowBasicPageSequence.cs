@@ -1,3 +1,4 @@
+using System;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Wizards.Pages;
 using DaldeVia.Data;

@@ -13,31 +13,20 @@ using DaldeVia.Extentions;
 using DaldeVia.Data;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Driver.Indexer;
-using DaldeVia.Deployment.InstallationDrivers;
 using DaldeVia.Deployment.Media;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Wizards.Workflow;
-using DaldeVia.Deployment.Wizards.Workflow.Crc;
 using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces;
 using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
-using DaldeVia.Deployment.Assistants.DreamWizard.Modes;
-using DaldeVia.Deployment.Assistants.DreamWizard.Modes.Bases;
-using DaldeVia.Deployment.Assistants.DreamWizard.Models.Bases;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Installers.DreamPlugins;
 using DaldeVia.Deployment.Installers.DreamWorker.ExternalDependencies;
-using DaldeVia.Deployment.Driver.Instances;
 using DaldeVia.Deployment.Driver.Native;
-using DaldeVia.Deployment.Installers.Scripting.Bases;
-using DaldeVia.Deployment.Installers.Scripting;
 using DaldeVia.Deployment.Helpers;
 using DaldeVia.IO.Utils.BackupStorage;
-using DaldeVia.Plugins;
 using DaldeVia.Data.Models;
-using DaldeVia.InstallationDrivers;
 using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.InstallationDrivers.Instances.Handlers;
 
 #endregion
 

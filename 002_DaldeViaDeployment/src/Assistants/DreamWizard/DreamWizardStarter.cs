@@ -1,17 +1,14 @@
 using System;
 using System.Windows.Forms;
 using DaldeVia.Windows.Themes.Gui;
-using DaldeVia.Files;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Helpers;
 using ShieldHelpers = DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Options;
 using CaseInsensitiveHashTable=System.Collections.Specialized.HybridDictionary;
 using DaldeVia.Windows.Themes;
 using System.Runtime.CompilerServices;
 using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces;
 using InfoBox;
-using DaldeVia.Deployment.Helpers.Exceptions;
 
 namespace DaldeVia.Deployment.Assistants.DreamWizard
 {

@@ -1,7 +1,6 @@
 using System;
 using D = DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces;
 using WorkerAction = DaldeVia.Deployment.Installers.DreamWorker.WorkerActionId;
-using DaldeVia.Data.Extentions;
 using DaldeVia.Data.Collections;
 
 

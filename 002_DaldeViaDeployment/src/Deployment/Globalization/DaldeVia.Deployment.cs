@@ -1,4 +1,4 @@
-namespace DaldeVia.Deployment.Deployment.Globalization {
+namespace DaldeVia.Deployment.Globalization {
     /// <summary>
     ///   Une classe de ressource à typage fort pour la recherche de chaînes localisées, etc.
     /// </summary>

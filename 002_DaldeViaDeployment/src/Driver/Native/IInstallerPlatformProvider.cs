@@ -2,8 +2,6 @@ using System;
 using DaldeVia.Deployment.Driver.Indexer;
 using System.Drawing;
 using System.Windows.Forms;
-using DaldeVia.Windows.Themes.Controls.Styles;
-using DaldeVia.Windows.Themes.Controls.Styles.Extentions;
 using System.IO;
 
 namespace DaldeVia.Deployment.Driver.Native

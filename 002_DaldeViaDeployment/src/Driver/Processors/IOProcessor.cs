@@ -12,6 +12,10 @@ namespace DaldeVia.Deployment.Driver.Processors {
 		/// <param name="deleted">Vaut true si le fichier a été supprimé.</param>
 		public delegate void OnFailVoidMethod(bool deleted);
 
+        public static void DeleteFile(string fileName) {
+            DeleteFile(fileName, null);
+        }
+
         /// <summary>
         /// Supprime un fichier
         /// </summary>

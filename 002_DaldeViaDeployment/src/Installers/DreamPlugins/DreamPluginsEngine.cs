@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using DaldeVia.Data;
-using DaldeVia.IO.Utils.File;
 using DaldeVia.IO.Utils.Runtime;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Helpers;

@@ -10,8 +10,8 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
             get { return provider; }
         }
 
-        private BackupStorage.BackupEntry backup;
-        public virtual BackupStorage.BackupEntry Backup
+        private DaldeVia.IO.Utils.BackupStorage.BackupEntry backup;
+        public virtual DaldeVia.IO.Utils.BackupStorage.BackupEntry Backup
         {
             get { return backup; }
         }
@@ -20,7 +20,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
         /// Both references are stored as given with no null check, and neither can be changed
         /// afterwards.
         /// </summary>
-        public EngineDataContainer(PackageInstallerProvider provider, BackupStorage.BackupEntry backup)
+        public EngineDataContainer(PackageInstallerProvider provider, DaldeVia.IO.Utils.BackupStorage.BackupEntry backup)
         {
             this.provider = provider;
             this.backup = backup;

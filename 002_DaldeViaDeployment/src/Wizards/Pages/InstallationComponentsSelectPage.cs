@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using DaldeVia.Deployment.Package;
 using System.Text;
 using System.Drawing;
 using System.Windows.Forms;

@@ -10,7 +10,6 @@ using DaldeVia.Deployment.Wizards.Pages;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Languages;
 using DaldeVia.Windows.Themes.Gui;
 
 namespace DaldeVia.Deployment.Wizards.Pages

@@ -9,13 +9,9 @@ namespace DaldeVia.Deployment.Wizards.Pages
 
     using DaldeVia.Data;
 
-    using Interfaces;
-    using DaldeVia.Deployment.Wizards.Pages.CustomActions;
     using DaldeVia.Deployment.Wizards.Workflow;
-    using DaldeVia.Deployment.Wizards.Actions;
     using DaldeVia.Windows.Themes.Gui;
     using DaldeVia.IO.Utils;
-    using Serialization;
     using DaldeVia.Deployment.Helpers;
 
     /// <summary>

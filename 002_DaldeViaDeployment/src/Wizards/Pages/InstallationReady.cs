@@ -1,5 +1,5 @@
+using System;
 using DaldeVia.Deployment.Package;
-using DaldeVia.Deployment.Rights;
 using DaldeVia.Deployment.Wizards;
 using System.Windows.Forms;
 using DaldeVia.Deployment.Installers;

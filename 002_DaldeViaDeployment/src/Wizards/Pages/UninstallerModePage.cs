@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Text;
 using System.Windows.Forms;
 using DaldeVia.Deployment.Installers;
-using DaldeVia.Deployment.Installers.Actions;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Windows.Themes;
 using DaldeVia.Windows.Themes.Gui;

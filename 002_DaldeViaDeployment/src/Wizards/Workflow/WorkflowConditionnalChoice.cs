@@ -1,3 +1,4 @@
+using System;
 namespace DaldeVia.Deployment.Wizards.Workflow
 {
     /// <summary>

@@ -8,7 +8,6 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using EXBASIC.Utilidades;
 
 namespace DaldeVia.Deployment.Wizards.Workflow
 {
@@ -108,6 +107,11 @@ namespace DaldeVia.Deployment.Wizards.Workflow
         /// <summary>
         /// Initialize a new instance of WorkflowSequencer class.
         /// </summary>
+        public WorkflowSequencer(string title)
+            : this(title, null)
+        {
+        }
+
         public WorkflowSequencer(string title, WorkflowSequencer parent)
             : base(title)
         {

@@ -1,9 +1,9 @@
+using System;
 namespace DaldeVia.Deployment.Wizards.Workflow
 {
     using InfoBox;
 
     using Pages;
-    using Interfaces;
 
     /// <summary>
     /// Représente un workflow à une seule méthode à appliquer.

@@ -3,7 +3,6 @@ using System;
 using System.IO;
 
 using DaldeVia.Deployment.Driver.Native;
-using DaldeVia.IO.Utils.Xml;
 using DaldeVia.Deployment.Listers;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Wizards.Workflow;
@@ -13,8 +12,6 @@ using DSHelpers = DaldeVia.Deployment.Helpers;
 
 using DaldeVia.Deployment.Installers.DreamWorker.PluginsInterfaces;
 using DaldeVia.Deployment.Installers.DreamWorker.Workers;
-using DaldeVia.Deployment.Installers.DreamWorker.WorkerActions;
-using DaldeVia.IO.Utils.File;
 using DaldeVia.IO.Utils.VFS;
 
 

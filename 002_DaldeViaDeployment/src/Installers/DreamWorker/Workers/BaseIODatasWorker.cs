@@ -1,6 +1,5 @@
 using System;
 
-using DaldeVia.Extentions.Stream;
 using DaldeVia.IO.Utils;
 using DaldeVia.Windows.Themes.Gui;
 using DaldeVia.Deployment.Wizards.Dialogs;

@@ -1,6 +1,5 @@
 using System;
 using DaldeVia;
-using DaldeVia.Diagnostics;
 using DaldeVia.IO.Utils;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Deployment.Wizards.Workflow;
@@ -15,8 +14,8 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
 	/// own internal step, then each plugin's After hook. DerivedType is the concrete worker handed
 	/// to plugins on load; if the instance does not derive from it, plugins receive null.
 	/// </summary>
-	public abstract class BaseWorker<PluginsType, DerivedType> : MarshalByRefObject, DaldeVia.Deployment.Installers.DreamWorker.Workers.IDreamWorkerActionProvider
-		where PluginsType : DaldeVia.Deployment.Installers.DreamWorker.PluginsInterfaces.IBaseWorker_Plugin<DerivedType>
+	public abstract class BaseWorker<PluginsType, DerivedType> : MarshalByRefObject, DaldeVia.Deployment.Installers.DreamWorker.IDreamWorkerActionProvider
+		where PluginsType : DaldeVia.Deployment.Installers.DreamWorker.Workers.IBaseWorker_Plugin<DerivedType>
 		where DerivedType : class
 	{
 		// On déclare un container pour les sous-plugins

@@ -4,26 +4,17 @@ using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Package;
 using System.IO;
 using DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Devices;
-using DaldeVia.Extentions.Objects;
 using DaldeVia.Deployment.Listers;
 using DaldeVia.Data;
-using DaldeVia.Extentions.Security;
 using System.Windows.Forms;
-using DaldeVia.IO.Utils.VFS.Parsers;
 using DaldeVia.IO;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Deployment.Wizards;
 using DaldeVia.Extentions;
-using DaldeVia.Extentions.OS.Win32.Structs;
 using DaldeVia.Deployment;
-using DaldeVia.Deployment.Helpers.Serializers;
-using DaldeVia.Extentions.Globalization;
-using DaldeVia.Deployment.Languages;
 using DaldeVia.Deployment.Wizards.Pages;
 using InfoBox;
 using DaldeVia.Deployment.Installers.DreamWorker.Workers;
-using DaldeVia.Deployment.Installers.DriversInstaller;
 
 namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
 {

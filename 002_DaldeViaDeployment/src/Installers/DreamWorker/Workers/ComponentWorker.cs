@@ -7,11 +7,9 @@ using Microsoft.Win32;
 
 using DaldeVia.Deployment.Package;
 
-using DaldeVia.Deployment.Wizards.Navigation;
 using DaldeVia.Deployment.Installers.DreamPlugins;
 using System.Windows.Forms;
 using DaldeVia.Deployment.Installers.DreamWorker;
-using DaldeVia.IO.Mapping;
 
 namespace DaldeVia.Deployment.Installers.DreamWorker.Workers 
 {

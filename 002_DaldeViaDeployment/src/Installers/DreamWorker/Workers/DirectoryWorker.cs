@@ -2,15 +2,11 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using DaldeVia.IO.Utils.VFS;
-using DaldeVia.IO.Utils.PlatformHelpers;
 using DaldeVia.Data;
 using DaldeVia.Data.Collections;
-using DaldeVia.Data.PlatformHelpers;
-using DaldeVia.Deployment.Handlers;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Driver.Processors;
 using DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Internal;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Listers;
 using DaldeVia.Deployment.Installers.DreamPlugins;
@@ -19,74 +15,6 @@ using DaldeVia.Deployment.Wizards.Workflow;
 
 namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
 {
-    #region public interface IDirectoryWorker_Plugin : IBaseIODatasWorker_Plugin
-    public interface IDirectoryWorker_Plugin : IBaseIODatasWorker_Plugin<IDirectoryWorker_Plugin, DirectoryWorker>
-    {
-        /// <summary>
-        /// Appelé puis que DaldeVia ait terminé son travail afin d'appliquer des changements quelconques
-        /// </summary>
-        /// <param name="target">La cible</param>
-        /// <param name="ActionId">L'action</param>
-        /// <param name="component">Le composant</param>
-        /// <param name="dir_path">Le chemin absolu du composant</param>
-        /// <param name="last">Le résultat de l'action</param>
-        void Action_ExecuteDirectory_End(DreamWorkerEngine target, WorkerActionId ActionId, PackageComponent component, string dir_path, WizardPageResult last);
-        
-        /// <summary>
-        /// Appelé avant puis que DaldeVia commence son travail afin d'autoriser un quelconque travail avant travail d'action d'installation
-        /// </summary>
-        /// <param name="target">La cible</param>
-        /// <param name="ActionId">L'action</param>
-        /// <param name="component">Le composant</param>
-        /// <param name="dir_path">Le chemin absolu du composant</param>
-        /// <param name="last">Le résultat de l'action préffix</param>
-        void Action_ExecuteDirectory_Begin(DreamWorkerEngine target, WorkerActionId ActionId, PackageComponent component, string dir_path, WizardPageResult last);
-        /// <summary>
-        /// Passé par référence dans l'invoqueur afin de configurer la destination du répertoire virtuel ciblé par le répertoire runtime
-        /// </summary>
-        /// <param name="target">La cible</param>
-        /// <param name="ActionId">L'action</param>
-        /// <param name="component">Le composant</param>
-        /// <param name="runtime_dir">Le répertoire runtime (cible réelle "vfs" des opérations d'entrée/sortie)</param>
-        /// <param name="target_directory">Le nom de la cible virtuelle réelle</param>
-        void Action_ExecuteDirectory_Target(DreamWorkerEngine target, WorkerActionId ActionId, PackageComponent component, IVFSDirectory runtime_dir,ref string target_directory);
-        void Action_ExecuteDirectory_Effective_Begin(DreamWorkerEngine target, ListersComponentFilesDescriptors descriptor, IVFSDirectory runtime_dir, string target_path, string actionName,ref bool execute);
-
-
-        /// <summary>
-        /// Réalise le déploiement effectif du répertoire ciblé
-        /// </summary>
-        void Action_ExecuteDirectory_Effective_End(DreamWorkerEngine target, ListersComponentFilesDescriptors descriptor, IVFSDirectory runtime_dir, string target_path, string actionName);
-        /// <summary>
-        /// En cas d'action de suppression, appelé avant puis que DaldeVia supprime un répertoire
-        /// </summary>
-        /// <param name="rollBackRecords">Informations sur le record du rollback collectée par DaldeVia en prévision d'une restoration</param>
-        /// <param name="dir_info">Information sur le répertoire cible réel à supprimer par DaldeVia</param>
-        void IOWorker_DeleteDirectory(IDataEntry rollBackRecords, DirectoryInfo dir_info);
-        /// <summary>
-        /// En cas d'action de création, appelé avant puis que DaldeVia crée un répertoire
-        /// </summary>
-        /// <param name="rollBackRecords">Informations sur le record du rollback collectée par DaldeVia en prévision d'une restoration</param>
-        /// <param name="dir_info">Information sur le répertoire cible réel à créer par DaldeVia</param>
-        void IOWorker_CreateDirectory(IVFSDirectory runtime_dir, IDataEntry rollBackRecords, DirectoryInfo dir_info);
-
-
-        void IOWorker_UninstallDirectory(IDataEntry rollBackRecords, DirectoryInfo dir_info);
-
-        void IOWorker_DeleteDirectory_Done(IDataEntry rollBackRecords, DirectoryInfo dir_info);
-        /// <summary>
-        /// En cas d'action de création, appelé apres que DaldeVia crée un répertoire
-        /// </summary>
-        /// <param name="rollBackRecords">Informations sur le record du rollback collectée par DaldeVia en prévision d'une restoration</param>
-        /// <param name="dir_info">Information sur le répertoire cible réel créé par DaldeVia</param>
-        void IOWorker_CreateDirectory_Done(IVFSDirectory runtime_dir, IDataEntry rollBackRecords, DirectoryInfo dir_info);
-
-
-
-        void IOWorker_UninstallDirectory_Done(IDataEntry rollBackRecords, DirectoryInfo dir_info);
-    }
-    #endregion
-
     #region public class DirectoryWorker : DreamWorker
     /// <summary>
     /// Travailleur implémentant le déploiement des répertoires d'un composant

@@ -4,8 +4,6 @@ using DaldeVia.Deployment.Driver.Native;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.IO.Utils.BackupStorage;
-using DaldeVia.Resources;
-using DaldeVia.Windows.Utils;
 using System.Windows.Forms;
 
 namespace DaldeVia.Deployment.Installers.DreamWorker.Workers

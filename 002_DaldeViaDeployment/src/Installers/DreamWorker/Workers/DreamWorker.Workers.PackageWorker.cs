@@ -1,11 +1,8 @@
-using DaldeVia.Deployment.Assembly.Io;
 using DaldeVia.Deployment.Driver.Native;
 using DaldeVia.Deployment.Installers.DreamPlugins;
 using DaldeVia.Deployment.Installers.DreamWorker.PluginsInterfaces;
 using DaldeVia.Deployment.Package;
 using DaldeVia.IO.Utils.BackupStorage;
-using DaldeVia.Tracote;
-using DaldeVia.Windows.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;

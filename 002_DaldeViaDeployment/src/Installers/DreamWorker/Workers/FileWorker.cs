@@ -7,7 +7,6 @@ using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.IO.Utils.VFS;
 using System.IO;
 using DaldeVia.Deployment.Package;
-using DaldeVia.Deployment.Driver.Strategies;
 using DaldeVia.Luna.Interfaces.Streams;
 using DaldeVia.Luna.BaseTypes;
 using DaldeVia.Deployment.Installers.DreamPlugins;

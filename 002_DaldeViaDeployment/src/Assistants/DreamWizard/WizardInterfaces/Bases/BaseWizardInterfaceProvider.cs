@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
 
-using DaldeVia.Deployment.Install;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Wizards;

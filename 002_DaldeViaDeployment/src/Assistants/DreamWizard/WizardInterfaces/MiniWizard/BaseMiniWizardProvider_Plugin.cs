@@ -2,10 +2,6 @@ using System;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Installers.DreamWorker.PluginsInterfaces;
-using DaldeVia.Extentions.IO;
-using DaldeVia.Windows.Themes.Properties.Controls.FileSelector.FileOpen.Association;
-using DaldeVia.Data.MetaList;
-using DaldeVia.Data.MetaList.Resources;
 
 namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.MiniWizard
 {

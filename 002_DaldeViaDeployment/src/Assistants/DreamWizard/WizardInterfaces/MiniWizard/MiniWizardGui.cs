@@ -2,7 +2,6 @@ using System;
 using System.Windows.Forms;
 using DaldeVia.Windows.Themes.Gui;
 using DaldeVia.Windows.Themes.Forms;
-using DaldeVia.Windows.Themes.Gui.Glass;
 using DaldeVia.Windows.Themes;
 using DaldeVia.Deployment.Wizards;
 

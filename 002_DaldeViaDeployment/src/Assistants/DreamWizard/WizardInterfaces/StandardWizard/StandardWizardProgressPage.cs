@@ -9,7 +9,6 @@ using DaldeVia.Deployment.Wizards;
 using DaldeVia.Deployment.Wizards.Pages;
 using DaldeVia.Deployment.Wizards.Workflow;
 using System.Security.Permissions;
-using DaldeVia.Deployment.Installers.DreamWorker.WorkerActions;
 using DaldeVia.Deployment.Installers.DreamWorker;
 
 namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.StandardWizard

@@ -6,15 +6,12 @@ using System.Windows.Forms;
 
 using System.Threading;
 
-using DaldeVia.Deployment.Logs;
 using DaldeVia.Deployment.Wizards;
 using DaldeVia.Deployment.Wizards.Workflow;
 using DaldeVia.Deployment.Wizards.Pages;
-using DaldeVia.Deployment.RegisteredWork;
 using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
-using DaldeVia.Deployment.ProjectDatas;
 using DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Installers.AbstractInstallers;
+using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Installers.DreamWorker;
 
 using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.StandardWizard;

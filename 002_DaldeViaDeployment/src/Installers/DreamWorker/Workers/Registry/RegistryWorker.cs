@@ -11,10 +11,8 @@ using DaldeVia.Data;
 using DaldeVia.Data.Models;
 using System.Windows.Forms;
 using DaldeVia.Deployment.RegistryApis;
-using DaldeVia.UsageExceptions;
 using DaldeVia.Deployment.Helpers;
 using DaldeVia.Extentions;
-using DaldeVia.Extentions.BackgroundProcessing;
 using DaldeVia.IO.Utils;
 
 namespace DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry
