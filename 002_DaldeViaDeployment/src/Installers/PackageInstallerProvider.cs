@@ -501,7 +501,8 @@ namespace DaldeVia.Deployment.Installers
                     targetStream.Flush();
                 }
                 // Package attributes are applied only after the stream is closed, so a read-only
-                // attribute cannot block the write.
+                // attribute cannot block the write. Mono's setter checks the cached state.
+                fileInfo.Refresh();
                 fileInfo.Attributes = file.Attributes;
             }
         }

@@ -367,6 +367,8 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
             if (!dir_info.Exists)
             {
                 dir_info.Create();
+                // Mono's setter checks the cached state, which still says missing.
+                dir_info.Refresh();
             }
             // Attributes always come from the runtime directory, including when the folder already
             // existed.
