@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DaldeVia.Luna.BaseTypes;
 
 namespace DaldeVia.Data
@@ -53,11 +54,24 @@ namespace DaldeVia.Data
         /// Copie source dans target : ses champs nommés (fields), son champ valeur (value), ses
         /// propriétés, ses enfants et ses enfants séquentiels, les sous-entrées étant copiées
         /// entières. Ce que target a de plus est gardé, sauf avec clearTarget qui la vide d'abord.
+        /// Une sous-entrée qui est un lien reste un lien vers le même chemin, posé une fois tout
+        /// le reste copié, car sa cible doit alors exister.
         /// </summary>
         public static void Merge(IDataEntry source, IDataEntry target, bool fields, bool value, bool properties, bool childs, bool sequentialChilds, bool clearTarget)
         {
             ArgumentsHelper.CheckNullArg(source, "source");
             ArgumentsHelper.CheckNullArg(target, "target");
+            List<KeyValuePair<IDataEntry, IDataEntry>> links = new List<KeyValuePair<IDataEntry, IDataEntry>>();
+            Merge(source, target, fields, value, properties, childs, sequentialChilds, clearTarget, links);
+            foreach (KeyValuePair<IDataEntry, IDataEntry> link in links)
+            {
+                link.Value.HardLinkTarget = link.Key.HardLinkTarget;
+                link.Value.DeleteKeyOnDeleteLink = link.Key.DeleteKeyOnDeleteLink;
+            }
+        }
+
+        private static void Merge(IDataEntry source, IDataEntry target, bool fields, bool value, bool properties, bool childs, bool sequentialChilds, bool clearTarget, List<KeyValuePair<IDataEntry, IDataEntry>> links)
+        {
             if (clearTarget) target.ClearAll();
             if (value) CopyField(source.ValueField, target.ValueField);
             if (fields)
@@ -65,10 +79,10 @@ namespace DaldeVia.Data
                     CopyField(source[name], target[name]);
             if (properties)
                 foreach (string name in source.PropertyNames)
-                    Merge(source.Property(name), target.Property(name), false);
+                    MergeEntry(source.Property(name), target.Property(name), links);
             if (childs)
                 foreach (string name in source.ChildNames)
-                    Merge(source.Child(name), target.Child(name), false);
+                    MergeEntry(source.Child(name), target.Child(name), links);
             if (sequentialChilds)
                 foreach (IDataSequentialChild child in source.GetSequentialChildEnumerator())
                 {
@@ -76,6 +90,14 @@ namespace DaldeVia.Data
                     CopyField(child.PrimaryField, copy.PrimaryField);
                     CopyField(child.SecondaryField, copy.SecondaryField);
                 }
+        }
+
+        private static void MergeEntry(IDataEntry source, IDataEntry target, List<KeyValuePair<IDataEntry, IDataEntry>> links)
+        {
+            if (source.IsHardLink)
+                links.Add(new KeyValuePair<IDataEntry, IDataEntry>(source, target));
+            else
+                Merge(source, target, true, true, true, true, true, false, links);
         }
 
         /// <summary>
