@@ -91,10 +91,20 @@ namespace DaldeVia.Deployment.Driver
         public virtual void AppendAssemblyReferences(Assembly assembly, List<FileInfo> files, List<FileInfo> references)
         {
             if (assembly == null) throw new ArgumentNullException("assembly");
-            FileInfo self = new FileInfo(assembly.Location);
+            // CodeBase is where the assembly was loaded from, also when it runs from a shadow copy.
+            FileInfo self = new FileInfo(new Uri(assembly.CodeBase).LocalPath);
             Dictionary<string, bool> seen = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             seen[self.FullName] = true;
             AppendReferences(assembly, self.DirectoryName, files, references, seen);
+            // The forms' resources name their reader, System.Resources.Extensions, instead of
+            // referencing it.
+            FileInfo reader = new FileInfo(Path.Combine(self.DirectoryName, "System.Resources.Extensions.dll"));
+            if (reader.Exists && !seen.ContainsKey(reader.FullName))
+            {
+                seen[reader.FullName] = true;
+                references.Add(reader);
+                AppendReferences(Assembly.LoadFrom(reader.FullName), self.DirectoryName, files, references, seen);
+            }
         }
 
         private static void AppendReferences(Assembly assembly, string dir, List<FileInfo> files, List<FileInfo> references, Dictionary<string, bool> seen)
