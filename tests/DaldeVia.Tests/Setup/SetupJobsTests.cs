@@ -10,6 +10,8 @@ using Xunit;
 
 namespace DaldeVia.Tests.Setup
 {
+    // Setups run one at a time: two in the same process block each other
+    [Collection("Setup runs")]
     public class SetupJobsTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "jobs-" + Guid.NewGuid().ToString("N"));

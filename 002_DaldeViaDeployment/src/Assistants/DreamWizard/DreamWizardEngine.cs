@@ -1344,8 +1344,8 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
 
                 // The backup is committed only when the product is still installed after the run
                 // and the package was not detected as an update package. An uninstall (product no
-                // longer in the index) or an update run falls through to Delete or a plain Close,
-                // depending on AutoDeleteBackup.
+                // longer in the index) falls through to Delete or a plain Close, depending on
+                // AutoDeleteBackup; an update run only closes it, as it is the installed product's.
                 if (Installed && !compiledForUpdate)
                 {
                     try
@@ -1358,7 +1358,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
                         Utils.TraceException(ex, true);
                     }
                 }
-                else if (AutoDeleteBackup)
+                else if (AutoDeleteBackup && !Installed)
                 {
                     try
                     {

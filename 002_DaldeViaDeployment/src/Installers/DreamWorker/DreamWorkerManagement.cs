@@ -257,8 +257,13 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
                 // A deleted component keeps its installed data, which its uninstallation needs.
                 if (update.PackageComponents.FindComponent(g).ComponentUpdateMode != ComponentUpdateMode.DeleteComponent)
                 {
+                    // The rollback records that the installation left on the elements are kept through the new data.
+                    IDataEntry kept = target.NonUpdatedKey.Child("UpdateRollBackRecords");
+                    CopyRollBackRecords(target.ComponentDataKey, kept, true);
                     target.UpdateToComponent(update.PackageComponents.FindComponent(g), Engine.InstallerProvider);
                     target.Installed = wasInstalled;
+                    CopyRollBackRecords(kept, target.ComponentDataKey, false);
+                    target.NonUpdatedKey.DeleteChild("UpdateRollBackRecords");
                 }
             }
             Guid[] installedComponents = installedList.ToArray();
@@ -283,13 +288,18 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
                 if (update.PackageComponents.FindComponent(g).ComponentUpdateMode == ComponentUpdateMode.DeleteComponent)
                     updateTarget.Generate_UninstallComponent(installed.PackageComponents.FindComponent(g), flow);
                 else
+                {
+                    // The installed version is uninstalled through its records, so the new one is installed as on a clean target.
+                    updateTarget.Generate_UninstallComponent(installed.PackageComponents.FindComponent(g), flow);
                     updateTarget.Generate_InstallComponent(installed.PackageComponents.FindComponent(g), flow);
+                }
             }
             updateTarget.WorkerWorkflow.Flows.Add(flow);
             updateTarget.Generate_CommitPackage(installed.PackageLoadedFile);
 
             // Same chaining as the uninstall of an overwritten version: the installed product's workflow and rollback run
             // within this engine's run, and its finalizer is queued into this engine's finalizer.
+            updateTarget.EnableUninstallationRollBack = true;
             updateTarget.FinalizeRedirector = Engine.FinalizingWorkflow;
             updateTarget.WorkerWorkflow.Parent = Engine.WorkerWorkflow;
             updateTarget.WorkerRollBack.Parent = Engine.WorkerRollBack;
@@ -301,6 +311,23 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
             };
             ExecuteForEachPlugins(actual => actual.ApplicationUpdate_AfterExecuteUpdate(Engine, updateTarget));
             return true;
+        }
+
+        /// <summary>
+        /// Copies the rollback records ("RollBackRecords", "RollBack") found under <paramref name="source"/> to the same
+        /// places under <paramref name="target"/>; without <paramref name="create"/>, only where the place exists.
+        /// </summary>
+        private static void CopyRollBackRecords(IDataEntry source, IDataEntry target, bool create)
+        {
+            IDataEntry place = null;
+            foreach (string name in source.ChildNames)
+                if (name == "RollBackRecords" || name == "RollBack")
+                    DatabaseUtils.Merge(source.Child(name), target.Child(name, true), true);
+                else if (create || target.TryGetChild(name, out place))
+                    CopyRollBackRecords(source.Child(name), create ? target.Child(name, true) : place, create);
+            foreach (string name in source.PropertyNames)
+                if (name != "UpdatePersistentKey" && (create || target.TryGetProperty(name, out place)))
+                    CopyRollBackRecords(source.Property(name), create ? target.Property(name, true) : place, create);
         }
 
         /// <summary>

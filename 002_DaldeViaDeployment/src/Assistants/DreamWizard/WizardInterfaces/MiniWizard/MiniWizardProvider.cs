@@ -112,15 +112,18 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.MiniWizard
         /// </summary>
         protected virtual bool AcceptCancelBox()
         {
+            // The texts come from the package and the trace is locked: both are read before the
+            // working thread is paused, which may hold the package's or the trace's lock.
+            String s = InstallerProvider.GlobalizationService.GetStringFmt("Configure_ConfirmCancel", false, Package.ProductName);
+            String title = InstallerProvider.GlobalizationService.GetString("Configure_ConfirmCancelTitle");
+            Utils.TraceMessageBox(s, MessageBoxIcon.Warning);
+
             if (miniWorkingThread != null)
                 miniWorkingThread.Suspend();
 
             try
             {
-                String s = InstallerProvider.GlobalizationService.GetStringFmt("Configure_ConfirmCancel", false, Package.ProductName);
-
-                Utils.TraceMessageBox(s, MessageBoxIcon.Warning);
-                return InformationBox.Show(s, InstallerProvider.GlobalizationService.GetString("Configure_ConfirmCancelTitle"), InformationBoxButtons.YesNo, InformationBoxIcon.Warning) == InformationBoxResult.Yes;
+                return InformationBox.Show(s, title, InformationBoxButtons.YesNo, InformationBoxIcon.Warning) == InformationBoxResult.Yes;
             }
             finally
             {
