@@ -22,11 +22,11 @@ namespace DaldeVia.Deployment.Driver
         private static readonly XmlSerializer serializer = new XmlSerializer(typeof(DaldeViaDeploymentDriver));
 
         /// <summary>
-        /// Folders that may hold the store, in the order they are tried: the machine-wide one under
-        /// CommonApplicationData, then the user's one under ApplicationData, for a setup that may not
-        /// write the first (a non-root user on Linux, where CommonApplicationData is /usr/share).
+        /// Folders that may hold the installer's data, in the order they are tried: "ElleNia/Programs"
+        /// under CommonApplicationData, then under ApplicationData, for a setup that may not write
+        /// the first (a non-root user on Linux, where CommonApplicationData is /usr/share).
         /// </summary>
-        public static string[] RuntimesRoots
+        public static string[] DataRoots
         {
             get
             {
@@ -35,10 +35,18 @@ namespace DaldeVia.Deployment.Driver
                 {
                     string path = Environment.GetFolderPath(folder);
                     if (path != null && path != "")
-                        roots.Add(path + Path.DirectorySeparatorChar + "ElleNia" + Path.DirectorySeparatorChar + "Programs" + Path.DirectorySeparatorChar + "Runtimes");
+                        roots.Add(path + Path.DirectorySeparatorChar + "ElleNia" + Path.DirectorySeparatorChar + "Programs");
                 }
                 return roots.ToArray();
             }
+        }
+
+        /// <summary>
+        /// The store's folder under each of DataRoots, in the same order.
+        /// </summary>
+        public static string[] RuntimesRoots
+        {
+            get { return Array.ConvertAll(DataRoots, root => Path.Combine(root, "Runtimes")); }
         }
 
         /// <summary>

@@ -55,24 +55,12 @@ namespace DaldeVia.Deployment.Driver.Native
         #region Special directories
 
         /// <summary>
-        /// Folders that may hold the installer's data, in the order they are tried, as
-        /// DriversManager.RuntimesRoots does for the runtimes: "ElleNia/Programs" under
-        /// CommonApplicationData (/usr/share here), then under ApplicationData (~/.config) for a
-        /// setup that may not write the first.
+        /// Folders that may hold the installer's data, in the order they are tried (the same as
+        /// the runtime driver store's).
         /// </summary>
         public static string[] DataRoots
         {
-            get
-            {
-                List<string> roots = new List<string>();
-                foreach (Environment.SpecialFolder folder in new[] { Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolder.ApplicationData })
-                {
-                    string path = Environment.GetFolderPath(folder);
-                    if (path != null && path != "")
-                        roots.Add(path + Path.DirectorySeparatorChar + "ElleNia" + Path.DirectorySeparatorChar + "Programs");
-                }
-                return roots.ToArray();
-            }
+            get { return DriversManager.DataRoots; }
         }
 
         private string dataRoot = null;
