@@ -79,6 +79,7 @@ namespace DaldeVia.Luna.FS
                 NodesManager.Node_Data_SetLength(LunaElement, (ulong)value, Cache);
             else
                 NodesManager.Node_SequentialChilds_SetLength(LunaElement, (ulong)value, Cache);
+            if (position > value) position = value;
         }
 
         public override long Position

@@ -52,6 +52,76 @@ namespace DaldeVia.Tests.Maintenance
         }
 
         [Fact]
+        public void UpdateReplacesAFileAndAddsOne()
+        {
+            string v1 = Path.Combine(dir, "v1.pkg"), update = Path.Combine(dir, "update.pkg");
+            InstallationPackage package = TestPackages.Make(v1, name, product, new DoubleVersion(1, 0, 0, 0), Target, "a.txt", "b.txt");
+            package.Commit(v1);
+            // The update: the same package, with its component, made an update of 1.0 to 1.1
+            Guid updateGuid = Guid.NewGuid();
+            package.CompiledForUpdate = true;
+            package.UpdateGuid = updateGuid;
+            package.UpdateTargetProductVersion = new DoubleVersion(1, 0, 0, 0);
+            package.ProductVersion = new DoubleVersion(1, 1, 0, 0);
+            IVFSDirectory app = package.PackageComponents.FindComponent(package.PackageComponents.RootComponentGuid).InternalDirectory.GetDirectory("Application", false);
+            Write(app.GetFile("a.txt", FileOpenMode.Create), "a 1.1");
+            IVFSFile c = app.GetFile("c.txt", FileOpenMode.Create);
+            new DaldeVia.Deployment.Listers.ListersComponentFilesUtils().SetEmbeddedElementDataValue(c, true);
+            Write(c, "c 1.1");
+            package.Commit(update);
+            package.Close();
+
+            Setup(v1);
+            Assert.Equal("a.txt", File.ReadAllText(Path.Combine(Target, "a.txt")));
+            Setup(update);
+
+            Assert.Equal("a 1.1", File.ReadAllText(Path.Combine(Target, "a.txt")));
+            Assert.Equal("b.txt", File.ReadAllText(Path.Combine(Target, "b.txt")));
+            Assert.Equal("c 1.1", File.ReadAllText(Path.Combine(Target, "c.txt")));
+            Assert.Equal(new DoubleVersion(1, 1, 0, 0), InstalledVersion());
+            InstallationPackage index = new InstallationPackage(LocalProductIndexEntry.FindProductIndex(product), false, false);
+            try { Assert.True(index.InstalledUpdatesEntry.ChildExists(updateGuid.ToString())); } finally { index.Close(); }
+
+            Uninstall();
+            Assert.False(File.Exists(Path.Combine(Target, "a.txt")));
+            Assert.False(File.Exists(Path.Combine(Target, "b.txt")));
+            Assert.False(File.Exists(Path.Combine(Target, "c.txt")));
+            Assert.Null(Registry.CurrentUser.OpenSubKey("Software/" + name));
+            Assert.False(LocalProductIndexEntry.IsProductInstalled(product));
+        }
+
+        [Fact]
+        public void UninstallAfterAnUpdateRestoresAFileTheInstallationReplaced()
+        {
+            string v1 = Path.Combine(dir, "v1.pkg"), update = Path.Combine(dir, "update.pkg");
+            Directory.CreateDirectory(Target);
+            File.WriteAllText(Path.Combine(Target, "pre.txt"), "original");
+            InstallationPackage package = TestPackages.Make(v1, name, product, new DoubleVersion(1, 0, 0, 0), Target, "a.txt", "pre.txt");
+            package.Commit(v1);
+            package.CompiledForUpdate = true;
+            package.UpdateGuid = Guid.NewGuid();
+            package.ProductVersion = new DoubleVersion(1, 1, 0, 0);
+            package.Commit(update);
+            package.Close();
+            Setup(v1);
+            Assert.Equal("pre.txt", File.ReadAllText(Path.Combine(Target, "pre.txt")));
+            Setup(update);
+            Assert.Equal(new DoubleVersion(1, 1, 0, 0), InstalledVersion());
+            Uninstall();
+            Assert.False(File.Exists(Path.Combine(Target, "a.txt")));
+            Assert.Equal("original", File.ReadAllText(Path.Combine(Target, "pre.txt")));
+        }
+
+        private static void Write(IVFSFile file, string text)
+        {
+            byte[] data = System.Text.Encoding.UTF8.GetBytes(text);
+            System.IO.Stream s = (System.IO.Stream)file.Meta["EData"].BlobStream;
+            s.SetLength(0);
+            s.Write(data, 0, data.Length);
+            file.Meta["$s"].setValue<long>(data.Length);
+        }
+
+        [Fact]
         public void AVersionOverwriteLeavesOnlyTheNewVersion()
         {
             string v1 = Path.Combine(dir, "v1.pkg"), v2 = Path.Combine(dir, "v2.pkg");
