@@ -18,7 +18,6 @@ namespace DaldeVia.Tests.Setup
         public static InstallationPackage Make(string file, string name, Guid product, DoubleVersion version, string target, params string[] paths)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            ListersComponentFilesUtils files = new ListersComponentFilesUtils();
             InstallationPackage package = new InstallationPackage(file, true, true);
             package.ProductName = package.PackageName = package.ProductDescription = name;
             package.ProductAuthor = package.ProductCompany = package.ProductUrl = "test";
@@ -30,6 +29,30 @@ namespace DaldeVia.Tests.Setup
             PackageComponent component = package.PackageComponents.Component(guid, true, false);
             package.PackageComponents.RootComponentGuid = guid;
             component.ComponentName = name;
+            AddFiles(component, paths);
+            IVFSDirectory key = new StdVFSIOImage(component.ElementsKey.Child("Registry")).RootDrive.GetDirectory("HKEY_CURRENT_USER/Software/" + name, true);
+            for (IVFSElement k = key; k.ParentElement != null; k = k.ParentElement)
+                k.Meta["CMode"].setValue(RegistryKeyCreationMode.CreateAlways);
+            IVFSFile value = key.GetFile("Version", FileOpenMode.Create);
+            value.Meta["CMode"].setValue(RegistryKeyCreationMode.CreateAlways);
+            value.Meta["Value"].setValue(new DynamicObjectType(typeof(string), version.ToString()));
+            return package;
+        }
+
+        /// <summary>A child component, selectable and not selected by default, with its files.</summary>
+        public static PackageComponent AddChild(PackageComponent parent, string name, params string[] paths)
+        {
+            PackageComponent child = parent.Component(Guid.NewGuid(), true);
+            child.ComponentName = name;
+            child.ComponentSelectable = true;
+            child.ComponentSelectedByDefault = false;
+            AddFiles(child, paths);
+            return child;
+        }
+
+        private static void AddFiles(PackageComponent component, string[] paths)
+        {
+            ListersComponentFilesUtils files = new ListersComponentFilesUtils();
             IVFSDirectory app = component.InternalDirectory.GetDirectory("Application", true);
             files.AssignTargetPath(app, "%TargetDir%");
             files.SetDefinedDirectory(app, true);
@@ -43,13 +66,6 @@ namespace DaldeVia.Tests.Setup
                 f.Meta["EData"].BlobStream.Write(data, 0, data.Length);
                 f.Meta["$s"].setValue<long>(data.Length);
             }
-            IVFSDirectory key = new StdVFSIOImage(component.ElementsKey.Child("Registry")).RootDrive.GetDirectory("HKEY_CURRENT_USER/Software/" + name, true);
-            for (IVFSElement k = key; k.ParentElement != null; k = k.ParentElement)
-                k.Meta["CMode"].setValue(RegistryKeyCreationMode.CreateAlways);
-            IVFSFile value = key.GetFile("Version", FileOpenMode.Create);
-            value.Meta["CMode"].setValue(RegistryKeyCreationMode.CreateAlways);
-            value.Meta["Value"].setValue(new DynamicObjectType(typeof(string), version.ToString()));
-            return package;
         }
     }
 }

@@ -5,6 +5,7 @@ using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Driver.Indexer;
+using DaldeVia.Deployment.Helpers;
 using DaldeVia.Deployment.Package;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Tests.Setup;
@@ -15,7 +16,7 @@ using Xunit;
 namespace DaldeVia.Tests.Maintenance
 {
     [Collection("Setup runs")]
-    public class UpdateTests : IDisposable
+    public class MaintenanceTests : IDisposable
     {
         private readonly string dir = Path.Combine(Path.GetTempPath(), "maint-" + Guid.NewGuid().ToString("N"));
         private readonly string name = "Maint" + Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -119,6 +120,60 @@ namespace DaldeVia.Tests.Maintenance
             s.SetLength(0);
             s.Write(data, 0, data.Length);
             file.Meta["$s"].setValue<long>(data.Length);
+        }
+
+        [Fact]
+        public void RepairRestoresADeletedFile()
+        {
+            string v1 = Path.Combine(dir, "v1.pkg");
+            InstallationPackage package = TestPackages.Make(v1, name, product, new DoubleVersion(1, 0, 0, 0), Target, "a.txt", "b.txt");
+            package.Commit(v1);
+            package.Close();
+            Setup(v1);
+            File.Delete(Path.Combine(Target, "a.txt"));
+
+            ApplicationInstallService service = new ApplicationInstallService(product);
+            try
+            {
+                service.GenerateStandardReInstall();
+                Assert.True(service.WizardEngine.ExecuteMode(WorkerActionId.Custom, false));
+            }
+            finally { service.Close(false); }
+
+            Assert.Equal("a.txt", File.ReadAllText(Path.Combine(Target, "a.txt")));
+            Assert.Equal("b.txt", File.ReadAllText(Path.Combine(Target, "b.txt")));
+            Assert.True(LocalProductIndexEntry.IsProductInstalled(product));
+        }
+
+        [Fact]
+        public void ModifyInstallsASelectedComponentAndRemovesAnUnselectedOne()
+        {
+            string v1 = Path.Combine(dir, "v1.pkg");
+            InstallationPackage package = TestPackages.Make(v1, name, product, new DoubleVersion(1, 0, 0, 0), Target, "a.txt");
+            Guid extra = TestPackages.AddChild(package.PackageComponents.FindComponent(package.PackageComponents.RootComponentGuid), "Extra", "extra.txt").ComponentGuid;
+            package.Commit(v1);
+            package.Close();
+            Setup(v1);
+            Assert.False(File.Exists(Path.Combine(Target, "extra.txt")));
+
+            Modify(extra, true);
+            Assert.Equal("extra.txt", File.ReadAllText(Path.Combine(Target, "extra.txt")));
+            Modify(extra, false);
+            Assert.False(File.Exists(Path.Combine(Target, "extra.txt")));
+            Assert.Equal("a.txt", File.ReadAllText(Path.Combine(Target, "a.txt")));
+        }
+
+        /// <summary>The Modify mode as the wizard runs it once the component page is done.</summary>
+        private void Modify(Guid component, bool selected)
+        {
+            ApplicationInstallService service = new ApplicationInstallService(product);
+            try
+            {
+                service.FindComponent(component).ComponentRuntimeSelected = selected;
+                service.WizardEngine.WorkerManagement.Reform_ApplicationInstall();
+                Assert.True(service.WizardEngine.ExecuteMode(WorkerActionId.Custom, false));
+            }
+            finally { service.Close(false); }
         }
 
         [Fact]
