@@ -108,6 +108,11 @@ namespace DaldeVia.Deployment.Helpers
                                     CultureInfo tmp = new CultureInfo(culName);
                                     result.Add(tmp);
                                 }
+                                else
+                                {
+                                    // "DaldeVia.Deployment.resources" holds the strings of the assembly's neutral language.
+                                    result.Add(new CultureInfo(((NeutralResourcesLanguageAttribute)Attribute.GetCustomAttribute(typeof(InstallerGlobalizationService).Assembly, typeof(NeutralResourcesLanguageAttribute))).CultureName));
+                                }
                             }
                         }
                         catch (Exception ex)

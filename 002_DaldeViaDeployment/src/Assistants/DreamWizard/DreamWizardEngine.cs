@@ -664,7 +664,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
 
                     Version runtimeVersion = null;
                     if (System.IO.File.Exists(path))
-                        InstallerProvider.GetRuntimeLauncherRuntime(path);
+                        runtimeVersion = InstallerProvider.GetRuntimeLauncherRuntime(path);
 
                     // Runtimes below 1.12 are refused. For example, 0.20 and 1.11 fail, while 1.12
                     // and 2.0 pass.
@@ -1129,6 +1129,8 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
 						}
 					}
 				}
+				// The service was made before the choice: it takes the culture chosen.
+				InstallerProvider.GlobalizationService.CurrentCulture = Thread.CurrentThread.CurrentUICulture;
 			}
 		}
 		#endregion
