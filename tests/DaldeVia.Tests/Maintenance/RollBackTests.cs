@@ -63,7 +63,7 @@ namespace DaldeVia.Tests.Maintenance
     /// <summary>
     /// An install-engine plugin, reached through the engine's own plugin repository, that for the
     /// products being watched puts a recorder in place of the engine's callbacks when the work
-    /// starts: a failure is then recorded instead of shown in a message box.
+    /// starts or a failure is reported: a failure is then recorded instead of shown in a message box.
     /// </summary>
     [Extention(BaseDreamPluginContainer.DreamPluginExtentionGuid, "DaldeVia.Tests.Maintenance.QuietFailures")]
     internal class QuietFailures : BaseDreamPluginContainer
@@ -104,6 +104,18 @@ namespace DaldeVia.Tests.Maintenance
             private List<string> failures;
 
             public override void ExecuteWorker_Begin(bool onErrorResumeNext, bool rollBackOnFailure)
+            {
+                TakeReports();
+            }
+
+            // The engine's reports before the work (a refused start, unsatisfied dependencies) add
+            // their message-box callback for that report only: it is replaced here, before it is called.
+            public override void ReportWorkerFailure(string caption, string text, Exception ex)
+            {
+                TakeReports();
+            }
+
+            private void TakeReports()
             {
                 lock (watched)
                     if (!watched.TryGetValue(Engine.Package.ProductGuid, out failures))
