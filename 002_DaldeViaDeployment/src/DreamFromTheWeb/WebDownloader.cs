@@ -80,14 +80,7 @@ namespace DaldeVia.Deployment.DreamFromTheWeb
 
         void webClient_DownloadComplete(object sender, EventArgs e)
         {
-            try
-            {
-                if (OnDownloadFinished != null) OnDownloadFinished(last_url);
-            }
-            finally
-            {
-                downloading = false;
-            }
+            if (OnDownloadFinished != null) OnDownloadFinished(last_url);
         }
 
         /// <summary>

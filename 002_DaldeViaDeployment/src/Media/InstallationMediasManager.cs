@@ -479,7 +479,7 @@ namespace DaldeVia.Deployment.Media
                     if (!c_param.EmbedFilesInArchive)
                         relative_mediadir_template = DSPathParser.BuildRelativePath(Path.GetDirectoryName(c_param.ArchiveFile), c_param.MediaDirectory, false, true);
 
-                    // Search order: package folder, working folder, entry assembly folder, last
+                    // Search order: package folder, working folder, program folder, last
                     // known path, web download, drives, then the OnMissingMediaFile handler. The
                     // first hit returns and leaves c_param pointing at it.
                     if (package.PackageLoadedFile != null)
@@ -504,7 +504,7 @@ namespace DaldeVia.Deployment.Media
                         }
                     if (PFCirlceResult(Environment.CurrentDirectory + Path.DirectorySeparatorChar + Path.GetFileName(c_param.ArchiveFile),
                         Environment.CurrentDirectory + Path.DirectorySeparatorChar + relative_mediadir_template, MediaGuid, c_param)) return;
-                    string binroot = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                    string binroot = Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
                     if (PFCirlceResult(binroot + Path.DirectorySeparatorChar + Path.GetFileName(c_param.ArchiveFile),
                           binroot + Path.DirectorySeparatorChar + relative_mediadir_template, MediaGuid, c_param)) return;
 
@@ -568,8 +568,8 @@ namespace DaldeVia.Deployment.Media
                                                         continue;
                                                     }
                                         }
-                                        if (PFCirlceResult(drive.RootDirectory.FullName + Path.DirectorySeparatorChar + Path.GetFileName(c_param.ArchiveFile),
-                                          drive.RootDirectory.FullName + Path.DirectorySeparatorChar + relative_mediadir_template, MediaGuid, c_param))
+                                        if (PFCirlceResult(Path.Combine(drive.RootDirectory.FullName, Path.GetFileName(c_param.ArchiveFile)),
+                                          Path.Combine(drive.RootDirectory.FullName, relative_mediadir_template), MediaGuid, c_param))
                                         {
                                             // Once the right CD is found, media whose CD guid
                                             // differs are unloaded; they are collected first

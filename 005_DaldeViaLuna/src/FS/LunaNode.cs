@@ -104,11 +104,9 @@ namespace DaldeVia.Luna.FS
                 {
                     if (ParentNode != null)
                     {
-                        // This passes false, so the parent's alternative root is only read and
-                        // never created. It is a reference comparison, so the result is true only
-                        // for the very instance the parent holds.
-                        ILunaNode t = (ParentNode as LunaNode).GetAlternativeRoot(false);
-                        return (t == this);
+                        // Compared by id, read without creating it: a parent node reloaded after
+                        // being collected has not cached its alternative root instance.
+                        return NodesManager.Node_Get_AlternativeRoot(ParentLunaNode, false) == LunaElement;
                     }
                     return false;
                 }

@@ -94,6 +94,8 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases
         }
         protected virtual void DownloadHelper_OnDownloadError(Exception ex)
         {
+            // Every provider made on the engine listens to its one downloader; only the one in use reports.
+            if (Engine.WizardInterface != this) return;
             Engine.WorkerEngine.ReportWorkerFailure(
                 InstallerProvider.GlobalizationService.GetString("Configuration_DownloadErrorTitle"),
                 InstallerProvider.GlobalizationService.GetStringFmt("Configuration_DownloadError", false, ex.Message), ex);
