@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using DaldeVia.Deployment.Assistants.DreamWizard;
-using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Driver.Indexer;
@@ -28,7 +26,7 @@ namespace DaldeVia.Tests.Maintenance
         {
             // Leaves no product in the index
             if (LocalProductIndexEntry.IsProductInstalled(product))
-                Uninstall();
+                TestPackages.Uninstall(product);
             Registry.CurrentUser.DeleteSubKeyTree("Software/" + name, false);
             Directory.Delete(dir, true);
         }
@@ -36,14 +34,6 @@ namespace DaldeVia.Tests.Maintenance
         private void Setup(string file)
         {
             StdSetupStarter.StartSetup(null, new[] { "/silent" }, file, name);
-        }
-
-        /// <summary>The installed product's uninstall, as its launcher starts it.</summary>
-        private void Uninstall()
-        {
-            DreamWizardStarter starter = new DreamWizardStarter(product);
-            starter.WizardEngine.WizardInterface = new EmptyBaseWizardInterfaceProvider(starter.WizardEngine);
-            try { starter.StartWizard(WorkerActionId.Uninstall); } finally { starter.WizardEngine.Close(); }
         }
 
         private DoubleVersion InstalledVersion()
@@ -83,7 +73,7 @@ namespace DaldeVia.Tests.Maintenance
             InstallationPackage index = new InstallationPackage(LocalProductIndexEntry.FindProductIndex(product), false, false);
             try { Assert.True(index.InstalledUpdatesEntry.ChildExists(updateGuid.ToString())); } finally { index.Close(); }
 
-            Uninstall();
+            TestPackages.Uninstall(product);
             Assert.False(File.Exists(Path.Combine(Target, "a.txt")));
             Assert.False(File.Exists(Path.Combine(Target, "b.txt")));
             Assert.False(File.Exists(Path.Combine(Target, "c.txt")));
@@ -108,7 +98,7 @@ namespace DaldeVia.Tests.Maintenance
             Assert.Equal("pre.txt", File.ReadAllText(Path.Combine(Target, "pre.txt")));
             Setup(update);
             Assert.Equal(new DoubleVersion(1, 1, 0, 0), InstalledVersion());
-            Uninstall();
+            TestPackages.Uninstall(product);
             Assert.False(File.Exists(Path.Combine(Target, "a.txt")));
             Assert.Equal("original", File.ReadAllText(Path.Combine(Target, "pre.txt")));
         }

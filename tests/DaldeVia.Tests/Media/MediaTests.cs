@@ -5,11 +5,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using DaldeVia.Deployment.Assistants.DreamWizard;
-using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Driver.Indexer;
-using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Listers;
 using DaldeVia.Deployment.Media;
 using DaldeVia.Deployment.Package;
@@ -36,11 +33,7 @@ namespace DaldeVia.Tests.Media
         {
             if (server != null) server.Close();
             if (LocalProductIndexEntry.IsProductInstalled(product))
-            {
-                DreamWizardStarter starter = new DreamWizardStarter(product);
-                starter.WizardEngine.WizardInterface = new EmptyBaseWizardInterfaceProvider(starter.WizardEngine);
-                try { starter.StartWizard(WorkerActionId.Uninstall); } finally { starter.WizardEngine.Close(); }
-            }
+                TestPackages.Uninstall(product);
             Registry.CurrentUser.DeleteSubKeyTree("Software/" + name, false);
             Directory.Delete(dir, true);
         }

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using DaldeVia.Data.Models;
+using DaldeVia.Deployment.Assistants.DreamWizard;
+using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
 using DaldeVia.Deployment.Driver;
+using DaldeVia.Deployment.Installers.DreamWorker;
 using DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry;
 using DaldeVia.Deployment.Listers;
 using DaldeVia.Deployment.Package;
@@ -37,6 +40,14 @@ namespace DaldeVia.Tests.Setup
             value.Meta["CMode"].setValue(RegistryKeyCreationMode.CreateAlways);
             value.Meta["Value"].setValue(new DynamicObjectType(typeof(string), version.ToString()));
             return package;
+        }
+
+        /// <summary>The installed product's uninstall, as its launcher starts it.</summary>
+        public static void Uninstall(Guid product)
+        {
+            DreamWizardStarter starter = new DreamWizardStarter(product);
+            starter.WizardEngine.WizardInterface = new EmptyBaseWizardInterfaceProvider(starter.WizardEngine);
+            try { starter.StartWizard(WorkerActionId.Uninstall); } finally { starter.WizardEngine.Close(); }
         }
 
         /// <summary>A child component, selectable and not selected by default, with its files.</summary>
