@@ -17,5 +17,13 @@ namespace DaldeVia.Data
         /// Fichier de VFS non compressé (comme None)
         /// </summary>
         VFSNone = None,
+        /// <summary>
+        /// Compression des exécutables et bibliothèques (comme LZMA)
+        /// </summary>
+        AdaptativeStreaming = LZMA,
+        /// <summary>
+        /// Compression par défaut (comme GZIP)
+        /// </summary>
+        Default = GZIP,
     }
 }

@@ -50,6 +50,14 @@ namespace DaldeVia.Deployment
         }
 
         /// <summary>
+        /// Nom d'un fichier du disque dans une base (VFS), où ':' est refusé : C:\App\a.dll devient C_\App\a.dll.
+        /// </summary>
+        public static string CorrectFileNameForDB(string fileName)
+        {
+            return fileName.Replace(':', '_');
+        }
+
+        /// <summary>
         /// Remplace la variable %key% (sans distinction de casse) par value dans path.
         /// </summary>
         public static void ReplaceElem(ref string path, string key, string value)

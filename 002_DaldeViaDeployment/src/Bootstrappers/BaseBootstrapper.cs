@@ -8,6 +8,8 @@ namespace DaldeVia.Deployment.Bootstrappers
     using DaldeVia.Deployment.Package;
     using DaldeVia.Deployment.Media;
     using DaldeVia.Deployment.Sequencers;
+    using DaldeVia.Deployment.Driver.Native;
+    using DaldeVia.IO.Utils.BackupStorage;
 
     public abstract class BaseBootstrapper : System.MarshalByRefObject, ISequencerCallBack
     {
@@ -35,15 +37,30 @@ namespace DaldeVia.Deployment.Bootstrappers
             // Runs after the field assignment, so a null package throws here, before any plugin is
             // loaded.
             ArgumentsHelper.CheckNullArg(package, "package");
-            InstallationMediasManager InstallerMediasManager = new InstallationMediasManager(package);
+            InstallationMediasManager InstallerMediasManager = new InstallationMediasManager(package, null);
 
             this.installerProvider = new PackageInstallerProvider(package, InstallerMediasManager,
                 new DefaultInstallerDirectoriesProvider(package));
+            InstallerMediasManager.LoadPluginsEngine(this.installerProvider.Plugins);
 
             // Plugins are told of the bootstrapper only after the provider exists, so they can use
             // it during BootstrapperLoad.
             foreach ( Installers.Interfaces.IInstallerPlugin plugin in this.InstallerProvider.InstallerPlugins )
                 plugin.BootstrapperLoad(this);
+        }
+
+        private BackupsManager backupsManager = null;
+        /// <summary>
+        /// Les sauvegardes de la machine, dans le dossier de sauvegardes de la plateforme.
+        /// </summary>
+        protected virtual BackupsManager BackupsManager
+        {
+            get
+            {
+                if (backupsManager == null)
+                    backupsManager = new BackupsManager(new BackupDirsLocalized(PlatformProvider_Loader.CurrentProvider.GetInstallerSpecialDirectory(InstallerSpecialDirectory.BackupsDirectory)));
+                return backupsManager;
+            }
         }
 
         public virtual InstallationPackage Package 

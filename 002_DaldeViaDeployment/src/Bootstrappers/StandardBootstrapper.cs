@@ -33,7 +33,6 @@ namespace DaldeVia.Deployment.Bootstrappers {
     
     using DaldeVia.Deployment.Sequencers;
     
-    using DaldeVia.Deployment.InstallationDrivers;
     
     using DaldeVia.Deployment.Wizards.Workflow;
     
@@ -45,12 +44,18 @@ namespace DaldeVia.Deployment.Bootstrappers {
     
     using DaldeVia.Deployment.Package;
     
+    using DaldeVia.Deployment.Assistants.DreamWizard;
+    
+    using DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.Bases;
+    
+    using DaldeVia.Deployment.Installers.DreamWorker;
+    
     /// <summary>
     /// Drives the install and uninstall wizards for one package: picks the UI language, compares
     /// the installed version, builds the page flow around a backup entry, and routes engine
     /// progress to the current progress page.
     /// </summary>
-    public class StandardBootstrapper : BaseBootstrapper {
+    public class StandardBootstrapper : BaseBootstrapper, IBaseGUICapableWizardInterfaceProvider {
         
         protected IBaseWizardForm installerForm = new BaseWizardForm();
         
@@ -133,6 +138,24 @@ namespace DaldeVia.Deployment.Bootstrappers {
             this.InstallerProvider.GenerateGlobalizationService(forceCreate);
         }
         
+        public virtual void InitializeGlobalization(out bool cancelled) {
+            cancelled = !this.PrepareInstallForGlobalization_Select();
+        }
+        
+        /// <summary>
+        /// This wizard runs its own flows: an uninstall action opens the uninstall wizard, any
+        /// other the install wizard.
+        /// </summary>
+        public virtual bool ExecuteWizard(DreamWizardEngine engine, WorkerActionId actionId, IDreamWizardWorker worker) {
+            if (actionId == WorkerActionId.Uninstall) {
+                this.Uninstall();
+            }
+            else {
+                this.Install();
+            }
+            return !this.cancelled;
+        }
+        
         /// <summary>
         /// Order matters: the language is chosen first so every later message box is localized, and
         /// the version checks run before any wizard is shown.
@@ -212,24 +235,24 @@ namespace DaldeVia.Deployment.Bootstrappers {
         private void ReLoadFromRegistry() {
             IDatabase database = null;
             database = DatabasesManager.Manager.GetDatabase(LocalProductIndexEntry.FindProductIndex(this.Package.ProductGuid), false, true);
-            double installedVersion = DatabaseUtils.SafeGetValue<double>(database.RootKey.Child("Package/Properties")["Version"], 0D);
+            DoubleVersion installedVersion = DatabaseUtils.SafeGetValue<DoubleVersion>(database.RootKey.Child("Package/Properties")["Version"], new DoubleVersion(0, 0, 0, 0));
             // Exact double equality: 1.2 installed against 1.2 packaged is the same version, while
             // 1.2 against 1.3 gives Installed_InferiorVersion.
-            if ((installedVersion == this.Package.ProductVersion)) {
+            if (installedVersion.Equals(this.Package.ProductVersion)) {
                 this.AlreadyInstalledOpt = StandardBootstrapper.AlreadyInstalledOptions.Installed_SameVersion;
             }
             else {
                 database.Close();
-                if ((installedVersion > this.Package.ProductVersion)) {
+                if ((installedVersion.CompareTo(this.Package.ProductVersion) > 0)) {
                     this.AlreadyInstalledOpt = StandardBootstrapper.AlreadyInstalledOptions.Installed_SuperiorVersion;
                     return;
                 }
-                else if ((installedVersion < this.Package.ProductVersion)) {
+                else if ((installedVersion.CompareTo(this.Package.ProductVersion) < 0)) {
                     this.AlreadyInstalledOpt = StandardBootstrapper.AlreadyInstalledOptions.Installed_InferiorVersion;
                     return;
                 }
             }
-            this.Package.ReLoad(database);
+            this.Package.ReLoad(database, LocalProductIndexEntry.FindProductIndex(this.Package.ProductGuid));
         }
         
         protected override void InitForPackage(InstallationPackage package) {
@@ -237,8 +260,7 @@ namespace DaldeVia.Deployment.Bootstrappers {
             this.InstallerForm.Text = string.Format("{0} - DaldeVia", package.ProductName);
             // The package source is read completely and closed here, so later steps work from the
             // loaded database, not the external source.
-            this.Package.Database.DataSource.ReadSourceComplete();
-            this.Package.Database.DataSource.CloseExternalSource();
+            this.Package.Database.ReadSourceComplete();
             // Handlers are added on every call; calling InitForPackage twice on the same provider
             // would show each prompt twice.
             this.InstallerProvider.MediasManager.OnMissingMediaFile += new MissingMediaFileHandler(this.MediasManager_OnMissingMediaFile);
@@ -328,17 +350,17 @@ namespace DaldeVia.Deployment.Bootstrappers {
         private WorkflowSequencer BuildInstallFlow(BackupEntry backup) {
             WorkflowSequencer sequencer = new WorkflowSequencer("Install");
             sequencer.Flows.AddRange(new IWorkflowSingleton[] {
-                        this.CreateStandardPageFlow(this.HandlePageCreation(new WelcomePage(SchemaMode.Install, this.InstallerProvider.Package.ProductName))),
+                        this.CreateStandardPageFlow(this.HandlePageCreation(new WelcomePage(WorkerActionId.Install, this.InstallerProvider.Package.ProductName))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationVersionOverwrite(this.InstallerProvider))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationModePage(this.InstallerProvider))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationComponentsSelectPage(this.InstallerProvider))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationDirSelect(this.InstallerProvider))),
-                        this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.InstallerProvider, SchemaMode.Install))),
+                        this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.InstallerProvider, WorkerActionId.Install))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(this.CurrentProgress = new Install_ProgressPage(this, backup, SchemaMode.Install)))});
             // Success and failure share one sequencer but end on different pages; error and cancel
             // both end on the cancel page.
-            sequencer.SuccessHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new FinalEndPage(this.InstallerProvider.Package.ProductName)));
-            sequencer.ErrorHandler = sequencer.CancelHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new CancelEndPage(this.InstallerProvider.Package.ProductName)));
+            sequencer.SuccessHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new FinalEndPage(new DreamWorkerEngine(this.InstallerProvider, backup), this.InstallerProvider.Package.ProductName, this.InstallerForm)));
+            sequencer.ErrorHandler = sequencer.CancelHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new CancelEndPage(this.InstallerProvider.Package.ProductName, this.InstallerForm)));
             return sequencer;
         }
         
@@ -392,14 +414,14 @@ namespace DaldeVia.Deployment.Bootstrappers {
             this.wasConfigurationMode = false;
             WorkflowSequencer sequencer = new WorkflowSequencer("UnInstall");
             sequencer.Flows.AddRange(new IWorkflowSingleton[] {
-                        this.CreateStandardPageFlow(this.HandlePageCreation(new WelcomePage(SchemaMode.Delete, this.InstallerProvider.Package.ProductName))),
+                        this.CreateStandardPageFlow(this.HandlePageCreation(new WelcomePage(WorkerActionId.Uninstall, this.InstallerProvider.Package.ProductName))),
                         this.CreateStandardPageFlow(this.HandlePageCreation(new UninstallerModePage(this.InstallerProvider)))});
             // Both progress pages are built now but become CurrentProgress only when their branch
             // is reached, so callbacks go to the page of the path taken.
             Install_ProgressPage uninstall_page = new Install_ProgressPage(this, backup, SchemaMode.Delete);
             Config_Progress configure_page = new Config_Progress(this, backup, SchemaMode.Repair);
             WorkflowSequencer uninstall_ = new WorkflowSequencer("Uninstall Effective");
-            uninstall_.Flows.AddRange(new IWorkflowSingleton[] {this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.installerProvider, SchemaMode.Delete))),
+            uninstall_.Flows.AddRange(new IWorkflowSingleton[] {this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.installerProvider, WorkerActionId.Uninstall))),
                         new WorkflowSingleMethod("Create CurrentProgress Uninstall", delegate (WizardPageResult lastWay) {
                                 this.CurrentProgress = uninstall_page;
                                 return WizardPageResult.GoNext;
@@ -408,7 +430,7 @@ namespace DaldeVia.Deployment.Bootstrappers {
             WorkflowSequencer modify_ = new WorkflowSequencer("Configure Product");
             modify_.Flows.AddRange(new IWorkflowSingleton[] {
                         this.CreateStandardPageFlow(this.HandlePageCreation(new UnInstallationComponentsSelectPage(this.InstallerProvider))),
-                        this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.installerProvider, SchemaMode.Repair))),
+                        this.CreateStandardPageFlow(this.HandlePageCreation(new InstallationReady(this.installerProvider, WorkerActionId.Custom))),
                         new WorkflowSingleMethod("Confirm Configure", delegate (WizardPageResult lastWay) {
                                 // Configuration cannot be cancelled once it starts, so No returns
                                 // to the previous page instead of going on.
@@ -433,8 +455,8 @@ namespace DaldeVia.Deployment.Bootstrappers {
                         return ((WizardUninstallationMode)(uninstallMode) == WizardUninstallationMode.Modify);
                     }, modify_, uninstall_);
             sequencer.Flows.Add(modeChoice);
-            sequencer.SuccessHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new FinalEndPage(this.InstallerProvider.Package.ProductName)));
-            sequencer.ErrorHandler = sequencer.CancelHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new CancelEndPage(this.InstallerProvider.Package.ProductName)));
+            sequencer.SuccessHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new FinalEndPage(new DreamWorkerEngine(this.InstallerProvider, backup), this.InstallerProvider.Package.ProductName, this.InstallerForm)));
+            sequencer.ErrorHandler = sequencer.CancelHandler = this.CreateStandardPageFlow(this.HandlePageCreation(new CancelEndPage(this.InstallerProvider.Package.ProductName, this.InstallerForm)));
             return sequencer;
         }
         

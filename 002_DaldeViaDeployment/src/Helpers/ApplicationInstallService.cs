@@ -42,6 +42,19 @@ namespace DaldeVia.Deployment.Helpers
 		/// </summary>
 		public virtual PackageInstallerProvider Provider { get { return WorkerEngine.InstallerProvider; } }
 
+		DaldeVia.Deployment.Sequencers.DefaultSequencer sequencer = null;
+		/// <summary>
+		/// Le séquenceur de la génération Sequencer/Bootstrapper sur le fournisseur et la sauvegarde de ce service, créé au premier appel.
+		/// </summary>
+		public virtual DaldeVia.Deployment.Sequencers.DefaultSequencer Sequencer
+		{
+			get
+			{
+				if (sequencer == null) sequencer = new DaldeVia.Deployment.Sequencers.DefaultSequencer(Provider, WizardEngine.BackupEntry);
+				return sequencer;
+			}
+		}
+
 		/// <summary>
 		/// Get the running product guid
 		/// </summary>

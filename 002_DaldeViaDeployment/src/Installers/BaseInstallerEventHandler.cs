@@ -3,7 +3,6 @@ namespace DaldeVia.Deployment.Installers
 	using System;
 	
 	using DaldeVia.Windows.Themes;
-	using DaldeVia.Windows.Forms;
 	
 	using DaldeVia.IO.Utils.VFS;
 	

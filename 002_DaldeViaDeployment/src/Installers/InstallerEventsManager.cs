@@ -215,7 +215,7 @@ namespace DaldeVia.Deployment.Installers
         /// <summary>
         /// Appellé Par les composants pour demander des actions supplémentaires lorsque nécessaire
         /// </summary>
-        public virtual void OnExtendedEvent(InstallerHandler_ExtendedEvent eventCode, object[] parameters)
+        public virtual void OnExtendedEvent(InstallerHandler_ExtendedEvent eventCode, params object[] parameters)
         {
             // The same parameter array is passed to every handler. The registry layout read by
             // RollBackHandler depends on the fixed order of its entries.

@@ -240,6 +240,23 @@ namespace DaldeVia.Deployment.Installers
             plugins = new DreamPluginsEngine(Package);
         }
 
+        /// <summary>
+        /// Les plugins de la génération Sequencer/Bootstrapper (<see cref="BaseInstallerPlugin.InstallerPluginGuid"/>), pris du moteur de plugins.
+        /// </summary>
+        public virtual IInstallerPlugin[] InstallerPlugins { get { return Plugins.GetModelsOf<IInstallerPlugin>(new Guid(BaseInstallerPlugin.InstallerPluginGuid)); } }
+
+        private readonly InstallerEventsManager installerEventsObjects = new InstallerEventsManager();
+        /// <summary>
+        /// Diffuse les évènements d'installation de la génération Sequencer/Bootstrapper à ses gestionnaires.
+        /// </summary>
+        public virtual InstallerEventsManager InstallerEventsObjects { get { return installerEventsObjects; } }
+
+        private readonly Shedulers.SheduledInstallerSequenceManager sheduledInstallTask = new Shedulers.SheduledInstallerSequenceManager();
+        /// <summary>
+        /// Les tâches (suppressions de fichiers et de répertoires) exécutées en fin de séquence.
+        /// </summary>
+        public virtual Shedulers.SheduledInstallerSequenceManager SheduledInstallTask { get { return sheduledInstallTask; } }
+
 
         /// <summary>
         /// Initialise la sortie de log pour l'installation.
@@ -415,7 +432,9 @@ namespace DaldeVia.Deployment.Installers
         public virtual void ForceCreateDirectory(ListersComponentFilesDescriptors descriptor, IVFSDirectory directory)
         {
             String target_name = GetDirectoryTargetName(directory);
+            InstallerEventsObjects.OnBeforeDirectoryEvent(InstallHandler_DirectoryEvent.CreateDirectory, target_name, descriptor, directory);
             ForceCreateDirectoryEx(descriptor, directory, target_name);
+            InstallerEventsObjects.OnAfterDirectoryEvent(InstallHandler_DirectoryEvent.CreateDirectory, target_name, descriptor, directory);
         }
 
 
@@ -430,7 +449,9 @@ namespace DaldeVia.Deployment.Installers
             Boolean exists = info.Exists;
             if (!exists)
                 info.Create();
-            // Attributes are applied even when the directory already existed.
+            // Attributes are applied even when the directory already existed. Mono's setter
+            // checks the cached state, which still says missing after Create.
+            info.Refresh();
             info.Attributes = directory.Attributes;
         }
 
@@ -475,6 +496,7 @@ namespace DaldeVia.Deployment.Installers
         /// </summary>
         public virtual void InstallFile(ListersComponentFilesDescriptors descriptor, IVFSFile file, String file_name)
         {
+            InstallerEventsObjects.OnBeforeFileEvent(InstallHandler_FileEvent.InstallFile, file_name, descriptor, file);
             // Files carrying a non-empty $ext meta are never copied. They are produced by
             // ExtendedFileHandler instead.
             if (IsExtendedAttributeFile(file)) ExtendedFileHandler(descriptor, file_name, file);
@@ -505,6 +527,7 @@ namespace DaldeVia.Deployment.Installers
                 fileInfo.Refresh();
                 fileInfo.Attributes = file.Attributes;
             }
+            InstallerEventsObjects.OnAfterFileEvent(InstallHandler_FileEvent.InstallFile, file_name, descriptor, file);
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 namespace DaldeVia.Deployment.Installers
 {
-    using DaldeVia.Deployment.Installers.Handlers.RegistryHandler;
+    using DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry;
     using DaldeVia.Deployment.Package.Patch;
 
     /// <summary>

@@ -4,23 +4,16 @@ using System.Collections.Generic;
 
 using DaldeVia.Data;
 using DaldeVia.Deployment.Helpers;
-using DaldeVia.Deployment.Helpers.Services.Common;
-using DaldeVia.Deployment.Helpers.Services.NetFileSystem;
 using DaldeVia.Extentions;
 using DaldeVia.IO;
 using DaldeVia.Data.Collections;
 
 using DaldeVia.Deployment.Sequencers;
-using DaldeVia.Deployment.StandardHandlers;
 using DaldeVia.Deployment.Package;
-using DaldeVia.Deployment.Package.Installation;
-using DaldeVia.Deployment.Package.Components;
 using DaldeVia.Windows;
 using DaldeVia.IO.Utils.BackupStorage;
 using DaldeVia.Deployment.Sequencers.Standards;
 
-using DaldeVia.Extentions.Winforms;
-using DaldeVia.Deployment.PluginInterfaces;
 
 using DaldeVia.Deployment.Package.Patch;
 

@@ -452,6 +452,31 @@ namespace DaldeVia.Deployment.Media
         protected virtual bool PromptUserForMissingFile { get { return Parent.PromptUserForMissingFile; } }
 
         public event MissingCDPromptHandler OnMissingCDPrompt;
+        private IWebDownloaderHandler downloadMediaHandler = null;
+        /// <summary>
+        /// Reçoit le début, la progression et la fin des téléchargements de médias ; null pour aucun.
+        /// </summary>
+        public virtual IWebDownloaderHandler DownloadMediaHandler
+        {
+            get { return downloadMediaHandler; }
+            set
+            {
+                if (downloadMediaHandler != null)
+                {
+                    Downloader.OnDownloadStart -= downloadMediaHandler.OnDownloadStart;
+                    Downloader.OnDownloadProgress -= downloadMediaHandler.OnDownloadProgress;
+                    Downloader.OnDownloadFinished -= downloadMediaHandler.OnDownloadFinished;
+                }
+                downloadMediaHandler = value;
+                if (value != null)
+                {
+                    Downloader.OnDownloadStart += value.OnDownloadStart;
+                    Downloader.OnDownloadProgress += value.OnDownloadProgress;
+                    Downloader.OnDownloadFinished += value.OnDownloadFinished;
+                }
+            }
+        }
+
         public virtual WebDownloader Downloader
         {
             get

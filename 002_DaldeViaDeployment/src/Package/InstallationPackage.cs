@@ -525,6 +525,11 @@ namespace DaldeVia.Deployment.Package
 		public virtual DoubleVersion ProductVersion { get { return properties["Version"].SafeGetValue(new DoubleVersion(0, 0, 0, 0)); } set { properties["Version"].setValue(value); } }
 
 		/// <summary>
+		/// Get or set the product minor version, matched by patch sequences together with ProductVersion
+		/// </summary>
+		public virtual double ProductMinorVersion { get { return properties["ProductMinorVersion"].SafeGetValue(0D); } set { properties["ProductMinorVersion"].setValue(value); } }
+
+		/// <summary>
 		/// Get or set a boolean value indicating whether to check for valide CD for thies product. If the CD is not the valide one, will prompts the user to insert another CD or adpat changes
 		/// </summary>
 		public virtual bool EnableCDCheck { get { return properties["EnableCDCheck"].SafeGetBool(true); } set { properties["EnableCDCheck"].setValue(value); } }

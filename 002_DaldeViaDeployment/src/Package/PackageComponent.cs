@@ -379,6 +379,25 @@ namespace DaldeVia.Deployment.Package
             }
         }
 
+        /// <summary>
+        /// For the Sequencer generation: each merge module that is not ignored is installed by its
+        /// own engine, in one step of the sequence.
+        /// </summary>
+        public virtual void GenerateMergeModuleInstallation(Sequencers.ISequencer sequencer)
+        {
+            foreach (PackageMergeModule module in MergeModules.Childs)
+            {
+                if (module.EmbeddingMode == MergeModuleEmbeddingMode.Ignored) continue;
+                PackageMergeModule m = module;
+                sequencer.Schemas.Add(new Sequencers.Standards.DelegateInvokerStep(delegate(Sequencers.ISequencerCallBack callBack)
+                {
+                    m.Module.WorkerEngine.Generate_ProductInstallation();
+                    if (!m.Module.ExecuteMode(WorkerActionId.Custom, false))
+                        throw new InvalidOperationException(string.Format("Installation of MergeModule {0} failed", m.ModuleGuid));
+                }, ComponentName, m.ModuleGuid.ToString()));
+            }
+        }
+
         private void Key_OnBeforeDelete(object sender, EventArgs e)
         {
             internalDeleteHandler();

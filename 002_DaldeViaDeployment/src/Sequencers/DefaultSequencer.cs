@@ -12,7 +12,7 @@ namespace DaldeVia.Deployment.Sequencers
 	using DaldeVia.Deployment.Driver.Win32;
 	using DaldeVia.Deployment.Helpers;
 	using DaldeVia.Deployment.Installers;
-	using DaldeVia.Deployment.Installers.Handlers.RegistryHandler;
+	using DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry;
 	using DaldeVia.Deployment.Installers.Interfaces;
 	using DaldeVia.Deployment.Listers;
 	using DaldeVia.Deployment.Package;
@@ -20,7 +20,6 @@ namespace DaldeVia.Deployment.Sequencers
 	using DaldeVia.IO.Utils;
 	using DaldeVia.IO.Utils.BackupStorage;
 	using DaldeVia.IO.Utils.VFS;
-	using DaldeVia.Deployment.Installers.DatabaseRuntime;
 
 	/// <summary>
 	/// Builds an ordered list of steps and runs them in sequence, reporting progress and rolling
@@ -184,7 +183,7 @@ namespace DaldeVia.Deployment.Sequencers
 			// Any earlier registration of the same product Guid is removed first, so a reinstall
 			// replaces the old index entry, runtime, launcher and uninstall registration.
 			this.UnregisterPackageIfInstalled(false);
-			LocalProductIndexEntry localEntry = new LocalProductIndexEntry(this.Package.ProductGuid, true, this.Package.Database);
+			LocalProductIndexEntry localEntry = new LocalProductIndexEntry(this.Package.ProductGuid, this.Package.RegistrationID, true, this.Package.Database);
 
 			this.InstallerProvider.InstallRuntime(this.Package, localEntry, this.backup);
 
@@ -220,10 +219,11 @@ namespace DaldeVia.Deployment.Sequencers
 			info.InstallLocation = this.InstallerProvider.TargetDir;
 			info.InstallSource = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 			info.Publisher = this.Package.ProductCompany;
-			info.UninstallString = PackageInstallerProvider.ObtainRuntimeLauncherPath(localEntry, this.Package.ProductName, this.Package.ProductVersion);
+			info.UninstallString = PackageInstallerProvider.ObtainRuntimeLauncherPath(localEntry, this.Package.ProductName, this.Package.RegistrationID);
 			info.URLInfoAbout = this.Package.ProductUrl;
 			info.URLUpdateInfo = this.Package.ProductUrl;
-			info.Version = this.Package.ProductVersion;
+			// The registry keeps the version as a double: major.minor.
+			info.Version = double.Parse(this.Package.ProductVersion.Major + "." + this.Package.ProductVersion.Minor, System.Globalization.CultureInfo.InvariantCulture);
 
 			WindowsUninstallRegistry.RegisterApplicationUninstall(this.Package.ProductGuid, info);
 
@@ -248,7 +248,7 @@ namespace DaldeVia.Deployment.Sequencers
 			this.Package.Database.ReadSourceComplete();
 			if (LocalProductIndexEntry.IsProductInstalled(guid))
 			{
-				LocalProductIndexEntry entry = new LocalProductIndexEntry(guid, false, null);
+				LocalProductIndexEntry entry = new LocalProductIndexEntry(guid, Guid.Empty, false, null);
 
 				WindowsUninstallRegistry.UnRegisterApplicationUninstall(guid);
 

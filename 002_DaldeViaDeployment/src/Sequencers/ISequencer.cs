@@ -1,7 +1,7 @@
 namespace DaldeVia.Deployment.Sequencers
 {
     using DaldeVia.Deployment.Installers;
-    using DaldeVia.Deployment.Installers.Handlers.RegistryHandler;
+    using DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry;
     using DaldeVia.Deployment.Installers.Interfaces;
     using DaldeVia.Deployment.Listers;
     using System;

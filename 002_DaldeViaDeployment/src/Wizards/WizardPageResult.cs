@@ -28,6 +28,12 @@ namespace DaldeVia.Deployment.Wizards
         /// <summary>
         /// The wizard has choosed to go next to the current step
         /// </summary>
-        GoNext = 5
+        GoNext = 5,
+        /// <summary>
+        /// Noms de la génération Sequencer/Bootstrapper : <see cref="GoNext"/> et <see cref="Cancel"/>
+        /// </summary>
+        Next = GoNext,
+        NextPage = GoNext,
+        Exit = Cancel
     }
 }

@@ -13,6 +13,11 @@ namespace DaldeVia.IO.Utils.VFS
         /// <summary>
         /// Opens the file for reading and writing, creating it when missing (like OpenOrCreate).
         /// </summary>
-        OpenReadWrite
+        OpenReadWrite,
+        /// <summary>
+        /// Noms de la génération Sequencer/Bootstrapper : lecture d'un fichier existant (comme Read),
+        /// lecture d'un fichier créé s'il manque (comme OpenOrCreate).
+        /// </summary>
+        Read_Normal = Read, Read_Advanced = OpenOrCreate
     }
 }

@@ -2,19 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Xml;
-using DaldeVia.Data.Metablocs;
 using DaldeVia.Data.FrontEnds;
-using DaldeVia.Data.Exceptions;
 using DaldeVia.Data.Collections;
 using System.IO;
 using DaldeVia.Data.IO;
 using DaldeVia.Data.Buffer;
 using DaldeVia.Data.Implementations.Luna;
 using DaldeVia.Luna.BaseTypes;
-using DaldeVia.Luna.Utils;
-using DaldeVia.Luna.Collections.Hashtables;
-using DaldeVia.Luna.BaseTypes.Conversions;
-using C = DaldeVia.Luna.Constants.Data;
 
 namespace DaldeVia.Data.FrontEnds.Xml
 {

@@ -5,7 +5,6 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 
     using DaldeVia.IO.Utils.BackupStorage;
 
-    using DaldeVia.Deployment.Driver.Historicals;
     using DaldeVia.Deployment.Package;
     using DaldeVia.Deployment.Sequencers;
     using DaldeVia.Deployment.Wizards;
@@ -95,7 +94,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 		
 				// Package and backup are committed only when the whole sequence succeeds; any
 				// exception goes to rollback.
-				bootstrapper.Package.Commit();
+				bootstrapper.Package.Commit(Driver.Indexer.LocalProductIndexEntry.FindProductIndex(bootstrapper.Package.ProductGuid));
 				this.backup.Commit();
 			}
 			catch (Exception ex)
@@ -131,7 +130,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 				}
 			}
 			
-			Utils.UpdateExplorerAssocIcons();
+			Driver.Native.PlatformProvider_Loader.CurrentProvider.UpdateExplorerIcons();
 			
 			// Error whenever a rollback was attempted, including after a cancel, so the wizard
 			// never moves on after a failed install.

@@ -2,15 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Threading;
+using System.IO;
 using System.Windows.Forms;
 
-using DaldeVia.Extentions.Winforms;
 
 using DaldeVia.Deployment.Sequencers;
 using DaldeVia.Deployment.Wizards.Pages;
 using DaldeVia.Deployment.Wizards;
 
-using DaldeVia.Data.Tools;
 using DaldeVia.Data;
 using DaldeVia.IO.Utils.BackupStorage;
 
@@ -19,10 +18,6 @@ using DaldeVia.Windows;
 using DaldeVia.IO.Utils;
 using DaldeVia.IO;
 
-using DaldeVia.Deployment.Package.Components;
-using DaldeVia.Deployment.Tools;
-using DaldeVia.Deployment.StandardHandlers;
-using DaldeVia.Deployment.Package.Installation;
 using DaldeVia.Deployment.Helpers;
 
 using DaldeVia.Deployment.DreamFromTheWeb;
@@ -113,7 +108,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
                     if (bootstrapper.InstallerProvider.ContextProperties.ContainsKey("VERSION_OVERWRITE") && ((bool)bootstrapper.InstallerProvider.ContextProperties["VERSION_OVERWRITE"] ))
                     {
                         ApplicationInstallService uninst = new ApplicationInstallService(bootstrapper.Package.ProductGuid);
-                        uninst.GenerateStandardUninstall();
+                        uninst.Sequencer.CreateSchemas(SchemaMode.Delete, null);
                         sequencer.Schemas.AddRange(uninst.Sequencer.Schemas.ToArray());
                     }
 
@@ -196,7 +191,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
             }
 
             // Runs after success, abort and failure alike.
-            Utils.UpdateExplorerAssocIcons();
+            Driver.Native.PlatformProvider_Loader.CurrentProvider.UpdateExplorerIcons();
 
             // The result is set before ProtectedFinished, so whatever reacts to the finished flag
             // sees the final result.

@@ -8,7 +8,7 @@ using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Sequencers;
 using DaldeVia.Deployment.Installers.Interfaces;
 using DaldeVia.Deployment.Listers;
-using DaldeVia.Deployment.Package.Installer;
+using DaldeVia.Deployment.RegistryApis;
 using System.IO;
 
 namespace DaldeVia.Deployment.Installers.Handlers

@@ -13,6 +13,9 @@ namespace DaldeVia.Deployment.Installers.Interfaces
         OnRegistryAction,
         OnBeginWizardCreation,
         OnAddWizardPage,
-        OnFinishWizardCreation
+        OnFinishWizardCreation,
+        BuildUIFlow,
+        AfterBuildUIFlow,
+        PreDatabaseInstall
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using DaldeVia.Data;
 using DaldeVia.Data.Models;
 using DaldeVia.Data.Models.Generated;

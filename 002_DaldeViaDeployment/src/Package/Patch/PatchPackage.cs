@@ -4,14 +4,13 @@ using System.Collections.Generic;
 using DaldeVia.Data;
 using DaldeVia.Data.Collections;
 using DaldeVia.Windows;
-using DaldeVia.Data.Tools;
-using DaldeVia.Deployment.Helpers.Services.Authenticode;
 using DaldeVia.Data.Models;
+using DaldeVia.Data.Implementations.Luna;
+using DaldeVia.Deployment.Driver;
 using System.Reflection;
 
 using System.IO;
 using DaldeVia.IO;
-using DaldeVia.IO.Streams;
 
 namespace DaldeVia.Deployment.Package.Patch
 {
@@ -22,7 +21,7 @@ namespace DaldeVia.Deployment.Package.Patch
     public class PatchPackage : GenericObjectDatabase
     {
         public PatchPackage()
-            : this(StdDatabaseFactory.Factory.Create())
+            : this(LunaDatabaseFactory.Factory.Create())
         {
 
         }
@@ -91,16 +90,16 @@ namespace DaldeVia.Deployment.Package.Patch
         }
 
         /// <summary>
-        /// Matches on exact double equality of both the version and the minor version. With
+        /// Matches on version equality and exact double equality of the minor version. With
         /// throwOnError false, zero matches or several matches both return null. For example, two
         /// sequences from 1.0|2 throw AmbiguousMatchException only when throwing.
         /// </summary>
-        public virtual PatchSequence FindPatchSequence(double productVersion, double productMinorVersion , bool throwOnError)
+        public virtual PatchSequence FindPatchSequence(DoubleVersion productVersion, double productMinorVersion , bool throwOnError)
         {
             List<PatchSequence> pl = new List<PatchSequence>();
             foreach (PatchSequence ps in PatchSequences.Values)
             {
-                if (ps.OldProductInfo.ProductVersion == productVersion && ps.OldProductInfo.ProductMinorVersion == productMinorVersion)
+                if (ps.OldProductInfo.ProductVersion.Equals(productVersion) && ps.OldProductInfo.ProductMinorVersion == productMinorVersion)
                 {
                     pl.Add(ps);
                 }

@@ -35,7 +35,7 @@ namespace DaldeVia.Deployment.Package.Transform
         {
             IDataEntry transformNode = database.RootKey.Child("Transform");
             properties = transformNode.Child("Properties");
-            components = new PackageComponentsContainer(transformNode.Child("Components"));
+            components = new PackageComponentsContainer(transformNode.Child("Components"), null);
         }
 
         /// <summary>

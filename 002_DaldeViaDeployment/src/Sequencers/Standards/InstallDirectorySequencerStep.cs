@@ -1,5 +1,6 @@
 namespace DaldeVia.Deployment.Sequencers.Standards
 {
+	using System;
 	using DaldeVia.Deployment.Installers;
 	using DaldeVia.Deployment.Listers;
 	using DaldeVia.IO.Utils.VFS;

@@ -321,6 +321,11 @@ namespace DaldeVia.Deployment.Wizards.Pages
             return base.StartPage();
         }
 
+        /// <summary>
+        /// <see cref="BaseWizardPage.Finished"/>, posé par les pages de progression qui finissent d'elles-mêmes.
+        /// </summary>
+        protected virtual bool ProtectedFinished { get { return Finished; } set { Finished = value; } }
+
         public virtual void EndPageWith(WizardPageResult result)
         {
             // PageResult is set before Finished, so anything reacting to Finished already sees the

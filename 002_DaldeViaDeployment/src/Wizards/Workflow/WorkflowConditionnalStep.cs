@@ -1,3 +1,4 @@
+using System;
 using System.Drawing.Design;
 
 namespace DaldeVia.Deployment.Wizards.Workflow

@@ -1,7 +1,6 @@
 namespace DaldeVia.Deployment.Installers.Handlers.PatchHandlers
 {
 	using DaldeVia.Extentions;
-	using DaldeVia.Deployment.Installers.DatabaseRuntime;
 	using DaldeVia.Deployment;
 	using DaldeVia.Deployment.Installers;
 	using DaldeVia.Data.Models;

@@ -3,7 +3,6 @@ using DaldeVia.Data.Models;
 using DaldeVia.Data;
 using DaldeVia.Deployment;
 using DaldeVia.Deployment.Listers;
-using DaldeVia.Deployment.Installers.DatabaseRuntime;
 using DaldeVia.IO.Utils;
 using DaldeVia.IO.Utils.VFS;
 using DaldeVia.Deployment.Package;

@@ -5,7 +5,6 @@ namespace DaldeVia.Deployment.Installers.Handlers.PatchHandlers
 	using DaldeVia.Data;
 	
 	using DaldeVia.IO.Utils.VFS;
-	using DaldeVia.IO.Streams;
 	
 	using DaldeVia.Deployment.Package;
 	using DaldeVia.Deployment.Package.Patch;
