@@ -236,8 +236,8 @@ namespace DaldeVia.Deployment.Bootstrappers {
             IDatabase database = null;
             database = DatabasesManager.Manager.GetDatabase(LocalProductIndexEntry.FindProductIndex(this.Package.ProductGuid), false, true);
             DoubleVersion installedVersion = DatabaseUtils.SafeGetValue<DoubleVersion>(database.RootKey.Child("Package/Properties")["Version"], new DoubleVersion(0, 0, 0, 0));
-            // Exact double equality: 1.2 installed against 1.2 packaged is the same version, while
-            // 1.2 against 1.3 gives Installed_InferiorVersion.
+            // Version equality: 1.2.0.0 installed against 1.2.0.0 packaged is the same version, while
+            // 1.2.0.0 against 1.3.0.0 gives Installed_InferiorVersion.
             if (installedVersion.Equals(this.Package.ProductVersion)) {
                 this.AlreadyInstalledOpt = StandardBootstrapper.AlreadyInstalledOptions.Installed_SameVersion;
             }
