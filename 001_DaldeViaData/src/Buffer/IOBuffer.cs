@@ -27,8 +27,8 @@ namespace DaldeVia.Data.Buffer
 		static readonly IOBuffer.BufPtr NullPtr = new BufPtr(0,0) ;
 		static List<IOBuffer> runningBuffers = new List<IOBuffer>();
 		/// <summary>
-		/// Shared staging buffer for CopyPart: data moves source to target through it, up to its
-		/// length per pass.
+		/// Staging size for CopyPart: data moves source to target through a buffer of this length,
+		/// up to that length per pass.
 		/// </summary>
 		static readonly MemBuffer private_buffer = new MemBuffer(32768);
 		/// <summary>
@@ -97,7 +97,8 @@ namespace DaldeVia.Data.Buffer
 			// layer.
 			buffer = new BufferedStream(buffer, 8192);
 			buf = buffer;
-			runningBuffers.Add(this);
+			lock (runningBuffers)
+				runningBuffers.Add(this);
 		}
 		/// <summary>
 		/// Leaves the process-wide list and takes this buffer's appended bytes out of the global
@@ -135,6 +136,9 @@ namespace DaldeVia.Data.Buffer
 			closer = Environment.StackTrace.ToString();
 			if (this == DefaultBuffer)
 				return;
+			lock (runningBuffers)
+				runningBuffers.Remove(this);
+			finalizeSizeCounter();
 			if (freeBlocks != null)
 				freeBlocks.Clear();
 			if (sections != null)
@@ -409,12 +413,13 @@ namespace DaldeVia.Data.Buffer
 				long r_size = source.Section_Length;
 				long i = r_size;
 				int l_translated=0;
+				byte[] staging = new byte[private_buffer.Length];
 				// Copies in rounds of at most the staging buffer's length, each at the same offset
 				// in source and target.
 				while (i > 0)
 				{
-					l_translated = Read(source, (int)(r_size - i), private_buffer.MemoryBuffer, 0, private_buffer.Length);
-					Write(part, (int)(r_size - i), private_buffer.MemoryBuffer, 0, l_translated);
+					l_translated = Read(source, (int)(r_size - i), staging, 0, staging.Length);
+					Write(part, (int)(r_size - i), staging, 0, l_translated);
 					i -= l_translated;
 				}
 				return part;
