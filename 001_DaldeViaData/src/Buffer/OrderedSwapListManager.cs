@@ -78,8 +78,8 @@ namespace DaldeVia.Data.Buffer  {
 
         public virtual void AddItem(T item) {
             // When set, new items go straight to the getter list and skip sorting.
-            if (RedirectAdd) ItemGetterList.Add(item);
-            else ItemAdderList.Add(item);
+            if (RedirectAdd) { lock (ItemGetterList) ItemGetterList.Add(item); }
+            else { lock (ItemAdderList) ItemAdderList.Add(item); }
         }
 
         public virtual T GetItem() {
@@ -129,7 +129,7 @@ namespace DaldeVia.Data.Buffer  {
 			int count, i;
 			lock(SwapLock) {
 				// Waits for a background sort to finish before marking its own.
-				while (swapping) { System.Threading.Thread.Sleep(1); }
+				while (swapping) { System.Threading.Monitor.Wait(SwapLock, 1); }
 				swapping = true;
 				lock (itemAdderList)
 				lock (itemGetterList) {
@@ -137,6 +137,7 @@ namespace DaldeVia.Data.Buffer  {
 					// Copies every getter item back into the adder list so SwapSync sorts them
 					// together with the pending ones.
 					for (i = 0; i < count; i++) itemAdderList.Add(itemGetterList[i]);
+					itemGetterList.Clear();
 					SwapSync();
 				}
 			}
