@@ -71,8 +71,8 @@ namespace DaldeVia.Data.Collections {
 			
 			// Move node to be left's right
 			left.right = node;
-			if (left.right != null) left.right.parent = left;
 			left.parent = node.parent;
+			if (left.right != null) left.right.parent = left;
 			
 			// Update heights
 			AdjustHeight(node);
@@ -204,6 +204,8 @@ namespace DaldeVia.Data.Collections {
 		/// </summary>
 		void Rebalance(ref TreeNode<T> n) {
 			// Walk up the tree, rebalancing as necessary
+			AdjustHeight(n);
+			var top = n;
 			var h = Balance(n);
 			
 			// Left is more tall than right
@@ -226,8 +228,12 @@ namespace DaldeVia.Data.Collections {
 			}
 			
 			// Continue up the tree
-			if (n.parent != null)
-				Rebalance(ref n.parent);
+			if (n.parent != null) {
+				if (n.parent.left == top) n.parent.left = n;
+				else if (n.parent.right == top) n.parent.right = n;
+				var p = n.parent;
+				Rebalance(ref p);
+			}
 				
 			// If this is the top, set root
 			else root = n;
