@@ -83,8 +83,8 @@ namespace DaldeVia.Data.Collections
             }
         }
         /// <summary>
-        /// Returns -2 when the entry is not cached but the cache is shorter than Count, meaning the
-        /// uncached tail still has to be searched.
+        /// Returns -2 when the entry is not cached but the cache is shorter than Count or has unread
+        /// slots, meaning the uncached slots still have to be searched.
         /// </summary>
         protected int cache_index_of(IDataEntry entry)
         {
@@ -93,7 +93,7 @@ namespace DaldeVia.Data.Collections
                 int res = cache.IndexOf(entry);
                 if (res < 0)
                 {
-                    if (cache.Count < Count)
+                    if (cache.Count < Count || cache.Contains(null))
                     {
                         return -2;
                     }
@@ -245,7 +245,7 @@ namespace DaldeVia.Data.Collections
             lock (sync)
             {
 
-                int count = cache.Count;
+                int count = 0;
                 int max = Count;
                 while (count < max)
                 {
@@ -360,9 +360,10 @@ namespace DaldeVia.Data.Collections
                 // deleted; if dest is not after source, the source slot has moved by one.
                 string temp = Key.SequentialChild(source).PrimaryField.Value;
                 Key.InsertNewSequentialChild(dest).PrimaryField.Value = temp;
-                ((IDatabaseDeletable)Key.SequentialChild(source)).Delete();
+                int from = dest <= source ? source + 1 : source;
+                ((IDatabaseDeletable)Key.SequentialChild(from)).Delete();
                 cache_item_delete(source);
-                cache_insert_item(dest, lthis(source));
+                cache_insert_item(dest, lthis(dest <= source ? dest : source));
             }
         }
 
