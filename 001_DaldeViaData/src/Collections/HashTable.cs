@@ -100,7 +100,7 @@ namespace DaldeVia.Data.Collections{
 		/// <returns>0 : Equal. 1 : Plus grand que. -1 : Plus petit que.</returns>
 		public virtual int CompareTo(NotCaseSensitiveString value) {
 			if (value == null) return 1;
-			else if (template.Equals(value.template)) return 0;
+			else if (template.Equals(value.template, System.StringComparison.OrdinalIgnoreCase)) return 0;
 			return template.CompareTo(value.template);
 		}
 
@@ -113,8 +113,9 @@ namespace DaldeVia.Data.Collections{
 			if (value == null) return 1;
 
 			// A cast from object is a runtime reference cast, not the user-defined conversion.
-			// Only a string argument works, and any other type, including NotCaseSensitiveString,
+			// Only a string or NotCaseSensitiveString argument works, and any other type
 			// throws InvalidCastException.
+			if (value is NotCaseSensitiveString) return CompareTo((NotCaseSensitiveString)value);
 			return CompareTo((string)value);
 		}
 
