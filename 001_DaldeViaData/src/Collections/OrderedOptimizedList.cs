@@ -261,9 +261,9 @@ namespace DaldeVia.Data.Collections
 		/// <returns></returns>
 		protected virtual int ComparePToOther(T p, T other)
 		{
-			// IndexOf and LocateBestIndex switch only on -1, 0 and 1, so the comparison is
-			// expected to return exactly those values.
-			return Comparer(p, other);
+			// IndexOf and LocateBestIndex switch only on -1, 0 and 1, so the comparison result is
+			// reduced to its sign.
+			return Math.Sign(Comparer(p, other));
 		}
 
 		/// <summary>
