@@ -105,15 +105,15 @@ namespace DaldeVia.Data.DataSources.DreamSource
 			isFree = !isFree;
 			int BytePosition;
 			byte MiniMap;
-			ExtractMiniMap(mapPosition, relativeIndex, out BytePosition, out MiniMap);
-
-			// Only the one bit is changed. The other seven blocks in the byte keep their state
-			// when the byte is written back.
-			MiniMap = BitHelper.SetBit(MiniMap, (byte)(relativeIndex - BytePosition * 8 + 1), isFree);
-
-			/* Sauvegarde la minimap */
 			lock (Target)
 			{
+				ExtractMiniMap(mapPosition, relativeIndex, out BytePosition, out MiniMap);
+
+				// Only the one bit is changed. The other seven blocks in the byte keep their state
+				// when the byte is written back.
+				MiniMap = BitHelper.SetBit(MiniMap, (byte)(relativeIndex - BytePosition * 8 + 1), isFree);
+
+				/* Sauvegarde la minimap */
 				Target.Position = mapPosition + BytePosition;
 				Target.WriteByte(MiniMap);
 			}
