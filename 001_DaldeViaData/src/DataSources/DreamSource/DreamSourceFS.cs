@@ -288,7 +288,7 @@ namespace DaldeVia.Data.DataSources.DreamSource{
 		/// <param name="primaryFragment">Le premier block dans le groupe.</param>
 		/// <returns>La position du group dans le Stream.</returns>
 		protected virtual long CreateNewGroup(StdBlockSize primaryFragmentBlockSize,out uint primaryFragment){
-			lock(Target){
+			lock(this) lock(Target){
 				// The current last fragment is fixed first (padded to at least 64 blocks), so its
 				// extent is known before the new group is placed after it.
 				FinalizeLastFragment();
@@ -540,7 +540,7 @@ namespace DaldeVia.Data.DataSources.DreamSource{
 		/// <param name="blockSize">la taille standart des blocs dans ce fragment.</param>
 		/// <returns>Le nouvel Id du fragment.</returns>
 		protected virtual uint CreateNewFragment(StdBlockSize blockSize){
-			lock(Target){
+			lock(this) lock(Target){
 				// Only the last fragment is open-ended, so it is fixed before a new one is written
 				// right after its end.
 				FinalizeLastFragment();//On finalise le fragment.
@@ -693,7 +693,7 @@ namespace DaldeVia.Data.DataSources.DreamSource{
 				}
 				fragId++;
 			}//Le fragment suivant.
-			lock(Target){
+			lock(this) lock(Target){
 				// No existing fragment qualified. A fragment of the preferred size is appended,
 				// which also fixes the previous last fragment.
 				fragId = CreateNewFragment(preferedBlocSize);
