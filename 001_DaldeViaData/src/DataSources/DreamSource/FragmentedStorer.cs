@@ -208,7 +208,8 @@ namespace DaldeVia.Data.DataSources.DreamSource
                 {
                     this.NewBlockDirect();
                 }
-                this.Allocate(newLength);
+                if (newLength > 0)
+                    this.Allocate(newLength - 1);
             }
         }
 
@@ -489,7 +490,7 @@ namespace DaldeVia.Data.DataSources.DreamSource
                 if (nextBloc == 0)
                     return false;
             }
-            this.Target.Position += 4;
+            this.LocateTarget(nextBloc, 4);
             return true;
         }
 
@@ -515,8 +516,9 @@ namespace DaldeVia.Data.DataSources.DreamSource
             uint nextBloc = 0;
             uint blocBitamps = 0;
 
-            while ((blocBitamps) + this.BitmapBlocsAddressesCount < blocId) {
+            while ((blocBitamps) + this.BitmapBlocsAddressesCount <= blocId) {
                 uint allocated;
+                uint previous = nextBloc;
                 lock (this.Buffers)
                 {
                     if (this.ReadBlock(nextBloc, this.Buffers[0], 0, this.BlockSize, 0) != this.BlockSize)
@@ -526,7 +528,7 @@ namespace DaldeVia.Data.DataSources.DreamSource
 
                     if (nextBloc == 0)
                     {
-                        allocated = this.AllocateBitmapBloc(nextBloc);
+                        allocated = this.AllocateBitmapBloc(previous);
                         nextBloc = allocated;
                     }
 
@@ -552,6 +554,8 @@ namespace DaldeVia.Data.DataSources.DreamSource
             var bblocBytes = BitConverter.GetBytes(bloc);
             this.WriteBlock(previousBitmap, bblocBytes, 0, bblocBytes.Length, 0);
             this.ClearBlock(bloc);
+            if (bloc != 0)
+                this.setFreeBlock(bloc, false);
             return bloc;
         }
 
