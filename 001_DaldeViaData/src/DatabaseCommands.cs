@@ -76,8 +76,8 @@ namespace DaldeVia.Data
         #region Select
         public static IDataEntry[] SelectDataEntries(IDataEntry[] Source, IEvaluator[] Conditions, ISorter<IDataEntry> SortType)
         {
-            // With no conditions or no entries the same array instance is returned, not a copy.
-            if (Conditions.Length < 1)                              return Source;
+            // With no conditions and no sorter, or no entries, the same array instance is returned, not a copy.
+            if (Conditions.Length < 1 && SortType == null)          return Source;
             if (Source.Length < 1)                                  return Source;
 
             List<IDataEntry> buffer = new List<IDataEntry>();
@@ -85,7 +85,7 @@ namespace DaldeVia.Data
             // The first condition fills the buffer; the loop below only narrows it, so all
             // conditions are combined with AND.
             foreach (IDataEntry item in Source)
-                if (Conditions[0].checkEntry(item))
+                if (Conditions.Length < 1 || Conditions[0].checkEntry(item))
                     buffer.Add(item);
 
             // Stops early once the buffer is empty, so later conditions are never evaluated.
