@@ -373,6 +373,7 @@ namespace DaldeVia.Data.FrontEnds.Xml
                     case "BLOBS":
                         // A second "blobs" element throws in RedefinitionCheckAdd.
                         blob_defined = ImportBlobs(blobs, node, defined_nodes, defined_blobs, blob_defined);
+                        if (defined_blobs.ContainsKey((NotCaseSensitiveString)"db.blob")) BlobRead(node, database.DatabaseBlob, "db.blob");
                         break;
                     case "KEY":
                         key_defined = ImportKeys(database, node, defined_nodes, blob_defined, key_defined);
