@@ -121,12 +121,16 @@ namespace DaldeVia.Data
 						else r = (entry.FieldExists(_stringParam) ? 0 : 1);
 						break;
 					case ParamToCheck.EntryValueField_Value:
-						// Always true for StringEvaluator, which passes a null limit. Only an
-						// empty value then compares equal; any other value gives 1 after negation.
+						// Always true for StringEvaluator, which passes a null limit. The value is
+						// then compared with the string parameter; with an empty parameter only an
+						// empty value compares equal and any other value gives 1 after negation.
 						// Never true for a value-type T.
 						if (limit == null)
 						{
-							r = entry.ValueField.Value == "" ? 0 : -1;
+							if (_stringParam == null || _stringParam == "")
+								r = entry.ValueField.Value == "" ? 0 : -1;
+							else
+								r = _stringParam.CompareTo(entry.ValueField.Value);
 						}
 						else
 							r = ((IComparable)limit).CompareTo(entry.ValueField.getValue<T>());
