@@ -19,7 +19,7 @@ namespace DaldeVia.Data.IO.Buffer
         /// </summary>
         ~ChainedBlockManager()
         {
-            if (Sections != null) UnAllocateAll();
+            if (SectionsCount > 0) UnAllocateAll();
         }
 
         public virtual IOBuffer Buffer
