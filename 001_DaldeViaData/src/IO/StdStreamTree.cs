@@ -67,7 +67,7 @@ namespace DaldeVia.Data.IO {
         /// The finalizer also calls Close, which closes the whole subtree and the streams it holds.
         /// </summary>
         ~StdStreamTree() {
-            Close();
+            if (!Deleted) Close();
         }
 
         private Dictionary<int, IStreamTree> additionnals = null;
@@ -374,6 +374,11 @@ namespace DaldeVia.Data.IO {
                     existing = this[Child];
                 else
                 {
+                    if (!canClose)
+                    {
+                        psource = new UncloseableStream(psource);
+                        pmeta = new UncloseableStream(pmeta);
+                    }
                     StdStreamTree result = new StdStreamTree(this, ioBuffer, psource, pmeta);
                     pChilds[Child] = result;
                     result.internalName = Child;
@@ -394,6 +399,7 @@ namespace DaldeVia.Data.IO {
                     p_existing.meta.Close();
                     p_existing.ptr = StreamHolder.GetHolder(psource, ioBuffer);
                     p_existing.meta = StreamHolder.GetHolder(pmeta, ioBuffer);
+                    p_existing.accessible_meta = new UncloseableStream(p_existing.meta);
                 }
                 else
                 {
