@@ -682,9 +682,9 @@ namespace DaldeVia.Data.Implementations
             {
                 WriteAccessChecker(key);
 
-                // CanDelete checks the null key, not the key that was passed in. The key passed in
-                // was already checked by WriteAccessChecker above.
-                if (!CanDelete) ExceptionsHelper.ThrowCannotDeleteError();
+                // CanDeleteKey checks the key that was passed in, which WriteAccessChecker has
+                // already accepted above.
+                if (!CanDeleteKey(key)) ExceptionsHelper.ThrowCannotDeleteError();
 
                 // The before-event fires while data_key and parent are still set, so handlers can
                 // still read the field.
@@ -748,8 +748,17 @@ namespace DaldeVia.Data.Implementations
             lock (this)
             {
                 _iValueStream = ApplyPassword(iValueStream, password);
+                data_key.AdditionnalRaw[VALUE] = _iValueStream;
+                _publicValueStream = null;
                 _iReservedStream = ApplyPassword(iReservedStream, password);
+                data_key.AdditionnalRaw[RESERVED] = _iReservedStream;
+                _publicReservedStream = null;
                 _iBlobStream = ApplyPassword(iBlobStream, password);
+                data_key.AdditionnalRaw[BLOB] = _iBlobStream;
+                _publicBlobStream = null;
+                _readOnlyData = null;
+                _readOnlyReserved = null;
+                _readOnlyBlob = null;
             }
         }
         /// <summary>
@@ -762,9 +771,8 @@ namespace DaldeVia.Data.Implementations
             EncryptedStream result = iStream as EncryptedStream;
             if (result == null)
             {
-                // The new stream replaces only the cached field. The tree slot still points at the
-                // source stream that is now closed, and the public wrapper does too if it was
-                // already built.
+                // The caller stores the new stream in the tree slot and drops the public wrapper
+                // and read-only views so that they are rebuilt over the new stream.
                 result = new EncryptedStream(new DataPtr(IOBuffer.DefaultBuffer));
                 long pos = iStream.Position;
                 MemBuffer.SysCopyStream(iStream, result, iStream.Length);
