@@ -365,7 +365,7 @@ namespace DaldeVia.Data.Implementations
 			// specific exception rather than the generic delete error.
 			WriteAccessChecker(key);
 
-			if (!CanDelete)
+			if (!CanDeleteKey(key))
 				ExceptionsHelper.ThrowCannotDeleteError();
 
 			// Before-delete handlers still see the child attached, with its fields and parent
