@@ -262,6 +262,7 @@ namespace DaldeVia.Data.Implementations.Luna
             {
                 lock (this_lock)
                 {
+                    if (IsAccessingHardLink) return HardLinkTargetEntry.SequentialChildsCount;
                     return Node.SequentialNodes_Count;
                 }
             }
@@ -290,7 +291,7 @@ namespace DaldeVia.Data.Implementations.Luna
         }
         public virtual IDataEntry Child(string ChildName, bool canCreate)
         {
-            if (IsAccessingHardLink) return HardLinkTargetEntry.Child(ChildName);
+            if (IsAccessingHardLink) return HardLinkTargetEntry.Child(ChildName, canCreate);
             IDataEntry o = null;
             if (!TryGetChild(ChildName, canCreate, out o))
                 throw new KeyNotFoundException(ChildName);
@@ -978,7 +979,7 @@ namespace DaldeVia.Data.Implementations.Luna
 				if (value.IndexOfAny(DSPathParser.DatabaseNameInvalidCharChar) > -1)
 					throw new InvalidPathSyntaxException(string.Format("Name ne peut pas contenir : " + DSPathParser.InvalidPathCharsString));
 
-			    string old_name = Node.Name;
+			    string old_name = FullName;
 			    Node.Name = value;
 				RaiseOnNameChanged(old_name);
 			}
@@ -1014,6 +1015,7 @@ namespace DaldeVia.Data.Implementations.Luna
                 RaiseOnBeforeDelete();
                 RaiseReferenceEvent(RefererEventCode.Delete, null);
                 RaiseRefererEvent(ReferenceEventCode.Delete,new object[]{FullName});
+                RuntimeDisableHardLinkRedirect = true;
                 ClearAll();
                 UnloadDataKey(false, true);
                 Node.Delete();
@@ -1290,6 +1292,7 @@ namespace DaldeVia.Data.Implementations.Luna
                     }
                     if (i_tmp == this)
                         throw new InvalidOperationException("Un lien vers lui même n'est pas valide");
+                    if (IsHardLink) DeleteHardLink(key);
                     i_tmp.AddReferrer(FullName);
                 }
                 metaInfos.HardLinkTarget = newVal;
