@@ -334,6 +334,7 @@ namespace DaldeVia.Data.Implementations.Luna
 		{
 			lock (this_lock)
 			{
+				if (Deleted) return;
 				lock (this.LunaDatabase.ThisLock)
 				{
 					// ThrowCannotDeleteError is expected to throw. The second throw only runs if
