@@ -461,9 +461,9 @@ namespace DaldeVia.Data.Implementations.Luna
                 for (int segIndex = 0; segIndex < segs.Length; segIndex++)
                 {
                     ILunaNode node = this.ExternalSegmentsKey.Child(segs[segIndex].ToString(), false);
+                    IDatabaseSegment seg = this.GetSegment(segs[segIndex], true, false);
                     node.SetLength(0);
                     node.Child("Meta", true).SetLength(0);
-                    IDatabaseSegment seg = this.GetSegment(segs[segIndex], true, false);
                     node.DatabaseWriteString(DataStringEncoding.Unicode, seg.Description);
                     node.Child("Meta", true).DatabaseWriteString(DataStringEncoding.Unicode, seg.OriginalPath);
                     seg.Commit();
@@ -560,7 +560,10 @@ namespace DaldeVia.Data.Implementations.Luna
                     }
 
                     if (!_ok)
+                    {
+                        if (allowFail) return null;
                         throw new CannotLoadSegmentException(String.Format("{0}\n{1}\n{2}", description, guid, path));
+                    }
                 }
 
                 Boolean createUnloacedDBSegment = !LoadedPart.Loaded;
