@@ -33,7 +33,8 @@ namespace DaldeVia.Data.Implementations.Luna
 			// A read-only open cannot create a file.
 			if (mode == DatabaseOpenFileMode.ReadOnly && canCreate) throw new ArgumentException("mode == DatabaseOpenFileMode.ReadOnly && canCreate");
 			if (fileName == null || fileName == "") throw new ArgumentNullException("fileName");
-			// A missing file always leads to a new database. The mode is not used in that case.
+			// A missing file leads to a new database only when canCreate is set; otherwise opening fails.
+			if (!canCreate && !File.Exists(fileName)) throw new FileNotFoundException("File not found.", fileName);
 			if (!File.Exists(fileName)) return (LunaDatabase)LunaDatabaseFactory.Factory.Create(fileName);
 			else
 			{
