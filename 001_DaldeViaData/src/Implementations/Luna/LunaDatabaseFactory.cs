@@ -173,7 +173,8 @@ namespace DaldeVia.Data.Implementations.Luna
         {
 
             // ReadComplete and ReadWriteLock work on a temporary copy of Source; ReadOnly with
-            // DBReadOnly reads Source directly and closes it when the file system closes.
+            // DBReadOnly reads Source directly and closes it when the file system closes if
+            // closeSourceOnFinish is set.
             switch (openMode)
             {
                 case DatabaseOpenFileMode.ReadComplete:
@@ -228,10 +229,11 @@ namespace DaldeVia.Data.Implementations.Luna
                         System.Diagnostics.Trace.WriteLine("NotSupportedVersionException dans LoadStream - FallBack vers Luna");
                         res = new LunaFS((Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream), true);
                     }
-                    ((ILunaFS)res).CloseStreamOnClose = true;
+                    ((ILunaFS)res).CloseStreamOnClose = closeSourceOnFinish;
                     return new LunaDatabase(res, true, CacheDirectory);
                 case DatabaseOpenFileMode.ReadWriteLock:
                     res = null;
+                    (Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream).Position = 0;
                     TemporaryStream stream2 = TemporaryStreamWrap(Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream);
                     try
                     {
