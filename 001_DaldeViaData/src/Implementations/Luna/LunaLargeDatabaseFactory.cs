@@ -199,7 +199,7 @@ namespace DaldeVia.Data.Implementations.Luna
                     try
                     {
                         // Only here is the caller's stream opened in place without copying, so its
-                        // position and lifetime belong to the returned database.
+                        // position belongs to the returned database.
                         tmpFS = new StorageMoonFS(Source, true, false);
                     }
                     catch (InvalidSignatureException)
@@ -213,9 +213,9 @@ namespace DaldeVia.Data.Implementations.Luna
                         tmpFS = new LunaFS(Source, true);
                     }
 
-					// The source stream is closed along with the database whichever format was
-					// chosen.
-					tmpFS.CloseStreamOnClose = true;
+					// The source stream is closed along with the database when the caller asks,
+					// whichever format was chosen.
+					tmpFS.CloseStreamOnClose = closeSourceOnFinish;
 
 					return new LunaDatabase(tmpFS, true);
 
