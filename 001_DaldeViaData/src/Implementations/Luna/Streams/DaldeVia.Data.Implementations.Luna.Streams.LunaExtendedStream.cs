@@ -273,8 +273,8 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                                 default:
                                     throw new NotSupportedException(c.ToString());
                             }
-                            // The compression layer is kept so it can be closed after the crypto
-                            // layer.
+                            // The compression layer is kept so it can be closed when there is no
+                            // crypto layer; closing the crypto layer closes it too.
                             p2 = p;
                         }
                         if (flagE)
@@ -291,7 +291,7 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                             p3.FlushFinalBlock();
                             p3.Close();
                         }
-                        if (p2 != null)
+                        if (p2 != null && p3 == null)
                         {
                             p2.Flush();
                             p2.Close();
@@ -740,8 +740,10 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
             if (!DisableDirectClose)
             {
                 // This is set before taking the lock, so a RefCount change during closing does not
-                // start another auto close.
+                // start another auto close. The database lock is taken before this instance's, the
+                // order of the auto close and of the stream manager.
                 finalizerCalled = true;
+                lock (this.LunaDatabase != null ? this.LunaDatabase.ThisLock : this)
                 lock (this)
                     if (!this.Closed)
                     {
