@@ -275,7 +275,15 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
 				case WorkItemAction.Nothing:
 					break;
 				case WorkItemAction.OpenPublicStream:
-					Thread_OpenPublicStream(current);
+					try
+					{
+						Thread_OpenPublicStream(current);
+					}
+					catch (Exception ex)
+					{
+						current.ResultError = ex;
+						WorkPushResult(current);
+					}
 					break;
 				case WorkItemAction.ClosePublicStream:
 					Thread_ClosePublicStream(current);
@@ -508,6 +516,8 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
 			// The actual open runs on the worker thread; this call blocks until it finishes.
 			PushWork(work);
 			work = WorkGetResult(work.ResultKey);
+			if (work.ResultError != null)
+				throw new InvalidOperationException(work.ResultError.Message, work.ResultError);
 			refCountedStream = work.ResultWrappedStream;
 			return work.ResultExtendedStream;
 		}
@@ -520,7 +530,7 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
 		public virtual void ClosePublicStream(ILunaExtendedStream publicStream, bool unloadForDelete)
 		{
 			WorkItem work = new WorkItem();
-			work.Action = WorkItemAction.DecreaseRefCount;
+			work.Action = WorkItemAction.ClosePublicStream;
 			work.ResultExtendedStream = publicStream;
 			work.UnloadForDelete = unloadForDelete;
 			PushWork(work);
@@ -719,6 +729,11 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
 					resultWrappedStream = value;
 				}
 			}
+
+			/// <summary>
+			/// Exception raised while performing this work item, if any
+			/// </summary>
+			internal Exception ResultError;
 
 			private bool unloadForDelete;
 
