@@ -30,8 +30,8 @@ namespace DaldeVia.Data.Models
             {
                 if (value == null)
                 {
-                    // Null is also rejected for Nullable<T>, since it reports IsValueType.
-                    if (this.ValueType.IsValueType)
+                    // Null is accepted for Nullable<T>, even though it reports IsValueType.
+                    if (this.ValueType.IsValueType && Nullable.GetUnderlyingType(this.ValueType) == null)
                     {
                         throw new ArgumentException(string.Format("Impossible de convertir null vers le type {0}", this.ValueType.AssemblyQualifiedName));
                     }
