@@ -180,6 +180,7 @@ namespace DaldeVia.Data.Models.Languages
         {
             
             base_id=ConfigureBaseId(base_id);
+            base_id += form.Name;
             
             form.Text = CurrentSection[base_id].Value;
             foreach(Control C in form.Controls)
@@ -194,7 +195,7 @@ namespace DaldeVia.Data.Models.Languages
         /// </summary>
         private void LoadControlResources(Control child, String base_id)
         {
-            base_id = ConfigureBaseId(base_id);
+            if (base_id == null) base_id = "";
            
             LanguageItem I;
             if (CurrentSection.TryGetChild(base_id, out I))
