@@ -139,6 +139,7 @@ namespace DaldeVia.Data.Models
 						// share an entry.
 						RunningDatabases[fi.FullName] = RDB = new RunningDatabase(Factory.Create(FileName));
 						RDB.OnClosed += new EventHandler(database_OnClosed);
+						RDB.managerSync = sync;
 						RDB.IncRefCount();
 						OnCreateDatabase(RDB, FileName);
 						return RDB;
@@ -169,6 +170,9 @@ namespace DaldeVia.Data.Models
 								// holders reach the writable instance.
 								rdb.InternalRtlUpdate(par);
 								par.OnClosed += new EventHandler(database_OnClosed);
+								par.managerSync = sync;
+								par.IncRefCount();
+								// The old wrapper holds one more reference, released when its own count reaches zero.
 								par.IncRefCount();
 								OnReOpenDatabase(par, rdb, FileName);
 								return par;
@@ -198,6 +202,7 @@ namespace DaldeVia.Data.Models
 						RunningDatabases[fi.FullName] = RDB = new RunningDatabase(Factory.LoadFile(FileName, DatabaseOpenFileMode.ReadWriteLock));
 
 					RDB.OnClosed += new EventHandler(database_OnClosed);
+					RDB.managerSync = sync;
 
 					RDB.IncRefCount();
 					OnLoadDatabase(RDB, FileName);
@@ -246,13 +251,16 @@ namespace DaldeVia.Data.Models
 		/// </summary>
 		void database_OnClosed(object sender, EventArgs e)
 		{
-			foreach (string key in RunningDatabases.Keys)
+			lock (sync)
 			{
-				if (RunningDatabases[key] == sender)
+				foreach (string key in RunningDatabases.Keys)
 				{
-					OnCloseDatabase((IDatabase)sender, key);
-					RunningDatabases.Remove(key);
-					break;
+					if (RunningDatabases[key] == sender)
+					{
+						OnCloseDatabase((IDatabase)sender, key);
+						RunningDatabases.Remove(key);
+						break;
+					}
 				}
 			}
 		}
@@ -269,10 +277,11 @@ namespace DaldeVia.Data.Models
 
 		public virtual void ClearRunning()
 		{
-			foreach (IDatabase item in RunningDatabases.Values)
+			foreach (RunningDatabase item in new List<RunningDatabase>(RunningDatabases.Values))
 			{
 				if (!item.Closed)
-					item.Close();
+					while (item.RefCount > 0)
+						item.Close();
 			}
 		}
 
@@ -352,6 +361,8 @@ namespace DaldeVia.Data.Models
 
 			private int refCount = 0;
 
+			internal object managerSync;
+
 			public virtual int RefCount
 			{
 				get
@@ -380,16 +391,19 @@ namespace DaldeVia.Data.Models
 			/// </summary>
 			protected virtual void DecRefCount()
 			{
-				refCount--;
-
-				if (refCount < 1 && Target != null)
+				lock (managerSync ?? this)
 				{
-					try
+					refCount--;
+
+					if (refCount < 1 && Target != null)
 					{
-						base.Close();
-						Target = null;
+						try
+						{
+							base.Close();
+							Target = null;
+						}
+						catch { }
 					}
-					catch { }
 				}
 			}
 
