@@ -166,6 +166,7 @@ namespace DaldeVia.Data.Models
             List<object> args = new List<object>();
             args.AddRange(Arguments.ToArray());
             args.AddRange(additionnal_args);
+            if (mi.IsConstructor && !mi.IsStatic) return ((ConstructorInfo)mi).Invoke(args.ToArray());
             if (mi.IsStatic || mi.IsConstructor) return mi.Invoke(null, args.ToArray());
             else
             {
