@@ -334,6 +334,7 @@ namespace DaldeVia.Data
         : DatabaseValueTypeManager
     {
         private DatabaseValueTypeManager _data;
+        private bool _constructed;
 
         /// <summary>
         /// All lookups and listings are forwarded to the wrapped manager. The wrapper's own tables
@@ -344,6 +345,7 @@ namespace DaldeVia.Data
             : base(parent)
         {
             _data = data;
+            _constructed = true;
         }
 
         private void readOnlyExcept()
@@ -357,7 +359,8 @@ namespace DaldeVia.Data
         /// </summary>
         public override void RegisterDatabaseType<T>(DatabaseValueType<T> Formatter)
         {
-            readOnlyExcept();
+            if (_constructed)
+                readOnlyExcept();
         }
 
         public override void UnRegisterDatabaseType<T>()
