@@ -177,7 +177,7 @@ namespace DaldeVia.Data.Segments
             if (!Overwrite && RootKey.ChildExists(KeyName)) throw new InvalidOperationException(string.Format("la clef {0} existe déjà", KeyName));
             IDataEntry target = RootKey.Child(KeyName);
             target.ClearAll();
-            DatabaseUtils.Merge(target, Key, true, true, true, true, true, false);
+            DatabaseUtils.Merge(Key, target, true, true, true, true, true, false);
             // Key is emptied only after the merge into the target, so its data is never lost.
             Key.ClearAll();
             Key.HardLinkTarget = @"?LINK?:|" + PartGuid.ToString() + @"|" + target.FullNameFrom(RootKey, false);
