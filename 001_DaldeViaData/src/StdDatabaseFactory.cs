@@ -45,7 +45,7 @@ namespace DaldeVia.Data
         {
             // In-memory store over IOBuffer.DefaultBuffer.
             BinaryDataSource S = new BinaryDataSource(new DataPtr(IOBuffer.DefaultBuffer),true);
-            return Load(S);
+            return Load(S, DBReadOnly);
         }
 
         /// <summary>
