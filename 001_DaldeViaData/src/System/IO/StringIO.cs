@@ -438,8 +438,8 @@ namespace System.IO
         {
             if (val == null)
                 val = "";
-            // This limit is checked on the character count. The read side checks the encoded byte
-            // count instead.
+            // This limit is checked on the character count first. The encoded byte count is checked
+            // below, as the read side does.
             if (val.Length > MAX_STRING_SIZE)
                 throw new ArithmeticException("val is too long");
 
@@ -450,6 +450,8 @@ namespace System.IO
             if (Output == null)
                 throw new ArgumentNullException("Output");
             byte[] _Bytes = encoding.GetBytes(val);
+            if (_Bytes.Length > MAX_STRING_SIZE)
+                throw new ArithmeticException("val is too long");
 
             // The byte count is written before the payload, so the reader can size its read before
             // it starts.
