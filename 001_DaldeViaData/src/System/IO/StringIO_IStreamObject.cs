@@ -506,6 +506,8 @@ namespace System.IO
             if (Output == null)
                 throw new ArgumentNullException("Output");
             byte[] _Bytes = encoding.GetBytes(val);
+            if (_Bytes.Length > MAX_STRING_SIZE)
+                throw new ArithmeticException("val is too long");
 
             // The prefix holds the encoded byte count, not the character count. For example, "é"
             // in UTF8 gets a prefix of 2.
