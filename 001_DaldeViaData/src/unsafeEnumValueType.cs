@@ -25,7 +25,7 @@ namespace DaldeVia.Data
             }
             // Every enum value is written as eight bytes, whatever its underlying type, so
             // FromStream can always read back the same width.
-            Target.WriteUInt64( Convert.ToUInt64(value));
+            Target.WriteUInt64(Enum.GetUnderlyingType(typeof(T)) == typeof(ulong) ? Convert.ToUInt64(value) : unchecked((ulong)Convert.ToInt64(value)));
         }
     }
 }
