@@ -65,12 +65,11 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
                     return false;
                 }
 
-                // An explicit action skips the installed-version check in GetStartMode and always
-                // reports true.
+                // An explicit action skips the installed-version check in GetStartMode and
+                // reports the result of the action.
                 if (ActionId.HasValue)
                 {
-                    starter.StartWizard(ActionId.Value);
-                    return true;
+                    return starter.StartWizard(ActionId.Value);
                 }
                 else
                 {
