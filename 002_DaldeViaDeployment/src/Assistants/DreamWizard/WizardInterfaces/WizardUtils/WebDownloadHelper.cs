@@ -185,7 +185,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.WizardUtil
 			Cancel = false;
 			// Resets all counters so the first speed sample of the new download does not count
 			// bytes from the previous one.
-			CurrentDownloadSpeed = CurrentDownloadSpeed = CurrentDownloadSize = TotalDownloadedSize = 0;
+			CurrentDownloadSpeed = LastSecond_DownloadProgress = CurrentDownloadSize = TotalDownloadedSize = 0;
 			FCurrentDownloadSpeed = 0;
 			IsInDownload = true;
 			
