@@ -21,7 +21,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 		
 		/// <summary>
 		/// Collects only components whose selection differs from their installed state, walking
-		/// down only into newly installed ones.
+		/// down into newly installed ones and into installed ones that stay selected.
 		/// </summary>
 		private void ParseComponents(PackageComponent component)
 		{
@@ -37,8 +37,12 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 				else if (!childComponent.Installed && childComponent.ComponentRuntimeSelected)
 				{
 					components_to_install.Add(childComponent);
-					// A component being removed, or one left as it is, is not walked into, so its
+					// A component being removed is not walked into, so its
 					// children are not examined.
+					ParseComponents(childComponent);
+				}
+				else if (childComponent.Installed && childComponent.ComponentRuntimeSelected)
+				{
 					ParseComponents(childComponent);
 				}
 			}
