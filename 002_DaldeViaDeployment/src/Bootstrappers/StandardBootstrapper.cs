@@ -383,7 +383,8 @@ namespace DaldeVia.Deployment.Bootstrappers {
         /// </summary>
         public override void Uninstall() {
             BackupEntry backup = null;
-            if (LocalProductIndexEntry.BackupExists(this.Package.ProductGuid)) {
+            bool installBackup = LocalProductIndexEntry.BackupExists(this.Package.ProductGuid);
+            if (installBackup) {
                 backup = BackupsManager.Entry(LocalProductIndexEntry.GetBackupForPackage(this.Package.ProductGuid), true, DatabasesManager.Manager);
             }
             else {
@@ -395,17 +396,22 @@ namespace DaldeVia.Deployment.Bootstrappers {
             this.InstallerForm.GuiPagesSequencer.Flows.Add(flow);
             this.InstallerProvider.InstallerEventsObjects.OnExtendedEvent(InstallerHandler_ExtendedEvent.AfterBuildUIFlow, this.InstallerForm, flow);
             this.InstallerForm.Show();
-            this.InstallerForm.DoWizard();
+            WizardPageResult wizardResult = this.InstallerForm.DoWizard();
             this.InstallerForm.Hide();
-            // The backup is deleted after a plain uninstall, whatever the wizard result, but kept
-            // after a configuration change because the product is still installed.
-            if (!this.wasConfigurationMode) {
+            // The backup is deleted after a plain uninstall, but the install-time one is kept after
+            // a cancelled wizard, and any one after a configuration change, because the product is
+            // still installed.
+            if (!this.wasConfigurationMode && (wizardResult != WizardPageResult.Cancel || !installBackup)) {
                 try {
                     backup.Delete();
                 }
                 catch (Exception ex) {
                     this.CannotDeleteBackupRecord(ex);
                 }
+            }
+            else {
+                backup.Commit();
+                backup.Close();
             }
         }
         
