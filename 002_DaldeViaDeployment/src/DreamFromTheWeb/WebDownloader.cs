@@ -41,6 +41,8 @@ namespace DaldeVia.Deployment.DreamFromTheWeb
         private string last_url = null;
         private Exception last_exception = null;
         private readonly object sync_root = new object();
+        private readonly object download_lock = new object();
+        private int download_generation = 0;
 
         public WebDownloader()
         {
@@ -244,6 +246,8 @@ namespace DaldeVia.Deployment.DreamFromTheWeb
         protected virtual bool GenericDownload(string url, string temporary_file_path)
         {
             bool success = false;
+            int generation;
+            lock (download_lock) { generation = ++download_generation; }
             //Accomplish the donwloading in the back ground and wait for it
             MethodInvoker del = delegate
             {
@@ -258,7 +262,10 @@ namespace DaldeVia.Deployment.DreamFromTheWeb
                 }
                 finally
                 {
-                    downloading = false;
+                    lock (download_lock)
+                    {
+                        if (generation == download_generation) downloading = false;
+                    }
                 }
             };
             LastException = null;
