@@ -60,7 +60,7 @@ namespace DaldeVia.Deployment.Driver.Processors {
 					if (onFail != null) {
 
 						fl.Refresh();
-						onFail(fl.Exists);
+						onFail(!fl.Exists);
 					}
 				}
 			}
