@@ -10,9 +10,15 @@ namespace DaldeVia.Deployment.Driver.Win32
         public const uint SHCNF_IDLIST = 0x0000;
 
         /* API functions */
-        [DllImport("Shell32.dll")]
-        public static extern void SHChangeNotify
-            (long wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
+        [DllImport("Shell32.dll", EntryPoint = "SHChangeNotify")]
+        private static extern void SHChangeNotifyNative
+            (int wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2);
+
+        public static void SHChangeNotify
+            (long wEventId, uint uFlags, IntPtr dwItem1, IntPtr dwItem2)
+        {
+            SHChangeNotifyNative(unchecked((int)wEventId), uFlags, dwItem1, dwItem2);
+        }
 
 
         /// <summary>
