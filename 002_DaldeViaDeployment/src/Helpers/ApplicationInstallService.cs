@@ -322,6 +322,16 @@ namespace DaldeVia.Deployment.Helpers
 				// comes from the install step so both run as one sequence.
 				if (!UninstallComponent(component, execute, false, false))
 					return false;
+
+				if (!execute)
+				{
+					// Nothing has run yet, so the component still reads as installed and the
+					// install steps are queued here directly.
+					WizardEngine.WorkerManagement.Generate_ComponentTreeInstall(component);
+					if (add_commit)
+						WorkerEngine.Generate_CommitPackage(WorkerEngine.Package.PackageLoadedFile);
+					return true;
+				}
 			}
 
 			return InstallComponent(component, execute, add_commit, false);
@@ -551,12 +561,15 @@ namespace DaldeVia.Deployment.Helpers
 				// One reset at the start, so the optional uninstall and the install build a single
 				// sequence that runs in one execution.
 				WorkerEngine.Reset();
-				// This reads the state before anything runs; with forceReInstall the component is
-				// still installed when InstallComponent is called below.
+				// This reads the state before anything runs; with forceReInstall the uninstall,
+				// install and commit are all queued before the single execution.
 				if (component.Installed)
 				{
 					if (forceReInstall)
-						UninstallComponent(component, false, false, false);
+					{
+						ReInstallComponent(component, false, true, false);
+						return WizardEngine.ExecuteMode(WorkerActionId.Custom, false);
+					}
 					else
 						return true;
 				}
