@@ -528,6 +528,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
             // Serializes finalizer runs on the same engine instance.
             lock (this)
             {
+                bool redirected = false;
                 try
                 {
                     // With a redirector set, nothing runs now. The begin hooks, a copy of the
@@ -566,6 +567,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
                         }));
 
                         // Returning here still passes through the outer finally block below.
+                        redirected = true;
                         return;
                     }
 
@@ -599,7 +601,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker
                 finally
                 {
                     finalizing = false;
-                    if (OnAfterFinalize != null) OnAfterFinalize(this, EventArgs.Empty);
+                    if (!redirected && OnAfterFinalize != null) OnAfterFinalize(this, EventArgs.Empty);
                 }
             }
 
