@@ -28,8 +28,8 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
         /// </summary>
         public static Guid PluginsGuid { get { return new Guid("{CC088BB0-27F8-4763-A789-B9291916D2A6}"); } }
         /// <summary>
-        /// This is null unless a subclass overrides the property, so module generation gets no veto
-        /// handler by default.
+        /// This is bound to CanProcessModule_PluginsFunc by the constructor, so plugins can veto
+        /// modules during generation.
         /// </summary>
         private PackageComponent.CanProcessModuleEventHandler canProcessModule_PluginsEvent = null;
         protected virtual PackageComponent.CanProcessModuleEventHandler CanProcessModule_PluginsEvent
@@ -44,6 +44,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
         public ComponentWorker(DreamWorkerEngine engine)
             : base(engine, PluginsGuid)
         {
+            canProcessModule_PluginsEvent = new PackageComponent.CanProcessModuleEventHandler(CanProcessModule_PluginsFunc);
         }
 
         protected virtual void CanProcessModule_PluginsFunc(PackageComponent component, bool isForInstallation, DreamWorkerEngine target, WorkflowSequencer t_flow, WorkflowSequencer t_rollBack, PackageMergeModule module, ref bool process)
