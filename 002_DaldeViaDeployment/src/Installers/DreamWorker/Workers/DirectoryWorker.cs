@@ -349,6 +349,9 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
                     // IOWorker_UninstallDirectory walks back up the parent chain, it stops at the
                     // marker.
                     rollBackRecords.InsertNewSequentialChild(rollBackRecords.SequentialChildsCount - 1).PrimaryField.setValue(false);
+                    // Ancestors are inserted right after the marker, so the nearest parent sits
+                    // just before the directory's own record and is read first at uninstall.
+                    int ancestorIndex = rollBackRecords.SequentialChildsCount - 1;
                     while (!walk_dirInfo.Parent.Exists)
                     {
                         walk_dirInfo = walk_dirInfo.Parent;
@@ -357,7 +360,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers
                             // Each missing ancestor is stored as (true, Name). Uninstall deletes a
                             // parent only when that parent's name matches a stored name
                             // (case-insensitive).
-                            IDataSequentialChild secondChild = rollBackRecords.InsertNewSequentialChild(rollBackRecords.SequentialChildsCount - 1);
+                            IDataSequentialChild secondChild = rollBackRecords.InsertNewSequentialChild(ancestorIndex);
                             secondChild.PrimaryField.setValue(true);
                             secondChild.SecondaryField.setValue(walk_dirInfo.Name);
                         }
