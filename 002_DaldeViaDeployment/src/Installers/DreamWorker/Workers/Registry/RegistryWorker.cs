@@ -101,6 +101,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry
                 }
                 catch
                 {
+                    throw;
                 }
                 if (openok)
                 {
@@ -444,8 +445,9 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry
                     break;
                 case RegistryKeyCreationMode.CreateIfNotExists:
                     // CreateIfNotExists falls through to the full create path only when the target
-                    // is absent. The same goes for OverwriteOnlyIfExists when it is present.
-                    if (!exists) goto case RegistryKeyCreationMode.CreateAlways;
+                    // is absent, or on uninstall, where the records of the install decide. The same
+                    // goes for OverwriteOnlyIfExists when it is present.
+                    if (!exists || realAction == "uninstall") goto case RegistryKeyCreationMode.CreateAlways;
                     break;
                 case RegistryKeyCreationMode.OverwriteOnlyIfExists:
                     if (exists) goto case RegistryKeyCreationMode.CreateAlways;
@@ -718,8 +720,8 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers.Registry
                     // name, or to a directory path formatted against the install target dir.
                     // Either result replaces the placeholder "{i}" at that reference's index.
                     InstallerProvider.FindInternalReferenceLink(component, ref refname, ref target, true);
-                    // target is passed by ref and is not reset between iterations, so an element
-                    // found for one reference is still set for the ones after it.
+                    // FindInternalReferenceLink sets target to null when the reference matches no
+                    // element, so an element found for one reference does not carry over.
                     if (target != null)
                     {
                         refname = InstallerProvider.GetElementTargetName(target);
