@@ -387,6 +387,7 @@ namespace DaldeVia.Deployment.Installers.Handlers
                         }
                     }
                     break;
+                case RollBackActionId.DeleteFileRestore:
                 case RollBackActionId.InstallFileReplace:
                     {
                         string Filename = entry["File"].Value;
@@ -401,7 +402,7 @@ namespace DaldeVia.Deployment.Installers.Handlers
                         FileInfo fi = new FileInfo(Filename);
                         try
                         {
-                            fi.Attributes = FileAttributes.Normal;
+                            if (fi.Exists) fi.Attributes = FileAttributes.Normal;
                             // fi.Create() truncates the current file, so whatever was installed
                             // over the original is discarded before the old bytes are written.
                             using (FileStream fs = fi.Create())
@@ -544,7 +545,7 @@ namespace DaldeVia.Deployment.Installers.Handlers
                     HandleCustomRollBackKey(entry);
                     break;
                 default:
-                    // Any action with no undo here, including DeleteFileRestore and the two
+                    // Any action with no undo here, including the two
                     // registry delete actions, is reported and thrown. ExecuteRollBack catches it
                     // as a failed step.
                     Exception nex = new NotSupportedException(Enum.GetName(typeof(RollBackActionId), id));
