@@ -79,10 +79,10 @@ namespace DaldeVia.Deployment.Installers.Interfaces
 		public virtual void OnExtendedEvent(InstallerHandler_ExtendedEvent eventCode, object[] parameters){}
 
 		/// <summary>
-		/// Not virtual, so a subclass cannot replace it through an override, and a handler built on
-		/// this base ignores cancellation.
+		/// Virtual like the other hooks, so a subclass can override it to react when the run is
+		/// cancelled.
 		/// </summary>
-		public void OnCancelled(ISequencer sequencer){}
+		public virtual void OnCancelled(ISequencer sequencer){}
 	}
 
 }
