@@ -350,7 +350,7 @@ namespace DaldeVia.Deployment.Installers
 					// For registry actions the first parameter must be the PackageComponent,
 					// otherwise the cast throws.
 					component = (PackageComponent)parameters[0];
-					LoadRollBackForComponent(component).OnExtendedEvent(eventCode, parameters);
+					LoadRollBackForComponent(component);
 					break;				
 			}
 			// Pass to gloal
