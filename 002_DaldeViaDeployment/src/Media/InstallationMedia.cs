@@ -335,7 +335,7 @@ namespace DaldeVia.Deployment.Media
 
             IDataEntry refKey = Element.Meta.Child("REF");
             ((IDataEntryLinker)refKey).HardLinkTarget = key.FullName;
-            ((IDataEntryLinker)key).DeleteKeyOnDeleteLink = true;
+            ((IDataEntryLinker)refKey).DeleteKeyOnDeleteLink = true;
             return new MediaFileReference(this.MediaId, id,internalGetElementSize(Element));
         }
 
