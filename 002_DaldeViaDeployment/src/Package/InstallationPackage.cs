@@ -591,8 +591,8 @@ namespace DaldeVia.Deployment.Package
 		{
 			get
 			{
-				// Built lazily once and cached; ReLoad does not clear it, so it keeps pointing at
-				// the previous AssembliesKey.
+				// Built lazily once and cached; ReLoad clears it, so it is rebuilt from the new
+				// AssembliesKey.
 				if (runtimePackage == null)
 					runtimePackage = new AssembliesRuntimePackage(AssembliesKey);
 
@@ -614,6 +614,7 @@ namespace DaldeVia.Deployment.Package
 			// All cached keys and containers are rebuilt from the new database; instances handed
 			// out earlier still point at the old one.
 			this.LoadPackageObjects();
+			runtimePackage = null;
 		}
 
 
