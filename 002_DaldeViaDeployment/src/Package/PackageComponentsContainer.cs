@@ -318,7 +318,7 @@ namespace DaldeVia.Deployment.Package
                 }
             }
             else
-                return internalCreateComponent(this.componentsChilds.Child(ComponentGuid.ToString()), ComponentGuid);
+                return internalLoadComponent(this.componentsChilds.Child(ComponentGuid.ToString()));
         }
         internal PackageComponent internalGetComponent(PackageComponent packageComponent, IDataEntry Key, Guid ComponentGuid, bool CanCreate)
         {
