@@ -241,7 +241,7 @@ namespace DaldeVia.Deployment.RegistryApis {
 						// ExpandString data is wrapped so the caller keeps the kind and
 						// AssignRegistryValue can write it back as ExpandString rather than
 						// String.
-						obj = new DynamicObjectType(type, new RegistryExpandString((string)key.GetValue(value_name)));
+						obj = new DynamicObjectType(type, new RegistryExpandString((string)key.GetValue(value_name, null, RegistryValueOptions.DoNotExpandEnvironmentNames)));
 					} else {
 						// Convert.ChangeType works only with IConvertible targets, so for Binary
 						// and MultiString it throws unless the stored value already has the target
