@@ -413,6 +413,10 @@ namespace DaldeVia.Deployment.Sequencers
 						}
 						currentIndex++;
 					}
+					catch(DeploymentCancelledEventException)
+					{
+						throw;
+					}
 					catch(Exception e)
 					{
 						// With OnErrorResumeNext set, a failed step is reported and the next step
