@@ -111,7 +111,7 @@ namespace DaldeVia.Deployment.Wizards
         {
             if (OnBeforeCheckUITransparency != null) OnBeforeCheckUITransparency(this, EventArgs.Empty);
 
-            PlatformProvider_Loader.CurrentProvider.Check_UIControl(this, Control.DefaultBackColor);
+            PlatformProvider_Loader.CurrentProvider.Check_UIControl(this, transparentReplacementColor);
 
             if (OnAfterCheckUITransparency != null) OnAfterCheckUITransparency(this, EventArgs.Empty);
         }
