@@ -67,7 +67,7 @@ namespace DaldeVia.Deployment.Wizards.Dialogs
                         }
                     }
 
-                    if (!found)
+                    if (!found && SelectLangBox.Items.Count > 0)
                     {
                         SelectLangBox.SelectedIndex = 0;
                     }
