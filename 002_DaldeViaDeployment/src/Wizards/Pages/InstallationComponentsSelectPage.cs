@@ -227,6 +227,7 @@ namespace DaldeVia.Deployment.Wizards.Pages
                     // Checked is set before the node joins the tree, so AfterCheck does not run
                     // while the tree is being built.
                     new_node.Checked = (!forceUnselected) && pc.ComponentRuntimeSelected;
+                    pc.ComponentRuntimeSelected = new_node.Checked;
 
                     // Every node must carry its component, because the check handlers cast Tag
                     // without testing it.
