@@ -102,11 +102,17 @@ namespace DaldeVia.Deployment.Wizards.Pages
             // On demarre le calcul :
             new System.Windows.Forms.MethodInvoker(delegate
             {
-                ins_dir_select.ComputeSpaceRequirements();
-                // The result is set before Finished, so whatever reacts to Finished already sees
-                // GoNext.
-                this.PageResult = WizardPageResult.GoNext;
-                this.Finished = true;
+                try
+                {
+                    ins_dir_select.ComputeSpaceRequirements();
+                    // The result is set before Finished, so whatever reacts to Finished already sees
+                    // GoNext.
+                    this.PageResult = WizardPageResult.GoNext;
+                }
+                finally
+                {
+                    this.Finished = true;
+                }
             }).BeginInvoke(null, null);
 
             return base.StartPage();
