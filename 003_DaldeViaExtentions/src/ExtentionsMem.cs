@@ -313,6 +313,12 @@ namespace DaldeVia.Extentions
 		public virtual Dictionary<Assembly, ExtentionModel[]> RunningAssemblies { get { return alreadyInvokedAsms; } }
 
 
+        private bool IsConstructorInvoked(ConstructorInfo ci)
+        {
+            lock (alreadyInvokedConstructors)
+                return alreadyInvokedConstructors.ContainsKey(ci);
+        }
+
         public virtual ExtentionModel[] LoadAssembly(string AssemblyFile)
         {
             Assembly asm = Assembly.LoadFrom(AssemblyFile);
@@ -329,8 +335,9 @@ namespace DaldeVia.Extentions
         public virtual ExtentionModel[] LoadAssembly(Assembly asm, bool ThrowError)
         {
             ExtentionModel[] ret;
-            if (RunningAssemblies.TryGetValue(asm, out ret))
-                return ret;
+            lock (alreadyInvokedConstructors)
+                if (RunningAssemblies.TryGetValue(asm, out ret))
+                    return ret;
 
             // on ajoute le chemin de l'assembly dans le cache des endroits généralement à aller cherché
             if (!asm.GlobalAssemblyCache)
@@ -373,19 +380,22 @@ namespace DaldeVia.Extentions
                     {
                         // The check is repeated after the constructor runs because another thread
                         // may have registered the same constructor in the meantime.
-                        if (!alreadyInvokedConstructors.ContainsKey(ci))
+                        if (!IsConstructorInvoked(ci))
                         {
                             try
                             {
                                 ExtentionModel invokedRet = (ExtentionModel)ci.Invoke(new object[0] { });
                                 // deux threads peuvent appeler le constructeur en même temps
-                                if (!alreadyInvokedConstructors.ContainsKey(ci))
+                                lock (alreadyInvokedConstructors)
                                 {
-                                    // on essai d'enregistrer l'extention seulement maintenant en vu que la totalité de l'asm doit être
-                                    // également présente
-                                    AddExtention(invokedRet);
-                                    alreadyInvokedConstructors[ci] = invokedRet;
-                                    lst.Add(invokedRet);
+                                    if (!alreadyInvokedConstructors.ContainsKey(ci))
+                                    {
+                                        // on essai d'enregistrer l'extention seulement maintenant en vu que la totalité de l'asm doit être
+                                        // également présente
+                                        AddExtention(invokedRet);
+                                        alreadyInvokedConstructors[ci] = invokedRet;
+                                        lst.Add(invokedRet);
+                                    }
                                 }
                                 
                             }
@@ -403,7 +413,8 @@ namespace DaldeVia.Extentions
             }
             // The result is cached for the assembly even when some types failed, so failed types
             // are not retried on a later call.
-            RunningAssemblies[asm] = lst.ToArray();
+            lock (alreadyInvokedConstructors)
+                RunningAssemblies[asm] = lst.ToArray();
             return lst.ToArray();
         }
 
