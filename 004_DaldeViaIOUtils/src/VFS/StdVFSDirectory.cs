@@ -232,11 +232,11 @@ namespace DaldeVia.IO.Utils.VFS
             {
                 bool was_in_cache;
                 IDataEntry childKey = parent.Key.Child(FileName);
-                ret = LoadFile(childKey, parent, out was_in_cache);
+                ret = parent.LoadFile(childKey, parent, out was_in_cache);
                 // Only a newly built wrapper gets the delete hook. This avoids adding a second
                 // handler to an object already in the cache.
                 if (!was_in_cache)
-                    ret.OnDelete += (sender, e) => { if (runningFiles.ContainsKey(childKey.RealEntry)) runningFiles.Remove(childKey.RealEntry); };
+                    ret.OnDelete += (sender, e) => { if (parent.runningFiles.ContainsKey(childKey.RealEntry)) parent.runningFiles.Remove(childKey.RealEntry); };
             }
             // On a read-only key the type tag is never written, because the write would fail.
             if (!parent.Key.ReadOnly)
