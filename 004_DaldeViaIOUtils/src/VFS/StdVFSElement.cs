@@ -364,12 +364,12 @@ namespace DaldeVia.IO.Utils.VFS
                     ParseFileOverwriteCondition(oMode, promptHandler, target_drc_, ref valid, elem_d);
                     if (!valid) continue;
 
-                    // An existing directory of the same name is deleted and then recreated empty.
-                    // In this branch the directory is replaced, not merged recursively into its
-                    // old content.
-                    if (target_drc_.DirectoryExists(elem_d.Name))
+                    // A file with the same name as an incoming directory is deleted first. An
+                    // existing directory of the same name is merged recursively into its old
+                    // content.
+                    if (target_drc_.FileExists(elem_d.Name))
                     {
-                        target_drc_.GetDirectory(elem_d.Name, false).Delete();
+                        target_drc_.GetFile(elem_d.Name, FileOpenMode.Open).Delete();
                     }
                     elem_d.Merge(target_drc_.GetDirectory(elem_d.Name, true), oMode, promptHandler, progressHandler);
                 }
@@ -479,7 +479,9 @@ namespace DaldeVia.IO.Utils.VFS
             // parents.
             hand.OnAfterOperation += (source, _target) =>
             {
-                source.Delete();
+                IVFSDirectory source_d = source as IVFSDirectory;
+                if (source_d == null || !HasChildren(source_d))
+                    source.Delete();
                 if (progressHandler != null)
                     progressHandler.AfterOperation(source, _target);
             };
@@ -498,6 +500,16 @@ namespace DaldeVia.IO.Utils.VFS
             // A move is a copy in which each element deletes itself after it is merged. A child
             // skipped by an overwrite refusal therefore stays in the source.
             this.CopyTo(target, oMode, promptHandler, hand);
+        }
+
+        /// <summary>
+        /// Indique si le dossier contient encore des fichiers ou des dossiers
+        /// </summary>
+        private static bool HasChildren(IVFSDirectory d)
+        {
+            foreach (IVFSFile f in d.Files) return true;
+            foreach (IVFSDirectory sd in d.Directories) return true;
+            return false;
         }
         /// <summary>
         /// Gère la fusion du dossier/fichier
