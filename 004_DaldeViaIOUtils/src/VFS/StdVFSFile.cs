@@ -43,9 +43,16 @@ namespace DaldeVia.IO.Utils.VFS
         {
             get
             {
-                using (IStreamObject obj = OpenData(true))
+                IStreamObject prev = last;
+                IStreamObject obj = OpenData(true);
+                try
                 {
                     return obj.Length;
+                }
+                finally
+                {
+                    // Only a stream opened here is released; a caller's cached stream stays open.
+                    if (obj != prev) obj.Dispose();
                 }
             }
         }
@@ -72,6 +79,9 @@ namespace DaldeVia.IO.Utils.VFS
             // With no content to move, only the storage flag changes.
             if (Size < 1)
             {
+                // The cached stream still points at the old storage place, so it is closed and
+                // the next OpenData opens the new one.
+                tclose_last();
                 MiniIOLayer.set_external(Key["Data"], newState);
             }
             else
