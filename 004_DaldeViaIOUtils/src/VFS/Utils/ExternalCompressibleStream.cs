@@ -68,11 +68,11 @@ namespace DaldeVia.IO.Utils.VFS.Utils
         DS.Data.CompressionMethod method;
         public override DaldeVia.Data.CompressionMethod CompressionMethod
         {
-            // Reading resyncs with the field, so a method changed on the field directly wins over
-            // the stored one.
-            get { if (this.field.BlobStreamCompressionMethod != this.method) CompressionMethod = this.field.BlobStreamCompressionMethod; return this.method; }
+            // Once the content is decompressed, reading resyncs with the field, so a method changed
+            // on the field directly wins at the next store; until then the stored one is used.
+            get { if (IsCache && this.field.BlobStreamCompressionMethod != this.method) CompressionMethod = this.field.BlobStreamCompressionMethod; return this.method; }
             // Setting writes the same value to both the field and the base stream.
-            set { base.CompressionMethod = this.field.BlobStreamCompressionMethod = value; }
+            set { base.CompressionMethod = this.field.BlobStreamCompressionMethod = this.method = value; }
         }
         public override long Store(DS.Data.IStreamObject targetStream)
         {
