@@ -349,6 +349,10 @@ namespace DaldeVia.Luna
 					{
 						throw new ArgumentNullException("defaultCreationFactory");
 					}
+					if (!IsRegisteredFSFactory(defaultCreationFactory))
+					{
+						throw new NotSupportedFactoryGuidException("defaultFactoryGuid est inconnu"){FactoryGuid = defaultCreationFactory};
+					}
 				
 				}
 
