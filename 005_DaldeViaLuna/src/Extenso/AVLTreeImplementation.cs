@@ -1367,7 +1367,7 @@ namespace DaldeVia.Luna.Extenso
 
                 subNode = node;
                 left = 0;
-                while (true)
+                while (startNodeId == 0)
                 {
                     left = DA_GetData(subNode, dataIndex.Left_BlockId);
                     if (left != 0)
@@ -1607,7 +1607,7 @@ namespace DaldeVia.Luna.Extenso
                 cachedRids = new ulong[cacheMaxSize];
                 cachedBlocks = new ulong[cacheMaxSize];
 
-                rid = AVL_GetRootNode();
+                rid = AVL_GetFirstNode();
                 // The count is captured once, so the number of nodes scanned is bounded by the
                 // size at the start.
                 maxRead = Count;
