@@ -1392,7 +1392,7 @@ namespace DaldeVia.Luna.Extenso
                 if (maxPath != 0)
                 {
                     //partie haute
-                    tmp_block_count = maxPath - 1;
+                    tmp_block_count = maxPath;
                     tmp_block_count *= (ulong)(Driver_Index_Block_DataPtrsCount * Driver_Index_Block_DataChain_MaxBlocksCount);
                 }
                 else
@@ -1621,7 +1621,7 @@ namespace DaldeVia.Luna.Extenso
                 int real_count = 0;
                 int local_count = 0;
                 //effacer jusqu'à EOF
-                for (; startPos < client_space; startPos += (ulong)real_count, maxCount -= (ulong)local_count)
+                for (; startPos < client_space && maxCount > 0; startPos += (ulong)real_count, maxCount -= (ulong)local_count)
                 {
                     // Each pass is bounded by the remaining count, the zero buffer's size and the
                     // space left before the end.
