@@ -1420,8 +1420,14 @@ namespace DaldeVia.Luna.Extenso
             //Important : ne pas confondre taille des fils et valeur max
             lock (sync_root)
             {
+                //Récupère l'id de la racine des node normales (chemin)
+                ulong rootid = Node_Safe_GetSubArcChild(logicalParentId, NodeType.NormalNode, false);
+
+                //Si l'id est nulle, on retourne 0
+                if (rootid == 0) return 0;
+
                 //On retourne la node actual spécifiée.
-                return BTree.Node_ChildEnumeration_MoveNext(logicalParentId, actual);
+                return BTree.Node_ChildEnumeration_MoveNext(rootid, actual);
             }
         }
 
@@ -1572,8 +1578,8 @@ namespace DaldeVia.Luna.Extenso
                 // Normal children, alternatives and indexed items are cleared in three separate
                 // sub-trees.
                 Node_ClearAlternative(logicalParentId);
-                // Clears only the items under $i; the stored count and first/last links in its
-                // data block are not touched here.
+                // Clears the items under $i and resets the stored count and first/last links in
+                // its data block.
                 Node_ClearIndexedChilds(logicalParentId);
             }
         }
@@ -1817,6 +1823,15 @@ namespace DaldeVia.Luna.Extenso
                 {
                     //Appel à ClearChilds de la node et gestion par le Btree
                     this.BTree.Node_ClearChilds(rootId);
+
+                    //Remise à zéro du compte et des liens de la liste indexée
+                    ulong rootBlock = BTree.Node_UserData_GetDataBlock(rootId, false);
+                    if (rootBlock != 0)
+                    {
+                        Node_Indexed_SetCount(rootBlock, 0);
+                        Node_Indexed_SetFirstChildId(rootBlock, 0);
+                        Node_Indexed_SetLastChildId(rootBlock, 0);
+                    }
                 }
             }
         }
