@@ -824,7 +824,7 @@ namespace DaldeVia.Luna.Extenso
                     //on force un 0 à cet endroit du code pour casser la référence
                     Node_UserData_SetDataBlock(nodeId, 0);
                 }
-                Node_Direct_Delete(logicialParentId, nodeId, false);
+                Node_Direct_Delete(Node_GetParent(nodeId), nodeId, false);
                 Recycle_DropToBin(nodeId);
                 return true;
             }
