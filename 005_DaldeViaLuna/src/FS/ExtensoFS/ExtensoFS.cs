@@ -386,7 +386,8 @@ namespace DaldeVia.Luna.FS.ExtensoFS
                 }
 
                 result = new ExtensoNode(this, NodeId);
-                // When the node finalizes, its entry is removed from the cache. A NodeId of zero
+                var entry = BaseTypes.WeakReference<ExtensoNode>.Create(result, true);
+                // When the node finalizes, its own entry is removed from the cache. A NodeId of zero
                 // is skipped because zero is never a valid id here.
                 result.OnAfterFinalize += (sender, e) =>
                 {
@@ -394,13 +395,15 @@ namespace DaldeVia.Luna.FS.ExtensoFS
                     {
                         lock (RunningElements)
                         {
-                            RunningElements.Remove(result.NodeId);
+                            BaseTypes.WeakReference<ExtensoNode> current;
+                            if (RunningElements.Retrieve(result.NodeId, out current) && object.ReferenceEquals(current, entry))
+                                RunningElements.Remove(result.NodeId);
                         }
                     }
                 };
                 lock (RunningElements)
                 {
-                    RunningElements[NodeId] = BaseTypes.WeakReference<ExtensoNode>.Create(result, true);
+                    RunningElements[NodeId] = entry;
                 }
                 return result;
             }
