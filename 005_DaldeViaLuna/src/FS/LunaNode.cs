@@ -496,7 +496,8 @@ namespace DaldeVia.Luna.FS
                 {
                     this.UnloadSequentialChild(childs[i].LunaElement);
                 }
-                this.NodesManager.Node_SequentialNodes_Clear(this.LunaElement);
+                for (int i = childs.Length - 1; i >= 0; i--)
+                    this.NodesManager.Node_SequentialChilds_RemoveAt(this.LunaElement, (UInt32)i);
             }
         }
         public virtual ILunaSequentialChild SequentialChilds_Get(int index)
