@@ -465,6 +465,7 @@ namespace DaldeVia.Luna.StorageApis
                 for (UInt64 i = 0; i < blocksToAllocate; i++)
                 {
                     newBlockId = Bitmap.Bitmap_GetOrCreateFreeBlock(Kernel.Page_GetPageForBlock(blockId));
+                    Chain_SetNext(newBlockId, 0);
                     Chain_SetNext(blockId, newBlockId);
                     blockId = newBlockId;
                 }
@@ -804,9 +805,10 @@ namespace DaldeVia.Luna.StorageApis
                 UInt32 size = 0;
                 lock (MiniBuffer)
                 {
-                    if( Chain_Read(blockStart, MiniBuffer, 0, 4, start) < 4)
+                    Byte[] header = new Byte[4];
+                    if( Chain_Read(blockStart, header, 0, 4, start) < 4)
                         throw new ChainStringInvalidDataException("Impossible de lire la chaine à partir du block spécifié");
-                    size = BitConvertionHelper.ReadUInt32(MiniBuffer, 0);
+                    size = BitConvertionHelper.ReadUInt32(header, 0);
                 }
                 if (size < 1) return "";
 
@@ -840,8 +842,9 @@ namespace DaldeVia.Luna.StorageApis
                 UInt64 maxBlockNeeded = (endCaret / AddresseableBlockSpace) + 1;
                 lock (MiniBuffer)
                 {
-                    BitConvertionHelper.WriteUInt32(MiniBuffer, 0, (UInt32)itemValue.Length);
-                    Chain_Write(blockStart, MiniBuffer, 0, 4, start);
+                    Byte[] header = new Byte[4];
+                    BitConvertionHelper.WriteUInt32(header, 0, (UInt32)itemValue.Length);
+                    Chain_Write(blockStart, header, 0, 4, start);
                 }
                 Chain_Write(blockStart, itemValue, 0, itemValue.Length, start+4);
                 if (autoTrim)
