@@ -542,6 +542,7 @@ namespace DaldeVia.Luna.StorageApis
             String nodeName;
 
             UInt64 root, right, left;
+            Boolean failed = false;
             lock (nodeOperations)
             {
                 nodeName = this.Node_Get_Name(node);
@@ -596,11 +597,16 @@ namespace DaldeVia.Luna.StorageApis
                         }
                     }
                 }
+                catch
+                {
+                    failed = true;
+                    throw;
+                }
                 finally
                 {
-                    // The count increment sits in the finally block, so it runs on every exit from
-                    // the try block, including the early root return.
-                    BinaryTree_Node_SetChildCount(originalTarget, BinaryTree_Node_GetChildCount(originalTarget) + 1);
+                    // The count increment sits in the finally block, so it runs on every normal exit
+                    // from the try block, including the early root return.
+                    if (!failed) BinaryTree_Node_SetChildCount(originalTarget, BinaryTree_Node_GetChildCount(originalTarget) + 1);
                 }
             }
         }
@@ -717,9 +723,10 @@ namespace DaldeVia.Luna.StorageApis
                 if (tmp != 0) next = tmp;
                 else break;
             }
-            // This recursive delete also lowers the owner's count, and the outer delete lowers it
-            // again.
+            // This recursive delete also lowers the owner's count, so it is raised back here, as
+            // the outer delete lowers it again.
             BinaryTree_Node_Delete(target, next);
+            BinaryTree_Node_SetChildCount(target, BinaryTree_Node_GetChildCount(target) + 1);
             if (parent != 0)
             { //has some parent
                 if (BinaryTree_Node_GetElement(parent, BinaryTreeElement.LeftKey) == node)
@@ -1148,6 +1155,7 @@ namespace DaldeVia.Luna.StorageApis
             UInt32 len;
             UInt64 newBlock;
             UInt64 newCnt;
+            lock (nodeOperations)
             lock (this.listOperationsLock)
             {
                 len = Node_List_GetLength(registerBlock);
@@ -1279,6 +1287,7 @@ namespace DaldeVia.Luna.StorageApis
         {
             // Leaves one block, holding a count of 0, so the register block id stays valid for its
             // owner.
+            lock (nodeOperations)
             lock (listOperationsLock)
             {
                 Node_List_SetLength(registerBlock, 0);
@@ -1293,6 +1302,7 @@ namespace DaldeVia.Luna.StorageApis
         {
             UInt32 len, i;
             UInt64 temp;
+            lock (nodeOperations)
             lock (listOperationsLock)
             {
                 len = this.Node_List_GetLength(registerBlock);
@@ -1323,6 +1333,7 @@ namespace DaldeVia.Luna.StorageApis
         {
             uint i;
             uint l;
+            lock (nodeOperations)
             lock (listOperationsLock)
             {
                 l = this.Node_List_GetLength(registerBlock);
@@ -2867,11 +2878,10 @@ namespace DaldeVia.Luna.StorageApis
                 }
 
                 itemBlock = Node_List_GetItem(block, index);
-                // Node_Delete_Node has already removed the entry through Unlink, which removes
-                // sequential nodes with order preserved. The RemoveItem below then works on the
-                // shortened list.
-                Node_Delete_Node(itemBlock);
+                // The entry is removed first with order preserved, so the Unlink inside
+                // Node_Delete_Node no longer finds it in the list.
                 Node_List_RemoveItem(block, index, true);
+                Node_Delete_Node(itemBlock);
             }
         }
 
@@ -3073,6 +3083,8 @@ namespace DaldeVia.Luna.StorageApis
                                     ChainManager.Kernel.Block_Low_Copy(blocks[i], lastFreeBlock);
                                     Node_List_SetItem(list, (UInt32)(i + (Int64)index), lastFreeBlock);
                                     ChainManager.Bitmap.Bitmap_SetFreeBlock(blocks[i], true);
+                                    Node_NamesCache_Invalidate(root);
+                                    Node_NamesCache_Invalidate(blocks[i]);
                                     blocks[i] = lastFreeBlock;
                                     if (item == Node_FlatDataItem.ChildsBlock || item == Node_FlatDataItem.IndexedNodesBlock)
                                     {
