@@ -321,6 +321,7 @@ namespace DaldeVia.Luna.StorageApis2.Driver
                             next = Bitmap.Bitmap_GetOrCreateFreeBlock(Blocks.Page_GetPageForBlock(blockId, out bmp));
                             if (next == 0) throw new ChainManagerFaultException("Impossible d'allouer un nouveau block pour Chain_Write");
                             Chain_SetNext(blockId, next);
+                            Chain_SetNext(next, 0);
                         }
                         blockId = next;
                     }
@@ -627,6 +628,7 @@ namespace DaldeVia.Luna.StorageApis2.Driver
                     // not checked for 0 here, unlike in Chain_Write.
                     bmp = Bitmap.Bitmap_GetOrCreateFreeBlock(Blocks.Page_GetPageForBlock(blockId));
                     Chain_SetNext(blockId, bmp);
+                    if (bmp != 0) Chain_SetNext(bmp, 0);
                     blockId = bmp;
                 }
             }
@@ -661,6 +663,7 @@ namespace DaldeVia.Luna.StorageApis2.Driver
 
                         currBlock = Bitmap.Bitmap_GetOrCreateFreeBlock(Blocks.Page_GetPageForBlock(blockId));
                         Chain_SetNext(blockId, currBlock);
+                        if (currBlock != 0) Chain_SetNext(currBlock, 0);
                         blockId = currBlock;
                     }
                     else
@@ -1054,8 +1057,9 @@ namespace DaldeVia.Luna.StorageApis2.Driver
             {
                 length = 0;
                 // The format is a 4-byte length, then that many encoded bytes, starting at start.
-                if (Chain_Read(blockStart, MiniBuffer, 0, 4, start) < 4) throw new ChainStringInvalidDataException("Impossible de lire la chaine à partir du block spécifié");
-                length = BitConvertionHelper.ReadUInt32(MiniBuffer, 0);
+                byte[] header = new byte[4];
+                if (Chain_Read(blockStart, header, 0, 4, start) < 4) throw new ChainStringInvalidDataException("Impossible de lire la chaine à partir du block spécifié");
+                length = BitConvertionHelper.ReadUInt32(header, 0);
                 
                 // A stored length of 0 gives an empty string. Null is written as empty and so also
                 // reads back as empty.
@@ -1100,8 +1104,9 @@ namespace DaldeVia.Luna.StorageApis2.Driver
                 chars_count = start + (ulong)buff.Length + 4;
                 next_block_count = chars_count / AddresseableBlockSpace + 1;
 
-                BitConvertionHelper.WriteUInt32(MiniBuffer, 0, (uint)buff.Length);
-                Chain_Write(blockStart, MiniBuffer, 0, 4, start);
+                byte[] header = new byte[4];
+                BitConvertionHelper.WriteUInt32(header, 0, (uint)buff.Length);
+                Chain_Write(blockStart, header, 0, 4, start);
                 Chain_Write(blockStart, buff, 0, buff.Length, start + 4);
 
                 if (autoTrim)
@@ -1130,11 +1135,13 @@ namespace DaldeVia.Luna.StorageApis2.Driver
                 {
                     defindlastusedblock = Blocks.Page_GetPageForBlock(new_next);
                     // The search for a free slot covers page 0 up to the page of the next block.
-                    // The old block is copied but not freed here.
+                    // The old block is freed once the copy is linked.
                     better = Bitmap.Bitmap_LinearGetRealFirstFreeBlock(0, defindlastusedblock);
+                    if (better == 0) return;
                     Blocks.Block_Low_Copy(new_next, better);
+                    Chain_SetNext(current, better);
+                    Bitmap.Bitmap_SetFreeBlock(new_next, true);
                     new_next = better;
-                    Chain_SetNext(current, new_next);
                 }
             }
         }
