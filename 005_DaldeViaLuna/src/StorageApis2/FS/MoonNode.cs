@@ -242,7 +242,7 @@ namespace DaldeVia.Luna.StorageApis2.FS
             UInt64 oldIdNode;
             lock (sync)
             {
-                if (!Deleted && !Closed)
+                if (!Deleted && !finalized && !Closed)
                 {
                     // The value is read while the node is still open. Afterwards IdNode is zero
                     // and LunaElement would throw.
@@ -578,7 +578,7 @@ namespace DaldeVia.Luna.StorageApis2.FS
 
         /// <summary>
         /// Running children are closed and dropped from the cache before storage is cleared, so no
-        /// open handle points at freed blocks. The storage call used is Node_SequentialNodes_Clear.
+        /// open handle points at freed blocks. The storage call used is Node_SequentialChilds_Clear.
         /// </summary>
         public virtual void SequentialChilds_Clear()
         {
@@ -591,7 +591,7 @@ namespace DaldeVia.Luna.StorageApis2.FS
                     UnloadSequentialChild(vdat[i].LunaElement);
                 }
 
-                NodesManager.Node_SequentialNodes_Clear(LunaElement);
+                NodesManager.Node_SequentialChilds_Clear(LunaElement);
             }
         }
 
