@@ -124,9 +124,9 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 
 		public virtual void Node_SequentialChilds_WriteTo(TreeManager sender, ulong sequentialChild, DaldeVia.Luna.Interfaces.Streams.IDSBasicStream target, ulong start, long count)
 		{
-			// Unlike the other fallbacks, this call to sender passes no trailing true argument.
+			// Like the other fallbacks, this call to sender passes a trailing true argument.
 			if(Next == null)
-				sender.Node_SequentialChilds_WriteTo(sequentialChild, target, start, count);
+				sender.Node_SequentialChilds_WriteTo(sequentialChild, target, start, count, true);
 			else
 				Next.Node_SequentialChilds_WriteTo(sender, sequentialChild, target, start, count);
 		}
