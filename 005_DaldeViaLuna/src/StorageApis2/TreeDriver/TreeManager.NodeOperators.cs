@@ -1305,10 +1305,10 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 				}
 
 				ulong seqNodeBlock = Node_List_GetItem(regblock, index);
-				// The child is unlinked from the list inside Node_Delete_Node, then removed again
-				// by index, so by then the index may point at a different element.
-				Node_Delete_Node(seqNodeBlock);
+				// The entry is removed by index first, so the unlink inside Node_Delete_Node no
+				// longer finds it in the list and touches no other element.
 				Node_List_RemoveItem(regblock, index, true);
+				Node_Delete_Node(seqNodeBlock);
 			}
 		}
 
@@ -1476,6 +1476,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 						this.ChainManager.Chain_Read(regBlock, MiniBuffer, 0, 8, start);
 						value = BitConvertionHelper.ReadUInt64(MiniBuffer, 0);
 
+						start += 8;
 						this.ChainManager.Chain_Seek_Closer(ref regBlock, ref start, true);
 
 						if (this.ChainManager.StringEqual(name, this.Node_Get_Name(value)))
