@@ -175,6 +175,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 
 					//	Update BinaryTree model
 					ulong target = Node_Direct_GetParent(node);
+					if (target == node) target = 0;
 
 					if (target != 0)
 					{
