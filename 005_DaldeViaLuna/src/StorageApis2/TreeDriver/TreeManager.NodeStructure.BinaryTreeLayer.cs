@@ -255,6 +255,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 				name = name.ToLower();
 
 				// On s'assure que ses élements sont vides
+				bool duplicate = false;
 				try
 				{
 					BinaryTree_Node_ClearElements_ForReinsertion(node);
@@ -285,6 +286,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 								//	Failure !
 								default:
 								case 0:
+									duplicate = true;
 									throw new InvalidOperationException(String.Format("Une clef nommée {0} existe déjà", name));
 
 								//	If value is greater than node
@@ -328,9 +330,9 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 				}
 				finally
 				{
-					// The count of the owner goes up in finally, so it is also raised when a
-					// duplicate name throws.
-					BinaryTree_Node_SetChildCount(old, BinaryTree_Node_GetChildCount(old) + 1);
+					// The count of the owner goes up in finally, unless a duplicate name was
+					// refused.
+					if (!duplicate) BinaryTree_Node_SetChildCount(old, BinaryTree_Node_GetChildCount(old) + 1);
 				}
 			}
 		}
@@ -379,8 +381,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 					BinaryTree_Node_DeleteWithTwoChilds(target, node, right, left, parent);
 				}
 
-				// The child count is decreased once, here; the inner delete in DeleteWithTwoChilds
-				// decreases it one more time.
+				// The child count is decreased once, here.
 				BinaryTree_Node_SetChildCount(root, BinaryTree_Node_GetChildCount(root) - 1);
 				return true;
 			}
@@ -448,7 +449,10 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 
 			// The successor is taken out of the tree first; it has no left child, so this falls
 			// into the zero- or one-child case.
-			BinaryTree_Node_Delete(target, ln);
+			ulong lnRight = BinaryTree_Node_GetElement(ln, BinaryTreeElement.RightKey);
+			ulong lnParent = BinaryTree_Node_GetElement(ln, BinaryTreeElement.ParentKey);
+			if (lnRight == 0) BinaryTree_Node_DeleteWithZeroChild(target, ln, lnParent);
+			else BinaryTree_Node_DeleteWithOneChild(target, ln, lnRight, 0, lnParent);
 			if (parent != 0)
 			{
 				if (BinaryTree_Node_GetElement(parent, BinaryTreeElement.LeftKey) == node)
@@ -494,9 +498,10 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
 				ulong rootItem = BinaryTree_Node_GetElement(target, BinaryTreeElement.ChildsRoot);
 				if (rootItem == 0) return 0;
 
-				// This gives the root's left or right child, or the root itself, not necessarily
-				// the smallest name.
-				ulong ln = BinaryTree_Node_GetElement(rootItem, BinaryTreeElement.LeftKey);
+				// This gives the leftmost node, which has the smallest name.
+				ulong ln = rootItem;
+				ulong tmp;
+				while ((tmp = BinaryTree_Node_GetElement(ln, BinaryTreeElement.LeftKey)) != 0) ln = tmp;
 				if (ln != 0) return ln;
 
 				ulong rn = BinaryTree_Node_GetElement(rootItem, BinaryTreeElement.RightKey);
