@@ -175,12 +175,13 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
                 if (childs_direct != 0)
                 {
                     ulong search = BinaryTree_Node_GetElement(node, BinaryTreeElement.ChildsRoot);
+                    bool continued = false;
                     while (true)
                     {
                         // The tree is walked in slices of 0x8000 entries; each full slice goes on
-                        // from its last entry, so that entry is queued twice.
+                        // from its last entry, so that entry is skipped when it comes again.
                         ulong[] _childs = BinaryTree_Node_Traverse_Continue(search, 0x8000);
-                        for (int i = 0; i < _childs.Length; i++)
+                        for (int i = continued ? 1 : 0; i < _childs.Length; i++)
                         {
                             lock (DeletionQueue)
                             {
@@ -189,7 +190,7 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
                         }
 
                         if (_childs.Length < 1) break;
-                        else if (_childs.Length == 0x8000) search = _childs[_childs.Length - 1];
+                        else if (_childs.Length == 0x8000) { search = _childs[_childs.Length - 1]; continued = true; }
                         else break;
                     }
 
