@@ -122,9 +122,9 @@ namespace DaldeVia.Luna.StorageApis2.TreeDriver
         /// </summary>
         protected virtual void Node_List_Cache_DumpAll()
         {
-            // This loop locks the dictionary rather than node_list_cache_sync, which
-            // Node_List_Cache_Dump takes.
-            lock (this.node_list_cache_items)
+            // This loop locks node_list_cache_sync, which Node_List_Cache_Dump also
+            // takes.
+            lock (this.node_list_cache_sync)
             {
                 foreach (BaseTypes.Collections.KeyValuePair<ulong, BaseTypes.Collections.ChangedMonitoredList<ulong>> item in node_list_cache_items)
                 {
