@@ -319,16 +319,21 @@ namespace DaldeVia.Windows.Themes.Renderers
         {
             int xPos = 0;
             Rectangle rect = new Rectangle(x, y, 0, height);
-            while (xPos < width)
+            // A cached strip is shared between threads, and GDI+ allows only one user of an
+            // image at a time.
+            lock (bitmap)
             {
-                // Tiles are CacheBitmapWidth wide and the last one is trimmed to what remains. For
-                // example, width 130 gives tiles of 60, 60 and 10.
-                rect.Width = Math.Min(width - xPos, CacheBitmapWidth);
-                rect.X = x + xPos;
-                // Drawing happens at the strip's own size, so the cached height must equal the
-                // requested height, which is why the cache is keyed by height.
-                g.DrawImageUnscaledAndClipped(bitmap, rect);
-                xPos += CacheBitmapWidth;
+                while (xPos < width)
+                {
+                    // Tiles are CacheBitmapWidth wide and the last one is trimmed to what remains. For
+                    // example, width 130 gives tiles of 60, 60 and 10.
+                    rect.Width = Math.Min(width - xPos, CacheBitmapWidth);
+                    rect.X = x + xPos;
+                    // Drawing happens at the strip's own size, so the cached height must equal the
+                    // requested height, which is why the cache is keyed by height.
+                    g.DrawImageUnscaledAndClipped(bitmap, rect);
+                    xPos += CacheBitmapWidth;
+                }
             }
         }
 
