@@ -16,7 +16,7 @@ namespace Solnedor.Dotnet.Configuration {
         /// Section names may hold only word characters and spaces, so "[my-app]" matches nothing
         /// and that line is ignored.
         /// </summary>
-        private readonly Regex regexSection = new Regex(@"\s*\[([\w\s]+)\]", RegexOptions.Compiled);
+        private readonly Regex regexSection = new Regex(@"^\s*\[([\w\s]+)\]", RegexOptions.Compiled);
 	    /// <summary>
 	    /// The key must sit directly before "=", so "a = 1" is ignored. The value is everything
 	    /// after "=", untrimmed.
