@@ -383,13 +383,15 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     #region BinaryTreeRelease with IndicesBinTree
                     // Children are gathered in batches of 32768 by in-order traversal. When a
-                    // batch is full, the walk continues from its last node. A shorter batch means
-                    // the tree has been exhausted. The children are only queued here; their tree
-                    // links are not undone, because the whole ChildsBlock is released afterwards.
+                    // batch is full, the walk continues from its last node, which is skipped as it
+                    // is already queued. A shorter batch means the tree has been exhausted. The
+                    // children are only queued here; their tree links are not undone, because the
+                    // whole ChildsBlock is released afterwards.
                     currentBlock = BinaryTree_Node_GetElement(node, BinaryTreeElement.ChildsRoot);
+                    bool continued = false;
                     while (true)
                     {
-                        treeItems = BinaryTree_Node_Traverse_Continue(currentBlock, 32768);
+                        treeItems = BinaryTree_Node_Traverse_Continue_FromIndex(currentBlock, continued ? 1u : 0u, 32768);
                         foreach (ulong item in treeItems)
                         {
                             lock (DeletionQueue)
@@ -405,6 +407,7 @@ namespace DaldeVia.Luna.StorageApis
                         if (treeItems.Length == 32768)
                         {
                             currentBlock = treeItems[treeItems.Length - 1];
+                            continued = true;
                         }
                         else
                         {
@@ -592,6 +595,7 @@ namespace DaldeVia.Luna.StorageApis
             this.ChainManager.Chain_CheckInvalidBlock(target);
             ulong lastTarget = target;
             string nodeName;
+            bool duplicate = false;
             lock (nodeOperations)
             {
                 nodeName = Node_Get_Name(node);
@@ -642,6 +646,7 @@ namespace DaldeVia.Luna.StorageApis
                                 case 0:
                                 default:
                                     {
+                                        duplicate = true;
                                         throw new InvalidOperationException(string.Format("Une clef nommée {0} existe déjà", nodeName));
                                     }
                             }
@@ -652,7 +657,7 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     // ChildCount is stored as a UInt64 but read and written through uint, so it is
                     // limited to uint range.
-                    BinaryTree_Node_SetChildCount(lastTarget,BinaryTree_Node_GetChildCount(lastTarget)+1);
+                    if (!duplicate) BinaryTree_Node_SetChildCount(lastTarget,BinaryTree_Node_GetChildCount(lastTarget)+1);
                 }
             }
         }
@@ -749,8 +754,8 @@ namespace DaldeVia.Luna.StorageApis
         }
         /// <summary>
         /// The successor is the leftmost node of the right subtree. It has no left child, so
-        /// detaching it first through the recursive delete uses the zero- or one-child case. It is
-        /// then linked where the removed node was.
+        /// detaching it first uses the zero- or one-child case. It is then linked where the
+        /// removed node was.
         /// </summary>
         protected virtual void BinaryTree_Node_DeleteWithTwoChilds(ulong target, ulong node, ulong right, ulong left, ulong parent)
         {
@@ -764,7 +769,10 @@ namespace DaldeVia.Luna.StorageApis
             }
 
             // L'element final ne possede plus de gauche
-            this.BinaryTree_Node_Delete(target, next);
+            ulong nextRight = BinaryTree_Node_GetElement(next, BinaryTreeElement.RightKey);
+            ulong nextParent = BinaryTree_Node_GetElement(next, BinaryTreeElement.ParentKey);
+            if (nextRight == 0) BinaryTree_Node_DeleteWithZeroChild(target, next, nextParent);
+            else BinaryTree_Node_DeleteWithOneChild(target, next, nextRight, 0, nextParent);
 			
 			// The Parent hook
             if (parent != 0)
@@ -812,10 +820,8 @@ namespace DaldeVia.Luna.StorageApis
             {
                 ulong root = BinaryTree_Node_GetElement(target, BinaryTreeElement.ChildsRoot);
                 if (root == 0) return 0;
-                ulong left = BinaryTree_Node_GetElement(root, BinaryTreeElement.LeftKey);
-                if (left != 0) return left;
-                ulong right = BinaryTree_Node_GetElement(root, BinaryTreeElement.RightKey);
-                if (right != 0) return right;
+                ulong left;
+                while ((left = BinaryTree_Node_GetElement(root, BinaryTreeElement.LeftKey)) != 0) root = left;
                 return root;
             }
         }
@@ -1211,7 +1217,7 @@ namespace DaldeVia.Luna.StorageApis
             }
 		}
         protected virtual void Node_List_Cache_DumpAll(){
-            lock (node_list_cache_items)
+            lock (node_list_cache_sync)
             {
                 foreach (DaldeVia.Luna.BaseTypes.Collections.KeyValuePair<ulong, ChangedMonitoredList<ulong>> kp in node_list_cache_items)
                 {
@@ -1519,6 +1525,7 @@ namespace DaldeVia.Luna.StorageApis
                     {
                         ChainManager.Chain_Read(items, MiniBuffer, 0, 8, dataSeek);
                         innerLength = BitConvertionHelper.ReadUInt64(MiniBuffer, 0);
+                        dataSeek += 8;
                         ChainManager.Chain_Seek_Closer(ref items, ref dataSeek, true);
                         if (ChainManager.StringEqual(name, Node_Get_Name(innerLength)))
                         {
@@ -1669,6 +1676,7 @@ namespace DaldeVia.Luna.StorageApis
                         default: throw new NotSupportedException(Node_Get_Type(node).ToString());
                     }
                     ulong parent = Node_Direct_GetParent(node);
+                    if (parent == node) parent = 0;
                     // Does it have a parent
                     if (parent != 0)
                     {
@@ -2702,12 +2710,11 @@ namespace DaldeVia.Luna.StorageApis
                     throw new ArgumentOutOfRangeException("index >= length");
                 }
 
-                // The node is unlinked and queued for deletion first. Unlinking already takes it
-                // out of the owner's list by value, so the removal by index that follows acts on a
-                // list that may already have shifted.
+                // The entry is removed by index first, so the unlink inside Node_Delete_Node no
+                // longer finds it in the list and touches no other element.
                 ulong chain = Node_List_GetItem(el, index);
-                this.Node_Delete_Node(chain);
                 this.Node_List_RemoveItem(el, index, true);
+                this.Node_Delete_Node(chain);
 
             }
         }
