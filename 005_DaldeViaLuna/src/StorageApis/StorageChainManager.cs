@@ -219,6 +219,7 @@ namespace DaldeVia.Luna.StorageApis
                             nextBlock = Bitmap.Bitmap_GetOrCreateFreeBlock(Kernel.Page_GetPageForBlock(blockId, out dummyPage));
                             if (nextBlock == 0)
                                 throw new StorageChainManagerFaultException("Impossible d'allouer un nouveau block pour Chain_Write");
+                            Chain_SetNext(nextBlock, 0);
                             Chain_SetNext(blockId, nextBlock);
                         }
                         blockId = nextBlock;
@@ -499,6 +500,7 @@ namespace DaldeVia.Luna.StorageApis
 
                         // On en manque encore, on les ajoute
                         next = Bitmap.Bitmap_GetOrCreateFreeBlock(Kernel.Page_GetPageForBlock(blockId));
+                        Chain_SetNext(next, 0);
                         Chain_SetNext(blockId, next);
                         blockId = next;
                     }
