@@ -350,15 +350,19 @@ namespace DaldeVia.Luna.FS
                     LunaNode newNode = new LunaNode(this, node, Nodes.Node_Get_Parent(node));
                     // A newer node replaces any older entry for the same id; only a weak reference
                     // is kept, so the cache alone never keeps a node alive.
-                    RunningNodes[node] = BaseTypes.WeakReference<LunaNode>.Create(newNode);
-                    // When a node is finalized it removes its own entry, so the dictionary does
-                    // not keep keys whose targets are gone. The handler takes Sync, so it must not
-                    // run while another thread holds Sync and waits on it.
+                    BaseTypes.WeakReference<LunaNode> entry = BaseTypes.WeakReference<LunaNode>.Create(newNode);
+                    RunningNodes[node] = entry;
+                    // When a node is finalized it removes its own entry, and not the entry of a
+                    // newer node loaded for the same id, so the dictionary does not keep keys
+                    // whose targets are gone. The handler takes Sync, so it must not run while
+                    // another thread holds Sync and waits on it.
                     newNode.OnBeforeFinalize += delegate(object sender, EventArgs e)
                     {
                         lock (Sync)
                         {
-                            RunningNodes.Remove(node);
+                            BaseTypes.WeakReference<LunaNode> current;
+                            if (RunningNodes.TryGetValue(node, out current) && object.ReferenceEquals(current, entry))
+                                RunningNodes.Remove(node);
                         }
                     };
                     return newNode;
