@@ -222,6 +222,7 @@ namespace DaldeVia.Data.Implementations.Luna
 				case DatabaseOpenFileMode.ReadWriteLock:
 					
 					tmpFS = null;
+					Source.Position = 0;
 					intStrm = TemporaryStreamWrap(Source);
                     
                     try
