@@ -136,12 +136,12 @@ namespace DaldeVia.Data
 			foreach (Guid g in RegisteredSegments)
 			{
 				IStreamTree s = externalSegments_key[g.ToString()];
-				s.SetLength(0);
-				s.Metadata.SetLength(0);
 				// Loads the segment if needed and throws CannotLoadSegmentException when it cannot
 				// be resolved, so one missing segment aborts the whole commit before the source is
 				// written.
 				Segments.IDatabaseSegment ss = GetSegment(g, true, false);
+				s.SetLength(0);
+				s.Metadata.SetLength(0);
 				StringIO_IStreamObject.DatabaseWriteString(s, DataStringEncoding.UTF8, ss.Description);
 				StringIO_IStreamObject.DatabaseWriteString(s.Metadata, DataStringEncoding.Unicode, ss.OriginalPath);
 				// Each segment is committed here, before the database source itself.
@@ -457,8 +457,11 @@ namespace DaldeVia.Data
 				}
 
 				if (!ok)
+				{
+					if (p) return null;
 					throw new CannotLoadSegmentException(string.Format("{0}\n{1}\n{2}",
 						description, guid, path));
+				}
 			}
 
 			// The loaded state is captured before the guid check, and DelayUnload is called only
@@ -550,8 +553,8 @@ namespace DaldeVia.Data
 			return GetSegment(guid, canLoad,true);
 		}
 		/// <summary>
-		/// allowFail only matters when canLoad is false; an unloaded segment then gives null or
-		/// CannotLoadSegmentException. With canLoad true, a load failure always throws.
+		/// allowFail decides whether a segment that is not loaded, or cannot be loaded when
+		/// canLoad is true, gives null or CannotLoadSegmentException.
 		/// </summary>
 		public virtual Segments.IDatabaseSegment GetSegment(Guid guid, bool canLoad, bool allowFail)
 		{
