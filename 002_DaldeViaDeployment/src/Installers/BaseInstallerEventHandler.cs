@@ -90,9 +90,9 @@ namespace DaldeVia.Deployment.Installers
 		public virtual void OnExtendedEvent(InstallerHandler_ExtendedEvent eventCode, object[] parameters){}
 
 		/// <summary>
-		/// Not virtual, as in the other base, so cancellation cannot be handled by overriding it
-		/// here.
+		/// Virtual like the other hooks, so a subclass can override it to react when the run is
+		/// cancelled.
 		/// </summary>
-		public void OnCancelled(ISequencer sequencer){}
+		public virtual void OnCancelled(ISequencer sequencer){}
 	}
 }
