@@ -174,7 +174,7 @@ namespace DaldeVia.Deployment
 					Type estimedType = ParseRegistryValueType(key.GetValueKind(value_name));
 					if (estimedType == null)
 						throw new NotSupportedException(key.GetValueKind(value_name).ToString());
-					DynamicObjectType converted = new DynamicObjectType(estimedType, key.GetValue(value_name));
+					DynamicObjectType converted = new DynamicObjectType(estimedType, key.GetValue(value_name, null, RegistryValueOptions.DoNotExpandEnvironmentNames));
 					return converted;
 				}
 				finally { key.Close(); }
