@@ -99,6 +99,24 @@ namespace DaldeVia.Tests.Data
         }
 
         [Fact]
+        public void DeletingHardLinkKeepsTarget()
+        {
+            IDatabase db = LunaDatabaseFactory.Factory.Create();
+            IDataEntry target = db.RootKey.Child("Components/Main");
+            target["Name"].Value = "Demo";
+            target.Child("Files")["Count"].Value = "3";
+            IDataEntry link = db.RootKey.Child("Register/0");
+            link.HardLinkTarget = target.FullName;
+            Assert.Equal("Demo", link["Name"].Value);
+
+            link.Delete();
+
+            Assert.Equal("Demo", target["Name"].Value);
+            Assert.Equal("3", target.Child("Files", false)["Count"].Value);
+            db.Close();
+        }
+
+        [Fact]
         public void MissingFileIsReported()
         {
             Assert.Throws<FileNotFoundException>(() => LunaDatabaseFactory.Factory.LoadFile(Path.Combine(dir, "none.db"), DatabaseOpenFileMode.ReadComplete));

@@ -53,5 +53,36 @@ namespace DaldeVia.Tests.Data
                 File.Delete(file);
             }
         }
+
+        [Fact]
+        public void DatabaseBlobIsImportedBack()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "xml-" + Guid.NewGuid().ToString("N") + ".xdsd");
+            byte[] payload = Enumerable.Range(0, 3000).Select(i => (byte)(i % 199)).ToArray();
+            var properties = new Dictionary<NotCaseSensitiveString, object>();
+            var blobs = new Dictionary<string, IStreamObject>();
+
+            IDatabase db = LunaDatabaseFactory.Factory.Create();
+            db.RootKey["Name"].Value = "Demo";
+            db.DatabaseBlob.Write(payload, 0, payload.Length);
+            try
+            {
+                new XmlFrontEnd().Export(db, blobs, file, false, properties);
+                db.Close();
+
+                db = new XmlFrontEnd().Import(file, blobs, properties);
+                IStreamObject blob = db.DatabaseBlob;
+                byte[] read = new byte[blob.Length];
+                blob.Position = 0;
+                int done = 0, n;
+                while (done < read.Length && (n = blob.Read(read, done, read.Length - done)) > 0) done += n;
+                Assert.Equal(payload, read);
+                db.Close();
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

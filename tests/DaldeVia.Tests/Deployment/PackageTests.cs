@@ -76,6 +76,22 @@ namespace DaldeVia.Tests.Deployment
         }
 
         [Fact]
+        public void TopLevelComponentLoadsFromAReadOnlyPackage()
+        {
+            string file = Path.Combine(dir, "top.pkg");
+            Guid componentGuid = Guid.NewGuid();
+            InstallationPackage package = new InstallationPackage(file, true, true);
+            package.PackageComponents.Component(componentGuid, true, false).ComponentName = "Main";
+            package.PackageComponents.RootComponentGuid = componentGuid;
+            package.Commit(file);
+            package.Close();
+
+            package = new InstallationPackage(file, false, false, true);
+            Assert.Equal("Main", package.PackageComponents.Component(componentGuid, false, true).ComponentName);
+            package.Close();
+        }
+
+        [Fact]
         public void DoubleVersionComparesAndRoundTrips()
         {
             DoubleVersion v = new DoubleVersion("2.10.0.7");

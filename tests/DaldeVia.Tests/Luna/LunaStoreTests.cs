@@ -7,6 +7,7 @@ using DaldeVia.Luna.Commons;
 using DaldeVia.Luna.CommonFS;
 using DaldeVia.Luna.CommonFS.Factories;
 using DaldeVia.Luna.FS;
+using DaldeVia.Luna.StorageApis;
 using Xunit;
 
 namespace DaldeVia.Tests.Luna
@@ -110,6 +111,57 @@ namespace DaldeVia.Tests.Luna
             Assert.False(fs.Root.ChildExists("drop"));
             Assert.Equal("0123", ReadAll(fs.Root.Child("keep", false)));
             Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => fs.Root.Child("drop", false));
+            fs.Close();
+        }
+
+        [Fact]
+        public void ClearingSequentialChildsKeepsSequentialNodes()
+        {
+            string file = Path.Combine(dir, "store.luna");
+            ICommonFS fs = Open(file, false);
+            ILunaNode docs = fs.Root.Child("docs", true);
+            Write(docs.SequentialChilds_Add(), "first");
+            Write(docs.SequentialChilds_Add(), "second");
+            docs.SequentialNodes_Add();
+            docs.SequentialChilds_Clear();
+            Assert.Equal(0, docs.SequentialChilds_Count);
+            Assert.Equal(1, docs.SequentialNodes_Count);
+            fs.Close();
+        }
+
+        [Fact]
+        public void StringWhoseLengthStraddlesABlockEndIsReadBack()
+        {
+            StorageKernel kernel = new StorageKernel(new CLRStreamWrapper(new MemoryStream()), false);
+            StorageChainManager chains = new StorageChainManager(kernel, new StorageBitmapManager(kernel));
+            ulong chain = chains.Chain_Alloc(2);
+            ulong start = (ulong)StorageChainManager.AddresseableBlockSpace - 2;
+            chains.Utils_Chain_WriteString(chain, start, "hello", false);
+            Assert.Equal("hello", chains.Utils_Chain_ReadString(chain, start));
+        }
+
+        [Fact]
+        public void DeletingAChildWithTwoSubtreesLowersTheCountOnce()
+        {
+            ICommonFS fs = Open(Path.Combine(dir, "store.luna"), false);
+            ILunaNode docs = fs.Root.Child("docs", true);
+            docs.Child("b", true);
+            docs.Child("a", true);
+            docs.Child("c", true);
+            docs.Child("b", false).Delete();
+            Assert.Equal(2, docs.ChildCount);
+            Assert.Equal(new[] { "a", "c" }, docs.ChildNames);
+            fs.Close();
+        }
+
+        [Fact]
+        public void RenamedRootKeepsItsChildren()
+        {
+            ICommonFS fs = Open(Path.Combine(dir, "store.luna"), false);
+            fs.Root.Child("docs", true);
+            fs.Root.Name = "top";
+            Assert.Equal("top", fs.Root.Name);
+            Assert.Equal(new[] { "docs" }, fs.Root.ChildNames);
             fs.Close();
         }
 
