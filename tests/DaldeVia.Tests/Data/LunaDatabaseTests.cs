@@ -5,6 +5,7 @@ using System.Text;
 using DaldeVia.Data;
 using DaldeVia.Data.Implementations.Luna;
 using DaldeVia.Data.IO.Encryption;
+using DaldeVia.Data.Models;
 using Xunit;
 
 namespace DaldeVia.Tests.Data
@@ -113,6 +114,53 @@ namespace DaldeVia.Tests.Data
 
             Assert.Equal("Demo", target["Name"].Value);
             Assert.Equal("3", target.Child("Files", false)["Count"].Value);
+            db.Close();
+        }
+
+        [Fact]
+        public void EncryptedCompressedBlobIsCommittedAndReadBack()
+        {
+            string file = Path.Combine(dir, "secret.db");
+            IDatabase db = LunaDatabaseFactory.Factory.Create(file);
+            LunaDataField field = (LunaDataField)db.RootKey.Child("Package")["Secret"];
+            field.BlobStreamCompressionMethod = CompressionMethod.Deflate;
+            field.SetPassword("pw");
+            WriteBlob(field, Payload(7));
+            db.Commit(file, true);
+            db.Close();
+
+            db = LunaDatabaseFactory.Factory.LoadFile(file, DatabaseOpenFileMode.ReadOnly, true);
+            field = (LunaDataField)db.RootKey.Child("Package", false)["Secret"];
+            field.SetPassword("pw");
+            Assert.Equal(Payload(7), ReadBlob(field));
+            db.Close();
+        }
+
+        [Fact]
+        public void ReopeningForWritingKeepsTheNewHolderOpen()
+        {
+            string file = Path.Combine(dir, "shared.db");
+            IDatabase created = LunaDatabaseFactory.Factory.Create(file);
+            created.Commit(file, true);
+            created.Close();
+
+            RunningDatabaseManager manager = new RunningDatabaseManager(LunaDatabaseFactory.Factory);
+            RunningDatabaseManager.RunningDatabase reader = manager.GetDatabase(file, false, true);
+            RunningDatabaseManager.RunningDatabase writer = manager.GetDatabase(file, false, false);
+            reader.Close();
+            Assert.False(writer.Closed);
+            writer.Close();
+        }
+
+        private enum Offset { Before = -1, None = 0 }
+
+        [Fact]
+        public void NegativeEnumValueIsStoredAndReadBack()
+        {
+            IDatabase db = LunaDatabaseFactory.Factory.Create(Path.Combine(dir, "enum.db"));
+            IDataField field = db.RootKey.Child("Package")["Offset"];
+            field.setValue<Offset>(Offset.Before);
+            Assert.Equal(Offset.Before, field.getValue<Offset>());
             db.Close();
         }
 
