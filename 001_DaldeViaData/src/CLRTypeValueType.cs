@@ -13,7 +13,7 @@ namespace DaldeVia.Data
     {
         public override Type FromStream(IStreamObject Source)
         {
-            string name = StringIO_IStreamObject.DatabaseReadString((IDSBasicStream)Source);
+            string name = StringIO_IStreamObject.DatabaseReadString(Source);
             // Type.GetType returns null when the name cannot be resolved.
             return Type.GetType(name);
         }

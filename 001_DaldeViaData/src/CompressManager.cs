@@ -127,12 +127,12 @@ namespace DaldeVia.Data
 				};
                 object[] properties =
 				{
-					(Int32)(dictionarySize),
-					(Int32)(posStateBits),
-					(Int32)(litContextBits),
-					(Int32)(litPosBits),
-					(Int32)(algorithm),
-					(Int32)(numFastBytes),
+					dictionarySize,
+					posStateBits,
+					litContextBits,
+					litPosBits,
+					algorithm,
+					numFastBytes,
 					mf,
 					eos
 				};
@@ -140,7 +140,7 @@ namespace DaldeVia.Data
                 coder.SetCoderProperties(propIDs, properties);
                 // This is a length prefix for the properties block that follows. DeCompressLZMA
                 // reads this byte to size its property array.
-                output.WriteByte((byte)5);
+                output.WriteByte(5);
                 BasicStreamContainer stream = new  BasicStreamContainer(output);
                 BasicStreamContainer tsource = new BasicStreamContainer( input);
                 coder.WriteCoderProperties(stream);

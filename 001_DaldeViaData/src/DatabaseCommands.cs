@@ -238,8 +238,8 @@ namespace DaldeVia.Data
             return buff;
         }
         /// <summary>
-        /// Returns entries matched times names requested; every selected cell is cast to
-        /// IDatabaseDeletable, so a null name would give a null cell here.
+        /// Returns entries matched times names requested; Delete is called on every selected
+        /// cell, so a null name would give a null cell here.
         /// </summary>
         public static int DeleteFields(IDataEntry[] Source, string[] ValueNames, IEvaluator[] Conditions)
         {
@@ -249,7 +249,7 @@ namespace DaldeVia.Data
             for (int c = 0; c < bff.GetLength(0); c++)
                 for (int j = 0; j < ValueNames.Length; j++)
                 {
-                    ((IDatabaseDeletable)bff[c, j]).Delete();
+                    bff[c, j].Delete();
                     buff++;
                 }
 

@@ -938,7 +938,7 @@ namespace DaldeVia.Data.Buffer
 				int n = Sections.Count;
 				int m = FreeBlocksCount;
 				if (n > 0 && m >= 10)
-					return ((float)m / (float)n) >= 0.1;
+					return ((float)m / n) >= 0.1;
 				return false;
 			}
 		}
@@ -985,7 +985,7 @@ namespace DaldeVia.Data.Buffer
 						int nb_merge = 0;
 						// One pass does at most about 30% of the section count in moves, so the
 						// buffer lock is not held too long.
-						int threshold = (int)(0.3 * (float)Sections.Count);
+						int threshold = (int)(0.3 * Sections.Count);
 						while (i < n)
 						{
 							if (nb_merge > threshold)

@@ -204,7 +204,7 @@ namespace DaldeVia.Data.Collections
                 int i = IndexOf((IDataEntry)sender);
                 if (i > -1)
                 {
-                    ((IDatabaseDeletable)Key.SequentialChild(i)).Delete();
+                    Key.SequentialChild(i).Delete();
                     cache_item_delete(i);
                 }
                 IDataEntry obj = (IDataEntry)sender;
@@ -251,7 +251,7 @@ namespace DaldeVia.Data.Collections
                 {
                     // Compares references, and each read through the indexer also fills the cache,
                     // so later searches are cheaper.
-                    if ((object)this[count] == (object)iDataEntry) return count;
+                    if (this[count] == iDataEntry) return count;
                     count++;
                 }
                 return -1;
@@ -304,8 +304,8 @@ namespace DaldeVia.Data.Collections
                 IDataEntry res = Key.Child(Key.SequentialChild(index).PrimaryField.Value);
                 cache_item_delete(index);
                 RemoveHandler(res);
-                ((IDatabaseDeletable)res).Delete();
-                ((IDatabaseDeletable)Key.SequentialChild(index)).Delete();
+                res.Delete();
+                Key.SequentialChild(index).Delete();
                 // Resets the name counter to the removed index; GenerateKeyChild still skips names
                 // that exist.
                 inc = index;
@@ -361,7 +361,7 @@ namespace DaldeVia.Data.Collections
                 string temp = Key.SequentialChild(source).PrimaryField.Value;
                 Key.InsertNewSequentialChild(dest).PrimaryField.Value = temp;
                 int from = dest <= source ? source + 1 : source;
-                ((IDatabaseDeletable)Key.SequentialChild(from)).Delete();
+                Key.SequentialChild(from).Delete();
                 cache_item_delete(source);
                 cache_insert_item(dest, lthis(dest <= source ? dest : source));
             }
@@ -424,7 +424,7 @@ namespace DaldeVia.Data.Collections
                             {
                                 IDataEntry rterm = this.Add();
                                 DatabaseUtils.Merge(term.Property(key_dat), rterm, true, true, true, true, true, false);
-                                ((IDatabaseDeletable)term).Delete();
+                                term.Delete();
                             }
                             temp.RemoveAt(j);
                             break;

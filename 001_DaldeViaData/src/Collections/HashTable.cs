@@ -343,7 +343,7 @@ namespace DaldeVia.Data.Collections {
 
 		public bool Remove(NotCaseSensitiveString key) {
 			if (ContainsKey(key)) {
-				((IDatabaseDeletable)Key[key]).Delete();
+				Key[key].Delete();
 				return true;
 			}
 			return false;

@@ -52,7 +52,7 @@ namespace DaldeVia.Data.IO
 
 			if (target.SupportLayerFunctions)
 			{
-				internalLength = ((IStreamLayerable)target).Load(source);
+				internalLength = target.Load(source);
 				source.Position = pos + internalLength;
 				return internalLength;
 			}
@@ -96,7 +96,7 @@ namespace DaldeVia.Data.IO
 				long internalLength;
 				if (source.SupportLayerFunctions)
 				{
-					internalLength = ((IStreamLayerable)source).Store(target);
+					internalLength = source.Store(target);
 					target.Position = oldPos2 + internalLength;
 					return internalLength;
 				}

@@ -41,7 +41,7 @@ namespace DaldeVia.Data.Implementations
 			DSPathParser.CheckNamePath(attribute_id);
 
 			if (parent.ChildExists(attribute_id))
-				((IDatabaseDeletable)parent[attribute_id]).Delete();
+				parent[attribute_id].Delete();
 		}
 
 		public virtual string[] Attribute_ids

@@ -325,12 +325,11 @@ namespace DaldeVia.Data.Implementations
         }
 
         /// <summary>
-        /// Reaches the parameterless Commit through IComitable; if the inner store does not
-        /// implement it, the cast throws InvalidCastException.
+        /// Calls the parameterless Commit of the inner store, which it has as an IDatabase.
         /// </summary>
         public virtual void Commit()
         {
-            ((IComitable)target).Commit();
+            target.Commit();
         }
 
         /// <summary>

@@ -154,7 +154,7 @@ namespace DaldeVia.Data.Models
 		protected virtual void DeleteDeSerializeInfo()
 		{
 			IDataEntry _serialized = key.Property("__System.Serialize"); ;
-			((IDatabaseDeletable)_serialized).Delete();
+			_serialized.Delete();
 		}
 	}
 }

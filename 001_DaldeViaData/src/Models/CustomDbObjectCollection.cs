@@ -245,7 +245,7 @@ namespace DaldeVia.Data.Models
 
         public virtual void Delete()
         {
-            ((IDatabaseDeletable)Key).Delete();
+            Key.Delete();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace DaldeVia.Data.Models
 		/// Delete this object
 		/// </summary>
 		public virtual void Delete() {
-			((IDatabaseDeletable)Key).Delete();
+			Key.Delete();
 		}
 	}
 }

@@ -28,7 +28,7 @@ namespace DaldeVia.Data.Models
         public override DynamicObjectType FromStream(IStreamObject Source)
         {
             // An empty stream reads as null, matching ToStream, which writes nothing for null.
-            if (((IDSBasicStream)Source).Length < 1)
+            if (Source.Length < 1)
                 return null;
 
             Guid tm = (Guid)Source.ReadBlock(typeof(Guid));

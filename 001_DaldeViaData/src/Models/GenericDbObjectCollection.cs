@@ -35,12 +35,11 @@ namespace DaldeVia.Data.Models
 		}
 
 		/// <summary>
-		/// Deletes the backing entry itself. Key must implement IDatabaseDeletable or the cast
-		/// throws InvalidCastException.
+		/// Deletes the backing entry itself.
 		/// </summary>
 		public virtual void Delete()
 		{
-			((IDatabaseDeletable)Key).Delete();
+			Key.Delete();
 		}
 	}
 }

@@ -152,7 +152,7 @@ namespace DaldeVia.Data.Models
 		/// <param name="index">Index à supprimer</param>
 		public virtual void RemoveAt(int index)
 		{
-			((IDatabaseDeletable)List[index]).Delete();
+			List[index].Delete();
 		}
 
 		/// <summary>
@@ -231,7 +231,7 @@ namespace DaldeVia.Data.Models
 		/// </summary>
 		public virtual void Delete()
 		{
-			((IDatabaseDeletable)Key).Delete();
+			Key.Delete();
 		}
 	}
 }

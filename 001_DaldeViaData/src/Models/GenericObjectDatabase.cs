@@ -110,7 +110,7 @@ namespace DaldeVia.Data.Models
 		/// </summary>
 		public virtual void Commit()
 		{
-			((IComitable)database).Commit();
+			database.Commit();
 		}
 
 		/// <summary>

@@ -160,7 +160,7 @@ namespace DaldeVia.Data.Models
                         // indexes.
                         while (value < this.Length)
                         {
-                            ((IDatabaseDeletable)Key.SequentialChild(this.Length - 1)).Delete();
+                            Key.SequentialChild(this.Length - 1).Delete();
                         }
                     }
                 }

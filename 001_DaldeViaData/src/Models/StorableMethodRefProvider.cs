@@ -13,23 +13,23 @@ namespace DaldeVia.Data.Models
         {
             StorableMethodRef meth = new StorableMethodRef();
 
-            meth.TargetClassType = Type.GetType(((IStreamObject)Source).DatabaseReadString(), true);
-            meth.MethodName = ((IStreamObject)Source).DatabaseReadString();
+            meth.TargetClassType = Type.GetType(Source.DatabaseReadString(), true);
+            meth.MethodName = Source.DatabaseReadString();
             meth.IsConstructor = Source.ReadByte() == 1;
             meth.CanAccessPrivateMethods = Source.ReadByte() == 1;
 
             int ArgTypesCount = Source.ReadInt32();
             int ArgsCount = Source.ReadInt32();
             for (int i = 0; i < ArgTypesCount; i++)
-                meth.ArgumentTypes.Add(Type.GetType(((IStreamObject)Source).DatabaseReadString(), true));
+                meth.ArgumentTypes.Add(Type.GetType(Source.DatabaseReadString(), true));
 
             for (int i = 0; i < ArgsCount; i++)
             {
                 long obj_len = Source.ReadInt32();
                 long Ps;
-                IDatabaseValueTypable tyd = (DatabaseValueTypeManager.SystemManager as DatabaseValueTypeManager).GetTypeDescriptionObject(meth.ArgumentTypes[i]);
+                IDatabaseValueTypable tyd = DatabaseValueTypeManager.SystemManager.GetTypeDescriptionObject(meth.ArgumentTypes[i]);
                 Ps = Source.Position;
-                meth.Arguments.Add(tyd.FromStream_Obj((IStreamObject)Source));
+                meth.Arguments.Add(tyd.FromStream_Obj(Source));
                 Source.Position = Ps + obj_len;
             }
 
@@ -41,23 +41,23 @@ namespace DaldeVia.Data.Models
             if (value == null) throw new ArgumentNullException("value");
             if (value.ArgumentTypes.Count < value.Arguments.Count) throw new ArgumentException("value.ArgumentTypes.Count < value.Arguments.Count");
 
-            ((IStreamObject)Target).DatabaseWriteString(tx_encod, value.TargetClassType.AssemblyQualifiedName);
-            ((IStreamObject)Target).DatabaseWriteString(tx_encod, value.MethodName);
+            Target.DatabaseWriteString(tx_encod, value.TargetClassType.AssemblyQualifiedName);
+            Target.DatabaseWriteString(tx_encod, value.MethodName);
             Target.WriteByte((byte)(value.IsConstructor ? 1 : 0));
             Target.WriteByte((byte)(value.CanAccessPrivateMethods ? 1 : 0));
             Target.WriteInt32(value.ArgumentTypes.Count);
             Target.WriteInt32(value.Arguments.Count);
             for (int i = 0; i < value.ArgumentTypes.Count; i++)
             {
-                ((IStreamObject)Target).DatabaseWriteString(tx_encod, value.ArgumentTypes[i].AssemblyQualifiedName);
+                Target.DatabaseWriteString(tx_encod, value.ArgumentTypes[i].AssemblyQualifiedName);
             }
             for (int i = 0; i < value.Arguments.Count; i++)
             {
                 long obj_len_off, psx;
-                IDatabaseValueTypable tyd = (DatabaseValueTypeManager.SystemManager as DatabaseValueTypeManager).GetTypeDescriptionObject(value.ArgumentTypes[i]);
+                IDatabaseValueTypable tyd = DatabaseValueTypeManager.SystemManager.GetTypeDescriptionObject(value.ArgumentTypes[i]);
                 obj_len_off = Target.Position;
                 Target.WriteInt32(0);
-                tyd.ToStream_Obj((IStreamObject)Target, value.Arguments[i]);
+                tyd.ToStream_Obj(Target, value.Arguments[i]);
                 psx = Target.Position;
                 Target.Position = obj_len_off;
                 Target.WriteInt32((int)(psx - obj_len_off - 4));

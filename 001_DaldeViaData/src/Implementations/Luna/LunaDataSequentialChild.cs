@@ -157,7 +157,7 @@ namespace DaldeVia.Data.Implementations.Luna
 		{
 			lock (this_lock)
 			{
-				((IComitable)ParentDatabase).Commit();
+				ParentDatabase.Commit();
 
 				if (OnParentCommited != null)
 					OnParentCommited(this, EventArgs.Empty);

@@ -100,7 +100,7 @@ namespace DaldeVia.Data.Implementations.Luna
 
 
             // V¨¦rifier si il y a quelque chose d'attach¨¦
-            ArgumentsHelper.CheckNullArg((Object)fs, "fs");
+            ArgumentsHelper.CheckNullArg(fs, "fs");
 
             
             // Cr¨¦er le stockage en tempo        
@@ -675,7 +675,7 @@ namespace DaldeVia.Data.Implementations.Luna
             lock (this_lock)
             {
                 if (lunaNode == null) throw new ArgumentNullException("lunaNode");
-                Boolean isProperty = BitHelper.IsBitSet(lunaNode[Node_AttributeItem.type], (Byte)1);
+                Boolean isProperty = BitHelper.IsBitSet(lunaNode[Node_AttributeItem.type], 1);
                 return LoadDataEntry(lunaNode, isProperty);
             }
         }

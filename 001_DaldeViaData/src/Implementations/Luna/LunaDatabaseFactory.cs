@@ -141,22 +141,22 @@ namespace DaldeVia.Data.Implementations.Luna
             {
                 res = CommonFSFactory.Current.GenerateFS(FactoryMoonFS.FSFactoryGuid,
                         FactoryRorqualFS.FSFactoryGuid,
-                        Target as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream,
+                        Target,
                         false, CloseOnFinish);
             }
             catch (InvalidSignatureException e)
             {
                 System.Diagnostics.Trace.WriteLine("InvalidSignatureException dans un flux - FallBack vers Luna");
-                res = new LunaFS(Target as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream,
+                res = new LunaFS(Target,
                     false, CloseOnFinish);
             }
             catch (NotSupportedVersionException e)
             {
                 System.Diagnostics.Trace.WriteLine("NotSupportedVersionException dans un flux - FallBack vers Luna");
-                res = new LunaFS(Target as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream,
+                res = new LunaFS(Target,
                     false, CloseOnFinish);
             }
-            ((ILunaFS)res).CloseStreamOnClose = CloseOnFinish;
+            res.CloseStreamOnClose = CloseOnFinish;
             return new LunaDatabase(res, true, CacheDirectory);
         }
 
@@ -178,8 +178,8 @@ namespace DaldeVia.Data.Implementations.Luna
             switch (openMode)
             {
                 case DatabaseOpenFileMode.ReadComplete:
-                    (Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream).Position = 0;
-                    TemporaryStream stream = TemporaryStreamWrap(Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream);
+                    Source.Position = 0;
+                    TemporaryStream stream = TemporaryStreamWrap(Source);
                     ICommonFS res = null;
                     
                     try
@@ -217,24 +217,24 @@ namespace DaldeVia.Data.Implementations.Luna
                     {
                         res = CommonFSFactory.Current.GenerateFS(FactoryMoonFS.FSFactoryGuid,
                             FactoryRorqualFS.FSFactoryGuid,
-                            (Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream), true, false);
+                            Source, true, false);
                     }
                     catch (InvalidSignatureException e)
                     {
                         System.Diagnostics.Trace.WriteLine("InvalidSignatureException dans LoadStream - FallBack vers Luna");
-                        res = new LunaFS((Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream), true);
+                        res = new LunaFS(Source, true);
                     }
                     catch (NotSupportedVersionException e)
                     {
                         System.Diagnostics.Trace.WriteLine("NotSupportedVersionException dans LoadStream - FallBack vers Luna");
-                        res = new LunaFS((Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream), true);
+                        res = new LunaFS(Source, true);
                     }
-                    ((ILunaFS)res).CloseStreamOnClose = closeSourceOnFinish;
+                    res.CloseStreamOnClose = closeSourceOnFinish;
                     return new LunaDatabase(res, true, CacheDirectory);
                 case DatabaseOpenFileMode.ReadWriteLock:
                     res = null;
-                    (Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream).Position = 0;
-                    TemporaryStream stream2 = TemporaryStreamWrap(Source as DaldeVia.Luna.Interfaces.Streams.IDSBasicStream);
+                    Source.Position = 0;
+                    TemporaryStream stream2 = TemporaryStreamWrap(Source);
                     try
                     {
                         stream2.CanClose = false;

@@ -47,7 +47,7 @@ namespace System.IO
             if (size < NUMBER_KO)
                 return size.ToString() + " " + type;
 
-            float r = (float)size;
+            float r = size;
 
             if (r > 1024.0f)
             {
@@ -247,7 +247,7 @@ namespace System.IO
                 Input.Read(buffer, 0, 4);
                 // A top byte of 0x80 or more gives a negative int, matching the two's-complement
                 // bits that were written.
-                return (int)(buffer[0] | (buffer[1] << 8) | (buffer[2] << 16) | (buffer[3] << 24));
+                return buffer[0] | (buffer[1] << 8) | (buffer[2] << 16) | (buffer[3] << 24);
             }
         }
         #endregion

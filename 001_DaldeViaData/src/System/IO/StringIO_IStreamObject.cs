@@ -65,7 +65,7 @@ namespace System.IO
 
             // Float keeps the fraction for the two-decimal output. At the gigabyte scale it loses
             // precision in the low digits.
-            float r = (float)size;
+            float r = size;
 
             // Each step divides only while the value is still strictly above 1024. The checks run
             // in this order, so each unit builds on the one before it.
@@ -294,7 +294,7 @@ namespace System.IO
                 Input.Read(buffer, 0, 4);
                 // Shifting the top byte into bit 31 makes the value negative when that byte is
                 // 0x80 or more. This matches the two's-complement bits written by WriteInt32.
-                return (int)(buffer[0] | (buffer[1] << 8) | (buffer[2] << 16) | (buffer[3] << 24));
+                return buffer[0] | (buffer[1] << 8) | (buffer[2] << 16) | (buffer[3] << 24);
             }
         }
         #endregion

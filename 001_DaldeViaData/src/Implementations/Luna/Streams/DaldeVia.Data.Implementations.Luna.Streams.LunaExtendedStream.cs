@@ -439,7 +439,7 @@ namespace DaldeVia.Data.Implementations.Luna.Streams
                                 Temp.CompressionMethod = Source.CompressionMethod;
                                 // The scratch node is not closed through p. It is deleted in the
                                 // finally block.
-                                if (p != (object)src2 && (flagC || flagE))
+                                if (p != src2 && (flagC || flagE))
                                     p.Close();
                             }
                             finally
