@@ -159,7 +159,7 @@ namespace DaldeVia.Deployment.DeployRuntimeApp
             if (method.CanAccessPrivateMethods)
                 flags |= BindingFlags.NonPublic;
             MethodBase member = method.IsConstructor
-                ? (MethodBase)target.GetConstructor(flags, null, types, null)
+                ? target.GetConstructor(flags, null, types, null)
                 : target.GetMethod(method.MethodName, flags, null, types, null);
             if (member == null)
                 throw new MissingMethodException(target.FullName, method.MethodName);

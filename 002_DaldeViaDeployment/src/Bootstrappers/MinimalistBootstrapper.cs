@@ -21,7 +21,7 @@ namespace DaldeVia.Deployment.Bootstrappers
         {
             // The backup is taken before the window appears and before any schema runs, and it is
             // handed to the sequencer.
-            BackupEntry Backup = BackupsManager.CreateEntry((RunningDatabaseManager)DatabasesManager.Manager);
+            BackupEntry Backup = BackupsManager.CreateEntry(DatabasesManager.Manager);
             InstallerWindow.Show();
             // Pumps pending messages so the window paints before the long-running work starts on
             // this thread.
@@ -42,7 +42,7 @@ namespace DaldeVia.Deployment.Bootstrappers
 
         public override void Uninstall()
         {
-            BackupEntry Backup = BackupsManager.CreateEntry((RunningDatabaseManager)DatabasesManager.Manager);
+            BackupEntry Backup = BackupsManager.CreateEntry(DatabasesManager.Manager);
             InstallerWindow.Show();
             Application.DoEvents();
             try

@@ -28,7 +28,7 @@ namespace DaldeVia.Deployment.DreamFromTheWeb
 			// PercentDone is truncated: 512 of 2048 bytes gives 25, and 1 of 3 gives 33. A total
 			// of zero or less leaves it at 0.
 			if (totalFileSize > 0)
-				percentDone = (int)( (double)currentFileSize / (double)totalFileSize * 100 );
+				percentDone = (int)( (double)currentFileSize / totalFileSize * 100 );
 		}
 		public DownloadEventArgs(string state)
 		{

@@ -276,7 +276,7 @@ namespace DaldeVia.Deployment.Executable
                 foreach (FileInfo info in directory.GetFiles())
                 {
                     IVFSFile file = dir.GetFile(info.Name, FileOpenMode.Create);
-                    ((IVFSElement)file).Attributes = info.Attributes;
+                    file.Attributes = info.Attributes;
                     using (FileStream stream = info.OpenRead())
                     {
                         using (IStreamObject ob = file.OpenData(false))
@@ -304,8 +304,8 @@ namespace DaldeVia.Deployment.Executable
                         stream.Close();
                     }
 
-                    ((IVFSElement)file).CreationDate = info.CreationTime;
-                    ((IVFSElement)file).LastModificationDate = info.LastWriteTime;
+                    file.CreationDate = info.CreationTime;
+                    file.LastModificationDate = info.LastWriteTime;
                 }
             }
         }

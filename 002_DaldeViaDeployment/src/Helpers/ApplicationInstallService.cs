@@ -510,9 +510,8 @@ namespace DaldeVia.Deployment.Helpers
 			ArgumentsHelper.CheckNullArg(component, "component");
 			ArgumentsHelper.CheckNullString(directoryAddress, "directoryAddress");
 
-			// The false argument is passed through to GetDirectory unchanged, and the result is
-			// cast to IVFSDirectory, so any other type returned throws InvalidCastException.
-			return (DaldeVia.IO.Utils.VFS.IVFSDirectory)component.InternalDirectory.GetDirectory(directoryAddress, false);
+			// The false argument is passed through to GetDirectory unchanged.
+			return component.InternalDirectory.GetDirectory(directoryAddress, false);
 		}
 
 

@@ -839,7 +839,7 @@ namespace DaldeVia.Deployment.Installers
             BinaryWriter writer = new BinaryWriter(targetStream);
             DriversManager manager = new DriversManager();
             Version ver = Assembly.GetExecutingAssembly().GetName().Version;
-            DaldeViaDeploymentDriver driver = manager.GetDriverForVersion(ver, true) as DaldeViaDeploymentDriver;
+            DaldeViaDeploymentDriver driver = manager.GetDriverForVersion(ver, true);
             // The "??" separator sits inside the second Path.Combine argument, so it joins the dll
             // file name and the version rather than forming a path segment.
             // GetRuntimeLauncherRuntime splits on it.

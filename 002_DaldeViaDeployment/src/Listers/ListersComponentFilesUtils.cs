@@ -97,7 +97,7 @@ namespace DaldeVia.Deployment.Listers
         public virtual void DeleteElementData(IVFSElement DescriptorElement)
         {
             ArgumentsHelper.CheckNullArg(DescriptorElement, "DescriptorFile");
-            (DescriptorElement.Meta["Data"] as IDatabaseDeletable).Delete();
+            DescriptorElement.Meta["Data"].Delete();
         }
         /// <summary>
         /// Assigns or remove flag for element
@@ -153,7 +153,7 @@ namespace DaldeVia.Deployment.Listers
         /// <param name="DescriptorElement">Element to target</param>
         public virtual void DeleteTargetPath(IVFSElement DescriptorElement)
         {
-            (DescriptorElement.Meta["T"] as IDatabaseDeletable).Delete();
+            DescriptorElement.Meta["T"].Delete();
         }
     }
 }

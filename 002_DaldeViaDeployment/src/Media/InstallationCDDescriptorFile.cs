@@ -64,7 +64,7 @@ namespace DaldeVia.Deployment.Media
     public class InstallationCDDescriptor : DeletableCustomDbObject
     {
         public InstallationCDDescriptor(IDataEntry key)
-            : base(key, (Dictionary<string, object>)null)
+            : base(key, null)
         {
         }
 

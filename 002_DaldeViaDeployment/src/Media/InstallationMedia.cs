@@ -319,7 +319,7 @@ namespace DaldeVia.Deployment.Media
         {
             if (Element.Meta.ChildExists("REF"))
             {
-                return new MediaFileReference(MediaId, new Guid(((IDataEntryLinker)Element.Meta.Child("REF")).HardLinkTargetEntry.Name), internalGetElementSize(Element));
+                return new MediaFileReference(MediaId, new Guid(Element.Meta.Child("REF").HardLinkTargetEntry.Name), internalGetElementSize(Element));
             }
             string relativepath = DaldeVia.Data.DSPathParser.BuildRelativePath(mainDirectory.FullName, Element.FullName,false,true);
             Guid id = Guid.Empty;
@@ -328,14 +328,14 @@ namespace DaldeVia.Deployment.Media
 
             IDataEntry key = null;
             key = fat.Child(id.ToString());
-            ((IDataEntryLinker)key).HardLinkTarget = Element.Meta.FullName;
-            ((IDataEntryLinker)key).DeleteKeyOnDeleteLink = true;
-            ((IDataEntryLinker)key).DisableHardLinkRedirect = true;
+            key.HardLinkTarget = Element.Meta.FullName;
+            key.DeleteKeyOnDeleteLink = true;
+            key.DisableHardLinkRedirect = true;
             key.ValueField.Value = relativepath;
 
             IDataEntry refKey = Element.Meta.Child("REF");
-            ((IDataEntryLinker)refKey).HardLinkTarget = key.FullName;
-            ((IDataEntryLinker)refKey).DeleteKeyOnDeleteLink = true;
+            refKey.HardLinkTarget = key.FullName;
+            refKey.DeleteKeyOnDeleteLink = true;
             return new MediaFileReference(this.MediaId, id,internalGetElementSize(Element));
         }
 

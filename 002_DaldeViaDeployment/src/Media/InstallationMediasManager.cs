@@ -117,7 +117,7 @@ namespace DaldeVia.Deployment.Media
         public virtual void DeleteMediaReference(Guid MediaGuid)
         {
             if (MediaExists(MediaGuid))
-                ((IDatabaseDeletable)MediasIdx.Child(MediaGuid.ToString())).Delete();
+                MediasIdx.Child(MediaGuid.ToString()).Delete();
         }
 
         public virtual InstallationMedia CreateMedia(MediaCreationParams creationParams)
@@ -198,7 +198,7 @@ namespace DaldeVia.Deployment.Media
                     // Rolls back the index entry when building the archive or image failed, so
                     // MediaExists does not report a media with no CrParams.
                     if (!idx_entry_finalized)
-                        ((IDatabaseDeletable)idx_entry).Delete();
+                        idx_entry.Delete();
                 }
             }
             finally

@@ -392,7 +392,7 @@ namespace DaldeVia.Deployment.Package
 			// A null file name saves in place; otherwise the database is written to the given
 			// file, with true passed to Commit.
 			if (FileName == null)
-				((IComitable)database).Commit();
+				database.Commit();
 			else
 				database.Commit(FileName, true);
 		}

@@ -410,7 +410,7 @@ namespace DaldeVia.Deployment.Bootstrappers.SpecializedPages
 
                 // Scaled to 0..10000 for finer bar steps. For example, 2,500 of 10,000 bytes gives
                 // 2500.
-                int p = (int) ((((double)pos / (double)count) * 10000));
+                int p = (int) ((((double)pos / count) * 10000));
                 progress.SetSubProgress(10000, p);
 
                 // A cancel requested on the bootstrapper stops the download.

@@ -165,7 +165,7 @@ namespace DaldeVia.Deployment.Driver.Win32
 				}
 				try
 				{
-					byte[] ba = (byte[])key.GetValue("Version", (int)0);
+					byte[] ba = (byte[])key.GetValue("Version", 0);
 					Infos.Version = BitConverter.ToDouble(ba, 0);
 				}
 				catch

@@ -81,7 +81,7 @@ namespace DaldeVia.Deployment.Installers.Shedulers
             SheduledInstallerTask task = null;
             for (int i = 0; i < count; i++)
             {
-                task = list[(int)i];
+                task = list[i];
 
                 // OnLeaveStep is reported even when a task throws. The exception then stops the
                 // remaining tasks.

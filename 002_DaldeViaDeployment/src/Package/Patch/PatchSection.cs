@@ -36,14 +36,14 @@ namespace DaldeVia.Deployment.Package.Patch
         /// </summary>
         public virtual void Delete()
         {
-            if (CanDelete) ((IDatabaseDeletable)Key).Delete();
+            if (CanDelete) Key.Delete();
         }
 
         #region INamableObject Membres
 
         public virtual string Name
         {
-            get { return ((INamableObject)Key).Name; }
+            get { return Key.Name; }
         }
 
         /// <summary>

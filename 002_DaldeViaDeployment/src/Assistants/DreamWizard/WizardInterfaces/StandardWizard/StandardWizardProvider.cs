@@ -328,7 +328,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.StandardWi
 
             // Both the global bar and the title are set, unlike the two-argument overload, which
             // keeps the current title.
-            if (ProgressPage != null) { ((StandardWizardProgressPage)ProgressPage).SetGlobalProgress(max, pos); ProgressPage.SetProgressText(title, message); }
+            if (ProgressPage != null) { ProgressPage.SetGlobalProgress(max, pos); ProgressPage.SetProgressText(title, message); }
         }
 
         /// <summary>
@@ -566,7 +566,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.StandardWi
             // Install and update start cancellable. WorkerEngine_OnFailedStartRollBack may later
             // turn this off.
             ProgressPage.SupportCancel = true;
-            ((StandardWizardProgressPage)ProgressPage).OnAcceptCancel += new AcceptPageResultEvent(ProgressPage_OnAcceptCancel);
+            ProgressPage.OnAcceptCancel += new AcceptPageResultEvent(ProgressPage_OnAcceptCancel);
             Worker.CancellationHandler = ProgressPage;
 
             // Update mode skips the directory, component and space pages. The ready page is still
@@ -657,7 +657,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard.WizardInterfaces.StandardWi
                     }),
                  true, Engine.ProductName ); 
 
-            (ProgressPage as StandardWizardProgressPage).SupportCancel = false;
+            ProgressPage.SupportCancel = false;
             Worker.CancellationHandler = ProgressPage;
 
             // Initial Flow
