@@ -428,7 +428,7 @@ namespace DaldeVia.Extentions.Collection {
 		/// </summary>
 		/// <param name="key">La clef associé</param>
 		public virtual void Uninstall(string key) {
-			((IDatabaseDeletable) plKey.Child(key)).Delete();
+			plKey.Child(key).Delete();
 		}
 		
 		/// <summary>
