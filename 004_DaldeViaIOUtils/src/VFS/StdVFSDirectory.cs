@@ -121,7 +121,7 @@ namespace DaldeVia.IO.Utils.VFS
                 String[] names = this.FileNames;
                 List<IVFSFile> items = new List<IVFSFile>();
                 for (int i = 0; i < names.Length; i++)
-                    items.Add((IVFSFile)LoadFile(Key.Child(names[i]), this));
+                    items.Add(LoadFile(Key.Child(names[i]), this));
                 return items.ToArray();
             }
         }
@@ -155,7 +155,7 @@ namespace DaldeVia.IO.Utils.VFS
                 String[] names = this.DirectoryNames;
                 List<IVFSDirectory> items = new List<IVFSDirectory>();
                 for (int i = 0; i < names.Length; i++)
-                    items.Add((IVFSDirectory)LoadDirectory(Key.Child(names[i]), this));
+                    items.Add(LoadDirectory(Key.Child(names[i]), this));
                 return items.ToArray();
             }
         }

@@ -396,7 +396,7 @@ namespace DaldeVia.IO.Utils.VFS
                     case OverwriteMode.Never: valid = false; break;
                     // The user is shown the element that is actually there, either a file or a
                     // directory, so the handler can tell a type clash from a plain overwrite.
-                    case OverwriteMode.Prompt: valid = promptHandler.CanOverwrite(elem_f, target_d.FileExists(elem_f.Name) ? (IVFSElement)target_d.GetFile(elem_f.Name, FileOpenMode.Open) : (IVFSElement)target_d.GetDirectory(elem_f.Name, false)); break;
+                    case OverwriteMode.Prompt: valid = promptHandler.CanOverwrite(elem_f, target_d.FileExists(elem_f.Name) ? target_d.GetFile(elem_f.Name, FileOpenMode.Open) : target_d.GetDirectory(elem_f.Name, false)); break;
                     default: throw new NotSupportedException(oMode.ToString());
                 }
             }
@@ -434,8 +434,8 @@ namespace DaldeVia.IO.Utils.VFS
 
             // The target is created on demand: a file with OpenOrCreate, or a directory with
             // CanCreate set to true. Merge then fills it.
-            this.Merge(this is IVFSFile ? (IVFSElement)target.GetFile(this.Name, FileOpenMode.OpenOrCreate)
-                                        : (IVFSElement)target.GetDirectory(this.Name, true),
+            this.Merge(this is IVFSFile ? target.GetFile(this.Name, FileOpenMode.OpenOrCreate)
+                                        : target.GetDirectory(this.Name, true),
 
                                 oMode, promptHandler, progressHandler);
         }
