@@ -79,7 +79,7 @@ namespace DaldeVia.Luna.Helpers
             { // flip ??!!
                 // Clearing position 32 on -1 gives int.MaxValue, because only the sign bit
                 // changes.
-                return (int)(pInput ^ (1 << pPosition - 1));
+                return pInput ^ (1 << pPosition - 1);
             }
             else return pInput;
         }

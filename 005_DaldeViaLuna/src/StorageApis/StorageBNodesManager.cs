@@ -609,7 +609,7 @@ namespace DaldeVia.Luna.StorageApis
                     {
                         BinaryTree_Node_SetElement(target, BinaryTreeElement.ChildsRoot, node);
                         BinaryTree_Node_SetElement(node, BinaryTreeElement.ParentKey, 0);
-                        BinaryTree_Node_SetElement(node, BinaryTreeElement.RootOwner, (ulong)(target));
+                        BinaryTree_Node_SetElement(node, BinaryTreeElement.RootOwner, target);
                     }
                     else
                     {
@@ -2431,7 +2431,7 @@ namespace DaldeVia.Luna.StorageApis
                 lock (MiniBuffer)
                 {
                     BitConvertionHelper.WriteUInt64(MiniBuffer, 0, 0);
-                    ChainManager.Chain_Write(chain, MiniBuffer, 0, 8, (ushort)Node_SequentialChilds_AttributesSize(), true);
+                    ChainManager.Chain_Write(chain, MiniBuffer, 0, 8, Node_SequentialChilds_AttributesSize(), true);
                 }
                 Node_List_AddItem(el, chain);
                 return chain;
@@ -2486,7 +2486,7 @@ namespace DaldeVia.Luna.StorageApis
                 lock (MiniBuffer)
                 {
                     BitConvertionHelper.WriteUInt64(MiniBuffer, 0, newLength);
-                    ChainManager.Chain_Write(sequentialChild, MiniBuffer, 0, 8, (ushort)Node_SequentialChilds_AttributesSize(), true);
+                    ChainManager.Chain_Write(sequentialChild, MiniBuffer, 0, 8, Node_SequentialChilds_AttributesSize(), true);
                 }
             }
         }
@@ -2538,7 +2538,7 @@ namespace DaldeVia.Luna.StorageApis
                         // starts after 8 attribute bytes and an 8-byte length, so 16 is added
                         // instead of 56. Example: startWST 0 and returner 1 give 16, rounded down
                         // to a block boundary.
-                        cache.lastStarting = (startWST + (ulong)(returner - 1) + (ulong)Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                        cache.lastStarting = (startWST + (ulong)(returner - 1) + Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                         cache.lastChain = sequentialChild;
                     }
                 }
@@ -2592,7 +2592,7 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     // The write-side bookmark for sequential children also uses the 16-byte prefix
                     // (8 attributes + 8 length) in place of the node header.
-                    cache.lastStarting = (startWST + (ulong)(count - 1) + (ulong)Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                    cache.lastStarting = (startWST + (ulong)(count - 1) + Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                     cache.lastChain = sequentialChild;
                 }
             }

@@ -24,8 +24,8 @@ namespace DaldeVia.Luna.StorageApis
             this.kernel = kernel;
             if (kernel == null) throw new ArgumentNullException("kernel");
             // The bitmap covers one block, so one page can track at most BlockSize * 8 blocks.
-            bitmapBuffer = new byte[(int)StorageKernel.BlockSize];
-            pageMapBuffer = new byte[(int)StorageKernel.BlockSize];
+            bitmapBuffer = new byte[StorageKernel.BlockSize];
+            pageMapBuffer = new byte[StorageKernel.BlockSize];
             // Every method here reads page 0, so a store with no page gets one at once.
             if (Kernel.Page_Count < 1)
                 Kernel.Page_Extend();
@@ -404,7 +404,7 @@ namespace DaldeVia.Luna.StorageApis
                                         // Bits are numbered from 1, so bit j of byte i is block i
                                         // * 8 + j - 1 in the page; byte 1, bit 3 of page 2 gives 2
                                         // * PageSize + 10.
-                                        return (UInt64)((pageId * StorageKernel.PageSize) + (i * (8u)) + (UInt64)(j - 1));
+                                        return (pageId * StorageKernel.PageSize) + (i * (8u)) + (UInt64)(j - 1);
                                     }
                                 }
                             }

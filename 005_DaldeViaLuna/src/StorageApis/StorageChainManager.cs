@@ -727,7 +727,7 @@ namespace DaldeVia.Luna.StorageApis
                         if (storedNext <= 0)
                         {
                             read = source.Read(UtilsBuffer, 0, (int)Math.Min(UtilsBuffer.Length, length));
-                            storedNext =(int)read;
+                            storedNext =read;
                             // A source that returns no data before length is reached is a fault,
                             // not a short write.
                             if (read < 1) throw new StorageKernelFaultException("Impossible de lire à partir de source");
@@ -748,7 +748,7 @@ namespace DaldeVia.Luna.StorageApis
                         }
                         else
                         {
-                            written = Chain_Write(blockId, UtilsBuffer, read - storedNext, (Int32)Math.Min(AddresseableBlockSpace, storedNext), restart, false);
+                            written = Chain_Write(blockId, UtilsBuffer, read - storedNext, Math.Min(AddresseableBlockSpace, storedNext), restart, false);
                             restart += (UInt64)written;
                             storedNext -= written;
                             length -= written;

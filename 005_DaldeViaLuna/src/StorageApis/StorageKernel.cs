@@ -683,7 +683,7 @@ namespace DaldeVia.Luna.StorageApis
             if (count <= 0 || start >= StorageKernel.blockSize) return 0;
 
             // ajustement de la longueur en fonction du curseur start dans le bloc blockId
-            count = Math.Min((int)((UInt64)StorageKernel.blockSize - start), count);
+            count = Math.Min((int)(StorageKernel.blockSize - start), count);
 
             // calcul de la page de chargement
             ulong relativeBlockIndex = 0;
@@ -769,9 +769,9 @@ namespace DaldeVia.Luna.StorageApis
             lock (Sync) lock (LittleBuffer1)
                 {
                     // lecture du bloc
-                    this.Block_Low_Read(srcBlock, LittleBuffer1, 0, (int)BlockSize, 0);
+                    this.Block_Low_Read(srcBlock, LittleBuffer1, 0, BlockSize, 0);
                     // écriture du bloc dans la destination
-                    this.Block_Low_Write(dstBlock, LittleBuffer1, 0, (int)BlockSize, 0);
+                    this.Block_Low_Write(dstBlock, LittleBuffer1, 0, BlockSize, 0);
                 }
         }
 
@@ -785,12 +785,12 @@ namespace DaldeVia.Luna.StorageApis
             lock (Sync) lock (LittleBuffer1) lock (LittleBuffer2)
                 {
                     // Le 1er buffer contient le blocId Source
-                    Block_Low_Read(firstBlock, LittleBuffer1, 0, (int)BlockSize, 0);
+                    Block_Low_Read(firstBlock, LittleBuffer1, 0, BlockSize, 0);
                     // Le 2nd buffer contient le blocId Destination
-                    Block_Low_Read(secondBlock, LittleBuffer2, 0, (int)BlockSize, 0);
+                    Block_Low_Read(secondBlock, LittleBuffer2, 0, BlockSize, 0);
                     // Permutation BlocSrc <-> BlocDst
-                    Block_Low_Write(firstBlock, LittleBuffer2, 0, (int)BlockSize, 0);
-                    Block_Low_Write(secondBlock, LittleBuffer1, 0, (int)BlockSize, 0);
+                    Block_Low_Write(firstBlock, LittleBuffer2, 0, BlockSize, 0);
+                    Block_Low_Write(secondBlock, LittleBuffer1, 0, BlockSize, 0);
                 }
         }
 
@@ -800,7 +800,7 @@ namespace DaldeVia.Luna.StorageApis
         /// <param name="blockId"></param>
         public virtual void Block_Low_Clear(ulong blockId)
         {
-            this.Block_Low_Write(blockId, EmptyBuffer, 0, (int)BlockSize, 0);
+            this.Block_Low_Write(blockId, EmptyBuffer, 0, BlockSize, 0);
         }
 
         /// <summary>

@@ -1374,7 +1374,7 @@ namespace DaldeVia.Luna.StorageApis
                     MiniBuffer.WriteUInt64(0, value);
                     // The entry is written past the old end before the count is raised. An
                     // exception in between leaves the old count intact.
-                    this.ChainManager.Chain_Write(registerBlock, MiniBuffer, 0, 8, (UInt64)(4 + (8 * l)), true);
+                    this.ChainManager.Chain_Write(registerBlock, MiniBuffer, 0, 8, 4 + (8 * l), true);
                     this.Node_List_SetLength(registerBlock, l + 1);
                 }
             }
@@ -2297,7 +2297,7 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     // Remembers the block-aligned chain offset of the last byte read. With a block
                     // space of B, reading 10 bytes from data offset 0 stores (9 + 56) / B * B.
-                    cache.lastStarting = ((UInt64)(originalStart + (UInt64)(ret - 1) + Node_FlatDataItem_TotalSize())) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                    cache.lastStarting = (originalStart + (UInt64)(ret - 1) + Node_FlatDataItem_TotalSize()) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                     cache.lastChain = node;
                 }
                 return ret;
@@ -2343,7 +2343,7 @@ namespace DaldeVia.Luna.StorageApis
                 }
                 if (cache != null && cache.node == originalNode)
                 {
-                    cache.lastStarting = ((UInt64)(originalStart + (UInt64)(count - 1) + Node_FlatDataItem_TotalSize())) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                    cache.lastStarting = (originalStart + (UInt64)(count - 1) + Node_FlatDataItem_TotalSize()) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                     cache.lastChain = node;
                 }
             }
@@ -2604,7 +2604,7 @@ namespace DaldeVia.Luna.StorageApis
                 lock (MiniBuffer)
                 {
                     MiniBuffer.WriteUInt64(0, 0);
-                    ChainManager.Chain_Write(ret, MiniBuffer, 0, 8, (UInt64)this.Node_SequentialChilds_AttributesSize(), true);
+                    ChainManager.Chain_Write(ret, MiniBuffer, 0, 8, this.Node_SequentialChilds_AttributesSize(), true);
                 }
 
                 Node_List_AddItem(reg, ret);
@@ -2619,7 +2619,7 @@ namespace DaldeVia.Luna.StorageApis
             {
                 lock (MiniBuffer)
                 {
-                    ChainManager.Chain_Read(sequentialChild, MiniBuffer, 0, 8, (UInt64)this.Node_SequentialChilds_AttributesSize());
+                    ChainManager.Chain_Read(sequentialChild, MiniBuffer, 0, 8, this.Node_SequentialChilds_AttributesSize());
                     return MiniBuffer.ReadUInt64(0);
                 }
             }
@@ -2635,7 +2635,7 @@ namespace DaldeVia.Luna.StorageApis
             UInt64 lengthToAlloc;
             lock (nodeOperations)
             {
-                lengthToAlloc = (UInt64)(this.Node_SequentialChilds_AttributesSize() + newLength + 8) / StorageChainManager.AddresseableBlockSpace + 1;
+                lengthToAlloc = (this.Node_SequentialChilds_AttributesSize() + newLength + 8) / StorageChainManager.AddresseableBlockSpace + 1;
                 ChainManager.Chain_AdjustCount(sequentialChild, lengthToAlloc);
                 Node_SequentialChilds_SetLengthInternal(sequentialChild, newLength);
 
@@ -2663,7 +2663,7 @@ namespace DaldeVia.Luna.StorageApis
                 lock (MiniBuffer)
                 {
                     MiniBuffer.WriteUInt64(0, newLength);
-                    ChainManager.Chain_Write(sequentialChild, MiniBuffer, 0, 8, (UInt64)this.Node_SequentialChilds_AttributesSize(), true);
+                    ChainManager.Chain_Write(sequentialChild, MiniBuffer, 0, 8, this.Node_SequentialChilds_AttributesSize(), true);
                 }
             }
         }
@@ -2708,7 +2708,7 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     // Same block-aligned offset rule as Node_Data_Read, with a 16-byte header
                     // instead of 56.
-                    cache.lastStarting = (UInt64)(originalStart + (UInt64)(ret - 1) + (UInt64)Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                    cache.lastStarting = (originalStart + (UInt64)(ret - 1) + Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                     cache.lastChain = sequentialChild;
                 }
                 return ret;
@@ -2753,7 +2753,7 @@ namespace DaldeVia.Luna.StorageApis
                 }
                 if (cache != null && cache.node == originalChained)
                 {
-                    cache.lastStarting = (UInt64)(originalStart + (UInt64)(count - 1) + Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
+                    cache.lastStarting = (originalStart + (UInt64)(count - 1) + Node_SequentialChilds_AttributesSize() + 8) / StorageChainManager.addresseableBlockSpace * StorageChainManager.addresseableBlockSpace;
                     cache.lastChain = sequentialChild;
                 }
             }
@@ -2767,7 +2767,7 @@ namespace DaldeVia.Luna.StorageApis
             lock (nodeOperations)
             {
                 nodeLength = Node_SequentialChilds_GetLength(sequentialChild);
-                ChainManager.Utils_ReadToChain(source, sequentialChild, (UInt64)(this.Node_SequentialChilds_AttributesSize() + start + 8), count);
+                ChainManager.Utils_ReadToChain(source, sequentialChild, this.Node_SequentialChilds_AttributesSize() + start + 8, count);
                 if (nodeLength < (UInt64)((Int64)start + count))
                 {
                     Node_SequentialChilds_SetLengthInternal(sequentialChild, start + (UInt64)count);
@@ -3081,7 +3081,7 @@ namespace DaldeVia.Luna.StorageApis
                                     // after it; only then is the old block freed. This way the
                                     // data is never held only by a freed block.
                                     ChainManager.Kernel.Block_Low_Copy(blocks[i], lastFreeBlock);
-                                    Node_List_SetItem(list, (UInt32)(i + (Int64)index), lastFreeBlock);
+                                    Node_List_SetItem(list, (UInt32)(i + index), lastFreeBlock);
                                     ChainManager.Bitmap.Bitmap_SetFreeBlock(blocks[i], true);
                                     Node_NamesCache_Invalidate(root);
                                     Node_NamesCache_Invalidate(blocks[i]);
