@@ -225,17 +225,17 @@ namespace DaldeVia.Data
                 Keys.Add(x);
             }
 
-            int buff = 0;
+            int count = 0;
             for (int c = 0; c < Source.Length; c++)
                 for (int j = 0; j < Keys.Count; j++)
                 {
                     // Each key is turned back into a plain string before being used on both the
                     // entry and the dictionary.
                     Source[c][Keys[j]].setValue(Value[Keys[j]]);
-                    buff++;
+                    count++;
                 }
 
-            return buff;
+            return count;
         }
         /// <summary>
         /// Returns entries matched times names requested; Delete is called on every selected
@@ -243,17 +243,17 @@ namespace DaldeVia.Data
         /// </summary>
         public static int DeleteFields(IDataEntry[] Source, string[] ValueNames, IEvaluator[] Conditions)
         {
-            IDataField[,] bff = SelectFields(Source, ValueNames, Conditions, null);
+            IDataField[,] fields = SelectFields(Source, ValueNames, Conditions, null);
 
-            int buff = 0;
-            for (int c = 0; c < bff.GetLength(0); c++)
+            int count = 0;
+            for (int c = 0; c < fields.GetLength(0); c++)
                 for (int j = 0; j < ValueNames.Length; j++)
                 {
-                    bff[c, j].Delete();
-                    buff++;
+                    fields[c, j].Delete();
+                    count++;
                 }
 
-            return buff;
+            return count;
         }
         #endregion
     }
