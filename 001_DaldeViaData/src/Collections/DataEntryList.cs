@@ -270,7 +270,7 @@ namespace DaldeVia.Data.Collections
                     IDataEntry lres = cache_get_item(index);
                     if (lres == null)
                     {
-                        lres = lthis(index);
+                        lres = load_item(index);
                         if (lres != null)
                         {
                             cache_set_item(index, lres);
@@ -280,7 +280,7 @@ namespace DaldeVia.Data.Collections
                 }
             }
         }
-        private IDataEntry lthis(int index)
+        private IDataEntry load_item(int index)
         {
             lock (sync)
             {
@@ -363,7 +363,7 @@ namespace DaldeVia.Data.Collections
                 int from = dest <= source ? source + 1 : source;
                 Key.SequentialChild(from).Delete();
                 cache_item_delete(source);
-                cache_insert_item(dest, lthis(dest <= source ? dest : source));
+                cache_insert_item(dest, load_item(dest <= source ? dest : source));
             }
         }
 
