@@ -754,13 +754,13 @@ namespace DaldeVia.Data.Implementations.Luna
         {
             if (IsAccessingHardLink) return HardLinkTargetEntry.Select(callBack);
             if (callBack == null) return new IDataEntry[0];
-            bool hc = false;
-            bool hpc = true;
+            bool parseChilds = false;
+            bool parseProperties = true;
             bool isKept = false;
             List<IDataEntry> res = new List<IDataEntry>();
-            callBack(this, ref isKept, ref hc, ref hpc);
+            callBack(this, ref isKept, ref parseChilds, ref parseProperties);
             if (isKept) res.Add(this);
-            if (hc)
+            if (parseChilds)
             {
                 string[] childNames = ChildNames;
                 for (int i = 0; i < childNames.Length; i++)
@@ -768,7 +768,7 @@ namespace DaldeVia.Data.Implementations.Luna
                     res.AddRange(Child(childNames[i]).Select(callBack));
                 }
             }
-            if (hpc)
+            if (parseProperties)
             {
                 string[] propertyNames = PropertyNames;
                 for (int i = 0; i < propertyNames.Length; i++)
