@@ -53,15 +53,15 @@ namespace DaldeVia.Data.Models
             }
             for (int i = 0; i < value.Arguments.Count; i++)
             {
-                long obj_len_off, psx;
+                long obj_len_off, obj_end_off;
                 IDatabaseValueTypable tyd = DatabaseValueTypeManager.SystemManager.GetTypeDescriptionObject(value.ArgumentTypes[i]);
                 obj_len_off = Target.Position;
                 Target.WriteInt32(0);
                 tyd.ToStream_Obj(Target, value.Arguments[i]);
-                psx = Target.Position;
+                obj_end_off = Target.Position;
                 Target.Position = obj_len_off;
-                Target.WriteInt32((int)(psx - obj_len_off - 4));
-                Target.Position = psx;
+                Target.WriteInt32((int)(obj_end_off - obj_len_off - 4));
+                Target.Position = obj_end_off;
             }
         }
     }
