@@ -406,11 +406,11 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers {
             if (rollBackRecords.SequentialChildsCount > 0) {
                 // The last child is the flag pushed by create or by a previous uninstall rollback;
                 // the child before it holds the backup only when the flag is true.
-                IDataSequentialChild rbcbs = rollBackRecords.SequentialChild(rollBackRecords.SequentialChildsCount - 1);
+                IDataSequentialChild rollBackFlag = rollBackRecords.SequentialChild(rollBackRecords.SequentialChildsCount - 1);
                 if (Engine.EnableUninstallationRollBack) {
                     // Read before the entries are deleted below, because the rollback delegates
                     // run later and need the flag as it was at uninstall time.
-                    bool haveRollBack = rbcbs.PrimaryField.getValue<bool>();
+                    bool haveRollBack = rollBackFlag.PrimaryField.getValue<bool>();
 
                     file_info.Refresh();
                     if (file_info.Exists) {                                           
@@ -475,10 +475,10 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers {
                 }
                 // Flag true: a previous version was backed up at install, so it is written back
                 // instead of deleting the file.
-                if (rbcbs.PrimaryField.getValue<bool>()) {
+                if (rollBackFlag.PrimaryField.getValue<bool>()) {
                     // Deleting the flag makes the backup the new last child, which is why the
                     // index is recomputed rather than reused.
-                    rbcbs.Delete();
+                    rollBackFlag.Delete();
                     IDataSequentialChild t_data = rollBackRecords.SequentialChild(rollBackRecords.SequentialChildsCount - 1);
                     try {
                         try { RestoreFileRollBack(t_data, file_info); }
@@ -486,7 +486,7 @@ namespace DaldeVia.Deployment.Installers.DreamWorker.Workers {
                     } finally { t_data.Delete(); }
                 }
                 else {
-                    rbcbs.Delete();
+                    rollBackFlag.Delete();
                     // Flag false: the file was new at install, so it is removed; if it is locked
                     // it is scheduled for deletion at reboot.
                     IOWorker_StrictDeleteFile(file_info);
