@@ -80,21 +80,21 @@ namespace DaldeVia.Deployment.Installers.DreamPlugins
                 #region Chargement des plugins terc
 
                 // On Crée la queue des plugins :
-                IDataEntry plugttc = null;
+                IDataEntry pluginEntry = null;
                 // Each entry's value names a plugin file. An entry that fails to load is logged
                 // and skipped, so the remaining entries still load.
                 foreach ( var proPair in Package.PluginsKey.ChildNames )
                 {
                     // Reset so the warning for this entry never shows the previous entry's value.
-                    plugttc = null;
+                    pluginEntry = null;
                     try
                     {
-                        plugttc = Package.PluginsKey.Child(proPair);
-                        LoadPluginItem(plugttc.ValueField.Value);
+                        pluginEntry = Package.PluginsKey.Child(proPair);
+                        LoadPluginItem(pluginEntry.ValueField.Value);
                     }
                     catch (Exception exx)
                     {
-                        Utils._sTraceWarning("Impossible de charger le plugin :" + proPair + "@" + (plugttc!=null?plugttc.ValueField.Value:"null") );
+                        Utils._sTraceWarning("Impossible de charger le plugin :" + proPair + "@" + (pluginEntry!=null?pluginEntry.ValueField.Value:"null") );
                         Utils.TraceException(exx, true);
                     }
                 }
