@@ -70,7 +70,7 @@ namespace DaldeVia.Deployment.Driver
             // Sorted newest first, so the index counts newer logs.
             logs.Sort((a, b) => a.CreationTime.CompareTo(b.CreationTime));
             logs.Reverse();
-            Boolean swc = false;
+            Boolean limitReached = false;
             FileInfo inf = null;
             for (int i = 0; i < logs.Count; i++)
             {
@@ -79,12 +79,12 @@ namespace DaldeVia.Deployment.Driver
                 // Once one log passes the count or age limit, it and every older log are deleted.
                 // "i > MaxLogsCount" keeps indexes 0 to MaxLogsCount, so 41 logs survive with the
                 // default of 40.
-                if (!swc && (i > MaxLogsCount || DateTime.Now.Subtract(inf.CreationTime) >= LogsAgeLimit))
+                if (!limitReached && (i > MaxLogsCount || DateTime.Now.Subtract(inf.CreationTime) >= LogsAgeLimit))
                 {
-                    swc = true;
+                    limitReached = true;
                 }
 
-                if (swc)
+                if (limitReached)
                 {
                     try
                     {
