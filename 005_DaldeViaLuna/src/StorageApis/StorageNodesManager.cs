@@ -2515,7 +2515,7 @@ namespace DaldeVia.Luna.StorageApis
             ChainManager.Chain_CheckInvalidBlock(node);
             UInt64 reg;
             UInt32 len, index;
-            UInt64[] getss;
+            UInt64[] items;
             int i;
             lock (nodeOperations)
             {
@@ -2531,13 +2531,13 @@ namespace DaldeVia.Luna.StorageApis
                 index = 0;
                 while (len != 0)
                 {
-                    getss = Node_List_GetAllItems(reg, index);
-                    for (i = 0; i < getss.Length; i++)
+                    items = Node_List_GetAllItems(reg, index);
+                    for (i = 0; i < items.Length; i++)
                     {
-                        ChainManager.Chain_Release(getss[i]);
+                        ChainManager.Chain_Release(items[i]);
                     }
-                    index += (UInt32)getss.Length;
-                    len -= (UInt32)getss.Length;
+                    index += (UInt32)items.Length;
+                    len -= (UInt32)items.Length;
                 }
                 Node_List_Clear(reg);
             }
@@ -2928,7 +2928,7 @@ namespace DaldeVia.Luna.StorageApis
             ChainManager.Chain_CheckInvalidBlock(node);
             UInt64 block;
             UInt32 len, index;
-            UInt64[] getss;
+            UInt64[] items;
             int i;
             lock (nodeOperations)
             {
@@ -2944,13 +2944,13 @@ namespace DaldeVia.Luna.StorageApis
                 index = 0;
                 while (len != 0)
                 {
-                    getss = Node_List_GetAllItems(block, index);
-                    for (i = 0; i < getss.Length; i++)
+                    items = Node_List_GetAllItems(block, index);
+                    for (i = 0; i < items.Length; i++)
                     {
-                        Node_Delete_Node(getss[i]);
+                        Node_Delete_Node(items[i]);
                     }
-                    index += (UInt32)getss.Length;
-                    len -= (UInt32)getss.Length;
+                    index += (UInt32)items.Length;
+                    len -= (UInt32)items.Length;
                 }
                 Node_List_Clear(block);
             }
