@@ -603,11 +603,11 @@ namespace DaldeVia.Deployment.Media
                                             if (EnableCDCheck)
                                             {
                                                 Guid cdguid = DatabaseUtils.SafeGetValue<Guid>(idx_entry["CDGuid"], Guid.Empty);
-                                                List<InstallationMedia> dismv = new List<InstallationMedia>();
+                                                List<InstallationMedia> mediasToUnload = new List<InstallationMedia>();
                                                 foreach (InstallationMedia media in this.RunningMedias.Values)
                                                     if (media.MediaCDGuid != cdguid)
-                                                        dismv.Add(media);
-                                                foreach (InstallationMedia media in dismv)
+                                                        mediasToUnload.Add(media);
+                                                foreach (InstallationMedia media in mediasToUnload)
                                                     media.Unload();
                                             }
                                             return;
