@@ -650,12 +650,13 @@ namespace DaldeVia.Deployment.Media
                     }
                     if (OnMissingMediaFile != null)
                     {
-                        bool cancel = false;
+                        bool success = false;
                         string currentFile = c_param.ArchiveFile;
                         // The handler may change the file and media folder through the ref
-                        // arguments; they are tested only when it sets cancel to true.
-                        OnMissingMediaFile(idx_entry["Name"].Value, idx_entry["Description"].Value, ref currentFile, ref relative_mediadir_template, MediaGuid, PromptUserForMissingFile, ref cancel);
-                        if (cancel)
+                        // arguments; they are tested only when it sets success to true, that is
+                        // when it found the file.
+                        OnMissingMediaFile(idx_entry["Name"].Value, idx_entry["Description"].Value, ref currentFile, ref relative_mediadir_template, MediaGuid, PromptUserForMissingFile, ref success);
+                        if (success)
                         {
                             if (PFCirlceResult(currentFile, relative_mediadir_template, MediaGuid, c_param)) return;
                         }
