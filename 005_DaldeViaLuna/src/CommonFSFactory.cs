@@ -228,8 +228,7 @@ namespace DaldeVia.Luna
 		{
 			byte[] buffer = new byte[CommonFSHeader.HeaderSize];
 			fs.Read(buffer, 0, buffer.Length);
-			CommonFSHeader head = new CommonFSHeader(buffer);
-			return head;
+			return new CommonFSHeader(buffer);
 		}
 
 

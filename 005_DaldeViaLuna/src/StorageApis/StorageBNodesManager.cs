@@ -1461,8 +1461,7 @@ namespace DaldeVia.Luna.StorageApis
 		protected virtual ulong Node_Direct_GetParent(ulong node)
 		{
 			this.ChainManager.Chain_CheckInvalidBlock(node);
-			ulong p = Node_Direct_GetBlockForId(node, Node_FlatDataItem.ParentBlock, false);
-			return p;
+			return Node_Direct_GetBlockForId(node, Node_FlatDataItem.ParentBlock, false);
 		}
 
 		/**
@@ -1798,8 +1797,7 @@ namespace DaldeVia.Luna.StorageApis
                 {
                     return Node_Create_Node(parentNode, childName, NodeType.StandardNode, true);
                 }
-                ulong returner = Node_Direct_GetNamedElementsNode(parentNode, childName, Node_FlatDataItem.ChildsBlock);
-                return returner;
+                return Node_Direct_GetNamedElementsNode(parentNode, childName, Node_FlatDataItem.ChildsBlock);
             }
         }
 

@@ -1423,8 +1423,7 @@ namespace DaldeVia.Luna.StorageApis
         protected virtual UInt64 Node_Direct_GetParent(UInt64 node)
         {
             ChainManager.Chain_CheckInvalidBlock(node);
-            UInt64 toReturn = Node_Direct_GetBlockForId(node, Node_FlatDataItem.ParentBlock, false);
-            return toReturn;
+            return Node_Direct_GetBlockForId(node, Node_FlatDataItem.ParentBlock, false);
         }
         /// <summary>
         /// Detaches a node from its parent's lists and clears its parent field. A standard node is
