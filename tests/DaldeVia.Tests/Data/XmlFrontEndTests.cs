@@ -40,12 +40,7 @@ namespace DaldeVia.Tests.Data
                 Assert.Equal("note", product["Name"].Reserved);
                 Assert.Equal("property", product.Property("Meta", false)["Kind"].Value);
                 Assert.Equal("3", product.Child("Files", false)["Count"].Value);
-                IStreamObject blob = product["Data"].BlobStream;
-                byte[] read = new byte[blob.Length];
-                blob.Position = 0;
-                int done = 0, n;
-                while (done < read.Length && (n = blob.Read(read, done, read.Length - done)) > 0) done += n;
-                Assert.Equal(payload, read);
+                Assert.Equal(payload, ReadAll(product["Data"].BlobStream));
                 db.Close();
             }
             finally
@@ -71,18 +66,22 @@ namespace DaldeVia.Tests.Data
                 db.Close();
 
                 db = new XmlFrontEnd().Import(file, blobs, properties);
-                IStreamObject blob = db.DatabaseBlob;
-                byte[] read = new byte[blob.Length];
-                blob.Position = 0;
-                int done = 0, n;
-                while (done < read.Length && (n = blob.Read(read, done, read.Length - done)) > 0) done += n;
-                Assert.Equal(payload, read);
+                Assert.Equal(payload, ReadAll(db.DatabaseBlob));
                 db.Close();
             }
             finally
             {
                 File.Delete(file);
             }
+        }
+
+        private static byte[] ReadAll(IStreamObject blob)
+        {
+            byte[] read = new byte[blob.Length];
+            blob.Position = 0;
+            int done = 0, n;
+            while (done < read.Length && (n = blob.Read(read, done, read.Length - done)) > 0) done += n;
+            return read;
         }
     }
 }
