@@ -1684,8 +1684,11 @@ namespace DaldeVia.Luna.StorageApis
                         // We check if the name exits already in the parent
                         if (BinaryTree_Node_Search(parent, newName) != 0) throw new DuplicateEntryNameException(newName);
 
-                        // We reunlink the node
+                        // We reunlink the node, and clear its tree links so the re-add below does
+                        // not bring back the siblings it held
                         BinaryTree_Node_Delete(parent, node);
+                        BinaryTree_Node_SetElement(node, BinaryTreeElement.LeftKey, 0);
+                        BinaryTree_Node_SetElement(node, BinaryTreeElement.RightKey, 0);
                     }
 
                     // We set the new name

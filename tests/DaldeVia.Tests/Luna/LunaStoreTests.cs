@@ -155,6 +155,22 @@ namespace DaldeVia.Tests.Luna
         }
 
         [Fact]
+        public void RenamingAChildWithTwoSubtreesKeepsItsSiblings()
+        {
+            ICommonFS fs = Open(Path.Combine(dir, "store.luna"), false);
+            ILunaNode docs = fs.Root.Child("docs", true);
+            docs.Child("b", true);
+            docs.Child("a", true);
+            docs.Child("c", true);
+            docs.Child("b", false).Name = "d";
+            StorageBNodesManager nodes = (StorageBNodesManager)((ILunaFS)fs).Nodes;
+            nodes.BinaryTree_CheckIntegrity(nodes.BinaryTree_Node_GetElement(docs.LunaElement, BinaryTreeElement.ChildsRoot));
+            Assert.Equal(3, docs.ChildCount);
+            Assert.Equal(new[] { "a", "c", "d" }, docs.ChildNames);
+            fs.Close();
+        }
+
+        [Fact]
         public void RenamedRootKeepsItsChildren()
         {
             ICommonFS fs = Open(Path.Combine(dir, "store.luna"), false);
