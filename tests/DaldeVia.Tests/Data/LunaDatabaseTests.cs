@@ -118,6 +118,21 @@ namespace DaldeVia.Tests.Data
         }
 
         [Fact]
+        public void DeletingAnAttributeClosesTheStreamItsHoldersShare()
+        {
+            IDatabase db = LunaDatabaseFactory.Factory.Create();
+            IDataEntryAttributes attributes = db.RootKey.Child("Item").LoadAttributesCollection("Meta", true);
+            IStreamObject held = attributes["Note", true];
+            held.WriteByte(1);
+
+            attributes.Delete("Note");
+
+            Assert.False(attributes.Exists("Note"));
+            Assert.Throws<ObjectDisposedException>(() => held.WriteByte(2));
+            db.Close();
+        }
+
+        [Fact]
         public void EncryptedCompressedBlobIsCommittedAndReadBack()
         {
             string file = Path.Combine(dir, "secret.db");

@@ -144,8 +144,10 @@ namespace DaldeVia.Data.Implementations.Luna
                 if (this.Exists(attribute_id))
                 {
                     // The stream is fetched, and created if not cached, then closed and evicted
-                    // before its node is deleted.
+                    // before its node is deleted. Attribute streams are shared and made not
+                    // closable, so it is made closable first: every holder then sees it closed.
                     var stream = (LunaDatabaseStream)this[attribute_id, false];
+                    stream.CanClose = true;
                     stream.Close();
                     RunningStreams.Remove(stream.LunaElement);
                     Node.Child(attribute_id, false).Delete();

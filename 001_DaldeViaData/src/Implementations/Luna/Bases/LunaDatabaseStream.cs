@@ -17,6 +17,7 @@ namespace DaldeVia.Data.Implementations.Luna.Bases
 
         public virtual bool CanClose {
             get { return canClose; }
+            internal set { canClose = value; }
         }
 
         private bool canClose = false;
