@@ -213,11 +213,12 @@ namespace DaldeVia.Data
 
         #region Data manipulation (values)
         /// <summary>
-        /// Returns the number of setValue calls, which is entry count times key count; Conditions
-        /// is not consulted.
+        /// Returns the number of setValue calls, which is the count of entries matching Conditions
+        /// times key count.
         /// </summary>
         public static int UpdateFieldValue<T>(IDataEntry[] Source, IDictionary<Collections.NotCaseSensitiveString, T> Value, IEvaluator[] Conditions)
         {
+            Source = SelectDataEntries(Source, Conditions, null);
             List<string> Keys = new List<string>();
             foreach (Collections.NotCaseSensitiveString item in Value.Keys)
             {

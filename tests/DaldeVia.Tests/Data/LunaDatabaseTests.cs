@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using DaldeVia.Data;
+using DaldeVia.Data.Collections;
 using DaldeVia.Data.Implementations.Luna;
 using DaldeVia.Data.IO.Encryption;
 using DaldeVia.Data.Models;
@@ -129,6 +131,20 @@ namespace DaldeVia.Tests.Data
 
             Assert.False(attributes.Exists("Note"));
             Assert.Throws<ObjectDisposedException>(() => held.WriteByte(2));
+            db.Close();
+        }
+
+        [Fact]
+        public void UpdateFieldValueChangesOnlyTheEntriesThatMatch()
+        {
+            IDatabase db = LunaDatabaseFactory.Factory.Create();
+            IDataEntry[] entries = { db.RootKey.Child("a"), db.RootKey.Child("b") };
+            Dictionary<NotCaseSensitiveString, string> values = new Dictionary<NotCaseSensitiveString, string>();
+            values["Name"] = "x";
+
+            Assert.Equal(1, DatabaseCommands.UpdateFieldValue(entries, values, new IEvaluator[] { new StringEvaluator("a", CheckMode.CheckEqual, ParamToCheck.EntryName) }));
+            Assert.Equal("x", entries[0]["Name"].Value);
+            Assert.False(entries[1].FieldExists("Name"));
             db.Close();
         }
 
