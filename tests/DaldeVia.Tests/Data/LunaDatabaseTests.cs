@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -8,6 +9,7 @@ using DaldeVia.Data.Collections;
 using DaldeVia.Data.Implementations.Luna;
 using DaldeVia.Data.IO.Encryption;
 using DaldeVia.Data.Models;
+using DaldeVia.Data.Models.Languages;
 using Xunit;
 
 namespace DaldeVia.Tests.Data
@@ -145,6 +147,15 @@ namespace DaldeVia.Tests.Data
             Assert.Equal(1, DatabaseCommands.UpdateFieldValue(entries, values, new IEvaluator[] { new StringEvaluator("a", CheckMode.CheckEqual, ParamToCheck.EntryName) }));
             Assert.Equal("x", entries[0]["Name"].Value);
             Assert.False(entries[1].FieldExists("Name"));
+            db.Close();
+        }
+
+        [Fact]
+        public void LanguageStoreKeepsTheCultureSavedInIt()
+        {
+            IDatabase db = LunaDatabaseFactory.Factory.Create();
+            new LanguageDataManager(db).CurrentFileCulture = new CultureInfo("de-DE");
+            Assert.Equal("de-DE", new LanguageDataManager(db).CurrentFileCulture.Name);
             db.Close();
         }
 

@@ -330,9 +330,9 @@ namespace DaldeVia.Data.Models.Languages
         private void InitSections()
         {
             sections = new LanguageSectionsManager(BaseKey.Child("Sections"));
-            // Writes CurrentCulture into the store, replacing any CurrentFileCulture value already
-            // in the file. The getter's own fallback is CurrentUICulture.
-            CurrentFileCulture = CultureInfo.CurrentCulture;
+            // A store with no CurrentFileCulture yet gets CurrentUICulture, the getter's own
+            // fallback; a culture already saved in the file is kept.
+            if (BaseKey["CurrentFileCulture"].IsNullValue) CurrentFileCulture = CultureInfo.CurrentUICulture;
         }
 
        
