@@ -23,9 +23,11 @@ namespace System {
 		}
 
 		public static object ReadBlock(Stream Input, Type structure_type, byte[] buf) {
-			// A single Read may return fewer bytes than asked even before the end of the stream;
-			// any short read here is treated as too short.
-			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new System.IO.InvalidDataException("Stream too short");
+			// A single Read may return fewer bytes than asked even before the end of the stream, so
+			// reading goes on until the block is complete or the stream ends.
+			int size = System.Runtime.InteropServices.Marshal.SizeOf(structure_type), read = 0, n;
+			while (read < size && (n = Input.Read(buf, read, size - read)) > 0) read += n;
+			if (read < size) throw new System.IO.InvalidDataException("Stream too short");
 			return StructGetter.GetStruct(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type), structure_type);
 		}
 
@@ -37,7 +39,9 @@ namespace System {
 
 		public static object ReadBlock(this IStreamObject Input, Type structure_type) {
 			byte[] buf = new byte[System.Runtime.InteropServices.Marshal.SizeOf(structure_type)];
-			if (Input.Read(buf, 0, System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) < System.Runtime.InteropServices.Marshal.SizeOf(structure_type)) throw new System.IO.InvalidDataException("Stream too short");
+			int read = 0, n;
+			while (read < buf.Length && (n = Input.Read(buf, read, buf.Length - read)) > 0) read += n;
+			if (read < buf.Length) throw new System.IO.InvalidDataException("Stream too short");
 			return StructGetter.GetStruct(buf, 0, buf.Length, structure_type);
 		}
 
@@ -55,8 +59,8 @@ namespace System {
 			int len = SizeOf(val);
 			IntPtr buf = System.Runtime.InteropServices.Marshal.AllocHGlobal(len);
 			try {
-				// Passing true releases whatever the unmanaged block held before.
-				Marshal.StructureToPtr(val, buf, true);
+				// The block is freshly allocated and holds nothing to release, so false is passed.
+				Marshal.StructureToPtr(val, buf, false);
 				Marshal.Copy(buf, buffer, offset, Math.Min(len, bufsize));
 			} finally {
 				Marshal.FreeHGlobal(buf);

@@ -159,6 +159,23 @@ namespace DaldeVia.Tests.Data
             db.Close();
         }
 
+        private struct Pair { public int A; public int B; }
+
+        private class OneByteAtATime : MemoryStream
+        {
+            public OneByteAtATime(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1)); }
+        }
+
+        [Fact]
+        public void StructIsReadFromAStreamThatGivesOneByteAtATime()
+        {
+            Pair pair = (Pair)StructGetter.ReadBlock(new OneByteAtATime(BitConverter.GetBytes(0x200000001L)), typeof(Pair));
+            Assert.Equal(1, pair.A);
+            Assert.Equal(2, pair.B);
+            Assert.Throws<InvalidDataException>(() => StructGetter.ReadBlock(new OneByteAtATime(new byte[7]), typeof(Pair)));
+        }
+
         [Fact]
         public void EncryptedCompressedBlobIsCommittedAndReadBack()
         {
