@@ -56,6 +56,10 @@ namespace P_ID_ {
         public override void ExecuteWorker_Begin(bool a, bool b) { Log.Add(""ExecuteWorker_Begin""); }
         public override void ExecuteWorker_End(bool a, bool b) { Log.Add(""ExecuteWorker_End""); }
     }
+    // Compiled only: every hook of the management base can be overridden
+    public class Management : BaseDreamWorkerManagement_Plugin {
+        public override void Before_Generate_ComponentTreeInstall(DaldeVia.Deployment.Package.PackageComponent c) { }
+    }
     public class Wizard : BaseDreamWizardEngine_Plugin {
         public override void Load(DreamWizardEngine engine) {
             base.Load(engine);
