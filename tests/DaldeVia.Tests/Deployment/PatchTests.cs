@@ -1,13 +1,35 @@
 using System;
 using System.IO;
 using DaldeVia.Deployment.Driver;
+using DaldeVia.Deployment.Installers;
+using DaldeVia.Deployment.Installers.Handlers.PatchHandlers;
+using DaldeVia.Deployment.Package;
 using DaldeVia.Deployment.Package.Patch;
+using DaldeVia.Tests.Setup;
 using Xunit;
 
 namespace DaldeVia.Tests.Deployment
 {
     public class PatchTests
     {
+        [Fact]
+        public void PatchInstallerTakesTheFileAndComponentHandlers()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "patched-" + Guid.NewGuid().ToString("N") + ".pkg");
+            InstallationPackage package = TestPackages.Make(file, "Patched", Guid.NewGuid(), new DoubleVersion(1, 0, 0, 0), Path.GetTempPath());
+            try
+            {
+                PatchInstaller installer = new PatchInstaller(package);
+                Assert.IsType<PatchFileProcessor>(installer.Handlers[PatchFileHandler.PatchFileAction]);
+                Assert.IsType<PatchComponentProcessor>(installer.Handlers[PatchComponentHandler.PatchComponentAction]);
+            }
+            finally
+            {
+                package.Close();
+                File.Delete(file);
+            }
+        }
+
         [Fact]
         public void SavedPatchFindsSequenceByOldVersion()
         {

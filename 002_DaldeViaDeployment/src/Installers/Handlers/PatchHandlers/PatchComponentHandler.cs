@@ -7,7 +7,7 @@ namespace DaldeVia.Deployment.Installers.Handlers.PatchHandlers
 	using DaldeVia.IO.Utils;
 
 	[ExtentionAttribute("{F71D803C-62FF-49a8-89BE-D5533B38E802}", "PatchInstallHandlerId_ComponentHandler")]
-	public class PatchComponentHandler
+	public class PatchComponentHandler : DefaultExtention, PatchInstallHandlerPlugin
 	{
 		/// <summary>
 		/// Key under which the processor is registered in the patch installer's handlers.
