@@ -143,7 +143,11 @@ namespace DaldeVia.Deployment
 				RegistryValueKind kind = ParseRegistryValueKind(obj.ValueType);
 				if (kind == RegistryValueKind.Unknown)
 					throw new NotSupportedException(obj.ValueType.AssemblyQualifiedName);
-				key.SetValue(value_name, obj.Value, kind);
+				// An ExpandString value is written through its wrapped string, not the wrapper.
+				if (kind == RegistryValueKind.ExpandString)
+					key.SetValue(value_name, obj.Value != null ? ((RegistryExpandString)obj.Value).Value : "", kind);
+				else
+					key.SetValue(value_name, obj.Value, kind);
 			}
 			finally { key.Close(); }
 			return true;
