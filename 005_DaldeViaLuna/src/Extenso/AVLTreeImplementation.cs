@@ -1722,7 +1722,9 @@ namespace DaldeVia.Luna.Extenso
                             DA_SetData(right, dataIndex.Parent_BlockId, firstBlockFree);
                         }
 
-                        // Deplacer l'arbre
+                        // Deplacer l'arbre, into a block now marked as taken so that no later node
+                        // is moved onto it
+                        Bitmap.Bitmap_SetFreeBlock(firstBlockFree, false);
                         Kernel.Block_Low_Copy(nodeBlock, firstBlockFree);
                         Allocator_DeAllocateNode(nodeBlock);
 
