@@ -206,8 +206,8 @@ namespace DaldeVia.Data
 						copy.Add(s);
 					foreach (Segments.IDatabaseSegment s in copy)
 					{
-						// Each loaded, writable segment is committed on unload, and UnloadSegment
-						// swallows any failure.
+						// Each loaded, writable segment is committed on unload; a failure ends
+						// the Close with that error.
 						UnloadSegment(s);
 					}
 					copy.Clear();
@@ -599,8 +599,8 @@ namespace DaldeVia.Data
 		public virtual void UnloadSegment(Segments.IDatabaseSegment segment, bool commit)
 		{
 			ArgumentsHelper.CheckNullArg(segment, "segment");
-			// Exceptions are swallowed; if Commit or Unload throws, the segment stays in
-			// ExternalSegments.
+			// If Commit or Unload throws, the error reaches the caller, so a Close whose segment
+			// changes are lost does not pass for a success; the segment stays in ExternalSegments.
 			try
 			{
 				Guid guid = segment.PartGuid;
@@ -615,6 +615,7 @@ namespace DaldeVia.Data
 			}
 			catch
 			{
+				throw;
 			}
 		}
 		#endregion
