@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using DaldeVia.Deployment.Driver;
 using DaldeVia.Deployment.Driver.Indexer;
 using DaldeVia.Deployment.Installers;
 using DaldeVia.Deployment.Package;
+using DaldeVia.Tests.Maintenance;
 using Microsoft.Win32;
 using StdSetupUtils;
 using Xunit;
@@ -44,6 +47,44 @@ namespace DaldeVia.Tests.Setup
             Assert.False(File.Exists(Path.Combine(target, "a.txt")));
             Assert.False(File.Exists(Path.Combine(target, "sub", "b.txt")));
             Assert.Null(Registry.CurrentUser.OpenSubKey("Software/" + name));
+            Assert.False(LocalProductIndexEntry.IsProductInstalled(product));
+        }
+
+        [Fact]
+        public void ProductInstalledByANewerRuntimeIsUninstalled()
+        {
+            string file = Path.Combine(dir, name + ".pkg");
+            InstallationPackage package = TestPackages.Make(file, name, Guid.NewGuid(), new DoubleVersion(1, 0, 0, 0), Path.Combine(dir, "target"), "a.txt");
+            Guid product = package.ProductGuid;
+            package.Commit(file);
+            package.Close();
+            StdSetupStarter.StartSetup(null, new[] { "/silent" }, file, name);
+
+            // The launcher's header block (see PackageInstallerProvider.CreateRuntimeLauncher) now
+            // names runtime 2.0
+            string launcher = PackageInstallerProvider.ObtainRuntimeLauncherPathForProduct(product);
+            byte[] data = File.ReadAllBytes(launcher);
+            int start = (int)BitConverter.ToInt64(data, data.Length - 8), length = BitConverter.ToInt32(data, start);
+            string header = Encoding.Unicode.GetString(data, start + 4, length);
+            byte[] newer = Encoding.Unicode.GetBytes(header.Substring(0, header.IndexOf("??") + 2) + "2.0.0.0");
+            using (FileStream stream = new FileStream(launcher, FileMode.Create))
+            {
+                stream.Write(data, 0, start);
+                stream.Write(BitConverter.GetBytes(newer.Length), 0, 4);
+                stream.Write(newer, 0, newer.Length);
+                stream.Write(data, start + 4 + length, data.Length - start - 4 - length);
+            }
+
+            List<string> failures = QuietFailures.Watch(product);
+            try
+            {
+                StdSetupStarter.StartSetup(null, new[] { "/silent" }, file, name);
+            }
+            finally
+            {
+                QuietFailures.Forget(product);
+            }
+            Assert.Empty(failures);
             Assert.False(LocalProductIndexEntry.IsProductInstalled(product));
         }
     }

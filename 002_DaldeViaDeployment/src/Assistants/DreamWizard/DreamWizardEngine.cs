@@ -668,7 +668,7 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
 
                     // Runtimes below 1.12 are refused. For example, 0.20 and 1.11 fail, while 1.12
                     // and 2.0 pass.
-                    if (runtimeVersion != null && (runtimeVersion.Major < 1 || (runtimeVersion.Major >= 1 && runtimeVersion.Minor < 12)))
+                    if (runtimeVersion != null && (runtimeVersion.Major < 1 || (runtimeVersion.Major == 1 && runtimeVersion.Minor < 12)))
                     {
                         ReportNotSupportedPreviousVersionError(runtimeVersion, PackageInstallerProvider.GetDaldeViaVersion());
                         return false;
