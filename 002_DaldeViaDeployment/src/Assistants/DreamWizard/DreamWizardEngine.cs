@@ -1019,6 +1019,13 @@ namespace DaldeVia.Deployment.Assistants.DreamWizard
         public virtual void ReportGlobalError(Exception ex)
         {
             MiniWorkerCallBack callback = new MiniWorkerCallBack();
+            // A backup that fails to open during construction is reported before the worker
+            // engine exists: the callback then shows the error itself.
+            if (WorkerEngine == null)
+            {
+                callback.OnReportWorkerFailure(InstallerProvider.GlobalizationService.Error, ex.Message, ex);
+                return;
+            }
             try
             {
                 WorkerEngine.CallBacks.Add(callback);
